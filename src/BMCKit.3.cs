@@ -169,7 +169,7 @@ static class AppStorage
         // order, and the first one found is used. If none exists, BMCKit is returned without being
         // created.
         if (Directory.Exists(preferred)) return preferred;
-        foreach (var old in new[] { "ITCheckAIIPKit", "ITCheckIP", "BMCFinder" })
+        foreach (var old in new[] { "SolleMexAIIPKit", "SolleMexIP", "BMCFinder" })
         { var path = Path.Combine(parent, old); if (Directory.Exists(path)) return path; }
         return preferred;
     }
@@ -184,6 +184,30 @@ static class Settings
 
     internal static LanguageMode LoadLanguage() { return Load("Language", LanguageMode.System); }
     internal static void SaveLanguage(LanguageMode mode) { Save("Language", mode.ToString()); }
+
+    // A FeedbackEndpoint= or UpdateEndpoint= line points that request at another site, such as
+    // a test site on this machine. Read at start; an address Feedback.Allowed refuses (plain http
+    // to another computer) or that is no address at all is ignored.
+    internal static void LoadEndpoints()
+    {
+        var feedback = LoadAddress("FeedbackEndpoint"); if (feedback != null) Feedback.Endpoint = feedback;
+        var update = LoadAddress("UpdateEndpoint"); if (update != null) Updates.Endpoint = update;
+    }
+
+    private static string LoadAddress(string name)
+    {
+        try
+        {
+            foreach (var raw in File.ReadAllLines(Location, Encoding.UTF8))
+            {
+                if (!raw.StartsWith(name + "=", StringComparison.Ordinal)) continue;
+                Uri uri; var value = raw.Substring(name.Length + 1).Trim();
+                if (Uri.TryCreate(value, UriKind.Absolute, out uri) && Feedback.Allowed(uri)) return value;
+            }
+        }
+        catch (Exception) { }
+        return null;
+    }
 
     private static T Load<T>(string name, T fallback) where T : struct
     {

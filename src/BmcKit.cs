@@ -20,6 +20,16 @@ public class Finding
 }
 public class Report
 {
+    /// <summary>
+    /// Reads a finished capture. With saveCsv the rows are also written to a CSV of the same name
+    /// beside it, so a record keeps its capture and its results together.
+    /// </summary>
+    public static Report FromCapture(string path,HashSet<string> locals,bool saveCsv)
+    {
+        var r=CaptureFile.Read(path,locals);
+        if(saveCsv) WriteCsv(Path.ChangeExtension(path,".csv"),r.Sorted());
+        return r;
+    }
     public const string SwitchRole="疑似交换机", RouterRole="疑似路由器", UnicastOnly="单播源地址/待验证",
       Forwarding="转发其他网段的 IP 报文；对端是路由器或网关";
     const int MaxOwnAddresses=2;
@@ -30,7 +40,7 @@ public class Report
     public readonly HashSet<string> Routers=new HashSet<string>();
     public readonly HashSet<string> LocalMacs;
     public Report(HashSet<string> locals){LocalMacs=locals;}
-    public Finding Add(string mac,string ip,string vlan,string evidence,string confidence,string mask,string role=null)
+    public Finding Add(string mac,string ip,string vlan,string evidence,string confidence,string mask="",string role=null)
     {
         mac=Decoder.NormalizeMac(mac); if(mac.Length!=17) return null;
         int first=Convert.ToByte(mac.Substring(0,2),16);

@@ -14,7 +14,7 @@ namespace BmcKit {
     bool hover, down;
     public int MinWidth;
 
-    public FlatButton(string text, ButtonKind kind, string glyph, ButtonSize size) {
+    public FlatButton(string text, ButtonKind kind, string glyph = null, ButtonSize size = ButtonSize.Normal) {
       SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw
         | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
       this.kind = kind;

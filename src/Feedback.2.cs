@@ -25,7 +25,7 @@ namespace BmcKit
     // send is explained, and the text can be copied or mailed instead.
     public static class Feedback
     {
-        public const string Address = "feedback@support.example";   // contact address for mailed reports
+        public const string Address = "feedback@kitsite-cn.example";   // contact address for mailed reports
         /// <summary>
         /// Both limits also set MaxLength on the dialog's text boxes; Check applies them again
         /// after trimming, counting UTF-16 characters.
@@ -262,13 +262,13 @@ namespace BmcKit
                 case WebExceptionStatus.NameResolutionFailure:
                     // The host names in these messages are fixed text and do not follow Endpoint
                     // or its override.
-                    return L.T("找不到 feedback-cn.example，电脑可能没有连接外网。", "feedback.example could not be found; this computer may be offline.");
+                    return L.T("找不到 kitsite-cn.example，电脑可能没有连接外网。", "kitsite.example could not be found; this computer may be offline.");
                 case WebExceptionStatus.ProxyNameResolutionFailure:
                     return L.T("找不到系统设置的网络代理。", "The system proxy could not be found.");
                 case WebExceptionStatus.ConnectFailure:
-                    return L.T("无法连接 feedback-cn.example，电脑可能没有连接外网。", "Could not connect to feedback.example; this computer may be offline.");
+                    return L.T("无法连接 kitsite-cn.example，电脑可能没有连接外网。", "Could not connect to kitsite.example; this computer may be offline.");
                 case WebExceptionStatus.Timeout:
-                    return L.T("连接 feedback-cn.example 超时。", "The connection to feedback.example timed out.");
+                    return L.T("连接 kitsite-cn.example 超时。", "The connection to kitsite.example timed out.");
                 case WebExceptionStatus.TrustFailure:
                 case WebExceptionStatus.SecureChannelFailure:
                     return L.T("无法建立安全的 HTTPS 连接（证书或加密协议问题）。", "A secure HTTPS connection could not be made (certificate or protocol problem).");
@@ -585,7 +585,7 @@ namespace BmcKit
                 ContactBox.Text = "engineer@example.com";
             }
             Last = Current();
-            if (state == "failed") Finish(new FeedbackResult { Problem = L.T("找不到 feedback-cn.example，电脑可能没有连接外网。", "feedback.example could not be found; this computer may be offline.") });
+            if (state == "failed") Finish(new FeedbackResult { Problem = L.T("找不到 kitsite-cn.example，电脑可能没有连接外网。", "kitsite.example could not be found; this computer may be offline.") });
             if (state == "sent") Finish(new FeedbackResult { Sent = true, Reference = "FB-20261013-0042" });
         }
 

@@ -59,8 +59,18 @@ namespace BmcKit
         }
     }
     public class DhcpReply { public byte[] Payload; public string Destination, Mac, Ip, Message; public int Type; }
+    // The option 53 codes a reply carries in DhcpReply.Type.
+    public enum DhcpMessageType { OFFER = 2, DECLINE = 4, ACK = 5, NAK = 6 }
     public class DhcpEngine
     {
+        /// <summary>
+        /// A fresh engine with this one's settings and none of its lease state (lock, decline,
+        /// sent ack), so every start of the service begins unbound.
+        /// </summary>
+        public DhcpEngine ToConfiguration()
+        {
+            return new DhcpEngine { ServerIp = ServerIp, ClientIp = ClientIp, Mask = Mask, AllowedMac = AllowedMac, LeaseSeconds = LeaseSeconds, LocalMacs = new HashSet<string>(LocalMacs), Conflicts = Conflicts };
+        }
         public string ServerIp, ClientIp, Mask, AllowedMac = "", LockedMac = "", LockedKey = "";
         public int LeaseSeconds = 3600;
         public HashSet<string> LocalMacs = new HashSet<string>();

@@ -47,7 +47,7 @@ namespace BmcKit {
             bool closeIsUser = e.CloseReason == CloseReason.UserClosing;
             if (defaultProbeCancel != null) { closeAfterProbe = true; closeAsks = closeIsUser; defaultProbeCancel.Cancel(); return; }
             if (busy) return;
-            await ShutdownNetwork(closeIsUser);
+            await ReleaseInterfaces(closeIsUser);
         }
 
 
@@ -57,7 +57,7 @@ namespace BmcKit {
             if (preview) return;
             RefreshAdapters();
             linkWatch.Start();
-            await RecoverOnStartup();
+            await RecoverAtStart();
             AdapterInfo resume = adapters.Items.Cast<AdapterInfo>().FirstOrDefault(pm);
             // The restore hint appears only when no resume is pending.
             if (resume != null && ResumeAdapter.Length == 0) { adapters.SelectedItem = resume; Log(L.F("“{0}”仍是本软件修改后的设置，可点击底部“恢复网卡原设置”一键恢复。", "\"{0}\" still has the settings this program changed; click \"Restore adapter\" at the bottom to undo them.", resume.Name)); }

@@ -44,7 +44,7 @@ namespace BmcKit
             identifyWaiting.Remove(key);
             List<string> hints;
             try{
-                try{hints=await Task.Run(()=>ReadIdentity(a,ip,token));}
+                try{hints=await Task.Run(()=>IdentifyCore(a,ip,token));}
                 catch(Exception ex){
                     // A cancelled read ends silently; only other failures are logged.
                     if(!token.IsCancellationRequested)
@@ -120,8 +120,8 @@ namespace BmcKit
             if(linkCameUp)ClosePlugPrompt();
             DirectLinkTick(captureClock.Elapsed.TotalSeconds,linkUp);
             // On link-up the IPv6 probe is awaited; the periodic probe runs without being awaited.
-            if(linkCameUp)await ProbeIpv6(false);
-            else if(linkUp&&captureClock.Elapsed.TotalSeconds>=nextIpv6Probe)ProbeIpv6(true);
+            if(linkCameUp)await CaptureTick(false);
+            else if(linkUp&&captureClock.Elapsed.TotalSeconds>=nextIpv6Probe)CaptureTick(true);
             // refreshingLive stops a tick that fires during the await below from starting a second
             // snapshot.
             if(liveCapture!=null||!backend.OwnsCapture||busy||refreshingLive||captureClock.Elapsed.TotalSeconds<nextSnapshot)return;

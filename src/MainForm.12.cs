@@ -14,7 +14,7 @@ namespace BmcKit
         /// is cleared in finally, so every exit after that point releases it, including the early
         /// returns.
         /// </summary>
-        async Task Activate(Finding f, bool telnet)
+        async Task OpenTerminal(Finding f, bool telnet)
         {
             var adapter = adapters.SelectedItem as AdapterInfo;
             if (f == null || adapter == null || opening)
@@ -62,12 +62,12 @@ namespace BmcKit
                 }
 
                 IPAddress peer = Discovery.ScopedAddress(f.Ip, adapter.IfIndex);
-                string tunneled = await Task.Run(() => RemoteAccess.TunnelThroughNeighbor(peer, port));
+                string tunneled = await Task.Run(() => DirectBlocker(adapter, peer, port, false));
                 string host = peer.ToString();
                 int target = port;
-                // A non-empty result describes a route through a neighbour. The terminal then
-                // connects to the local forwarder on loopback instead of the device, and the text
-                // is shown in the log.
+                // A non-empty result says why the device cannot be reached directly. The terminal
+                // then connects to the local forwarder on loopback instead of the device, and the
+                // text is shown in the log.
                 if (tunneled.Length > 0)
                 {
                     LocalWebForwarder forwarder = Forward(adapter, peer, port);
@@ -129,7 +129,7 @@ namespace BmcKit
             }
 
             Log(L.F("本机网卡还没有 {0} 所在网段的地址，先询问是否为本机添加同网段 IP。", "The adapter has no address in {0}'s subnet yet; asking whether to add a same-subnet IP first.", f.Ip));
-            await ConfigureNetwork(f, (string)reason);
+            await AddSubnet(f, (string)reason);
             // Reachability is checked again after configuring, so declining the prompt returns
             // false.
             return ReachOverride != null ? ReachOverride(f.Ip) : Discovery.CanReach(adapter, f.Ip);
@@ -219,7 +219,7 @@ namespace BmcKit
             await StartProbe(true);
         }
 
-        async Task StartDhcp(AdapterInfo adapter)
+        async Task OfferDhcp(AdapterInfo adapter)
         {
             string client = DirectLink.DhcpClientToServe(report);
             string[] plan = client.Length == 0 || IsDisposed ? null : DirectLink.DhcpPlan(NetworkManager.OtherNetworks(adapter));
@@ -303,7 +303,7 @@ namespace BmcKit
 
             // The run clock restarts at the capture's elapsed time only when DHCP started and this
             // run still owns the capture.
-            if (await StartDhcpCore(adapter, settings, true) && backend.OwnsCapture)
+            if (await StartDedicatedDhcp(adapter, settings, true) && backend.OwnsCapture)
             {
                 runClock.Restart(captureClock.Elapsed.TotalSeconds);
             }
@@ -311,7 +311,7 @@ namespace BmcKit
             UpdateHome();
         }
 
-        async Task DiscoverAdvanced(AdapterInfo adapter)
+        async Task OfferDefaults(AdapterInfo adapter)
         {
             List<ProbeTarget> profiles = DefaultProfiles.Targets(DefaultProfiles.All);
             DirectLinkPlan plan = directPlan;
@@ -351,7 +351,7 @@ namespace BmcKit
             }
 
             Log(L.T("按你的选择，开始探测参考表中的默认地址。", "As you chose, probing the reference table's default addresses."));
-            await RunProbe(adapter, DefaultProfiles.All.ToList(), profiles, new Dictionary<string, string>());
+            await DefaultProfileProbe(adapter, DefaultProfiles.All.ToList(), profiles, new Dictionary<string, string>());
         }
 
         /// <summary>
@@ -365,7 +365,7 @@ namespace BmcKit
 
         async void ConfigureNetworkClick()
         {
-            await ConfigureNetwork();
+            await AddSubnet(Selected(), null);
         }
     }
 }

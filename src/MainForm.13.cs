@@ -167,7 +167,7 @@ namespace BmcKit
                 engine.LocalMacs = LocalMacs();
                 // The engine's values are copied from the dialog before this call. The dialog is
                 // disposed only after the DHCP start completes.
-                await StartDhcpCore(a, engine, false);
+                await StartDedicatedDhcp(a, engine, false);
             }
         }
     }

@@ -27,24 +27,33 @@ namespace BmcKit
                 // The service raises these callbacks off the UI thread, so each one is posted to
                 // the form. They are attached before Start so that replies sent right after
                 // starting are also handled.
-                dhcpService.Log = s => UiMarshal.Post(this, () => Log(s));
-                dhcpService.Event = reply => UiMarshal.Post(this, () =>
+                dhcpService.Log = s => Ui(() => Log(s));
+                dhcpService.Event = reply => Ui(() =>
                 {
                     Log(L.Mix("{0}：{1}{2}", L.D(reply.Message), reply.Mac, reply.Ip.Length > 0 ? " → " + reply.Ip : ""));
-                    if (reply.Type == (int)DhcpReply.Kind.Offer) AddLease(reply.Mac, reply.Ip, L.T("已提供地址", "Address offered"), Tone.Neutral);
-                    if (reply.Type == (int)DhcpReply.Kind.Ack) AddLease(reply.Mac, reply.Ip, L.T("已分配 · 待设备使用", "Assigned · waiting for the device to use it"), Tone.Warn);
-                    if (reply.Type == (int)DhcpReply.Kind.Decline) AddLease(reply.Mac, engine.ClientIp, L.T("设备拒绝 · 地址冲突，勿用", "Declined · address conflict, do not use"), Tone.Bad);
-                    if (reply.Type == (int)DhcpReply.Kind.Offer) { if (report == null) report = new Report(LocalMacs()); report.Add(reply.Mac, reply.Ip, "未见标签", "本机 DHCP OFFER 已发送；等待客户端接受", "提议地址/待验证", engine.Mask, "DHCP客户端"); ShowReport(); }
-                    if (reply.Type == (int)DhcpReply.Kind.Ack)
+                    if (reply.Type == (int)DhcpMessageType.OFFER) AddLease(reply.Mac, reply.Ip, L.T("已提供地址", "Address offered"), Tone.Neutral);
+                    if (reply.Type == (int)DhcpMessageType.ACK) AddLease(reply.Mac, reply.Ip, L.T("已分配 · 待设备使用", "Assigned · waiting for the device to use it"), Tone.Warn);
+                    if (reply.Type == (int)DhcpMessageType.DECLINE) AddLease(reply.Mac, engine.ClientIp, L.T("设备拒绝 · 地址冲突，勿用", "Declined · address conflict, do not use"), Tone.Bad);
+                    if (reply.Type == (int)DhcpMessageType.OFFER) { if (report == null) report = new Report(LocalMacs()); report.Add(reply.Mac, reply.Ip, "未见标签", "本机 DHCP OFFER 已发送；等待客户端接受", "提议地址/待验证", engine.Mask, "DHCP客户端"); ShowReport(); }
+                    if (reply.Type == (int)DhcpMessageType.ACK)
                     {
                         if (report == null) report = new Report(LocalMacs());
                         report.Add(reply.Mac, reply.Ip, "未见标签", "本机 DHCP ACK 已发送；访问前核实客户端", "ACK已发送/待验证", engine.Mask, "DHCP客户端");
                         ShowReport();
                     }
-                    if (reply.Type == (int)DhcpReply.Kind.Decline) { if (report != null) foreach (var item in report.Entries.Values.Where(x => x.Ip == engine.ClientIp)) { item.Confidence = "地址冲突/勿用"; item.Evidence.Add(reply.Message); } ShowReport(); }
-                    networkState.Text = L.F("DHCP {0} → {1}", "DHCP {0} → {1}", engine.ServerIp, reply.Type == (int)DhcpReply.Kind.Ack ? L.F("{0}（已分配）", "{0} (assigned)", reply.Ip) : L.T("等待设备请求地址", "waiting for the device to ask"));
+                    if (reply.Type == (int)DhcpMessageType.DECLINE) { if (report != null) foreach (var item in report.Entries.Values.Where(x => x.Ip == engine.ClientIp)) { item.Confidence = "地址冲突/勿用"; item.Evidence.Add(reply.Message); } ShowReport(); }
+                    networkState.Text = L.F("DHCP {0} → {1}", "DHCP {0} → {1}", engine.ServerIp, reply.Type == (int)DhcpMessageType.ACK ? L.F("{0}（已分配）", "{0} (assigned)", reply.Ip) : L.T("等待设备请求地址", "waiting for the device to ask"));
                 });
-                await Task.Run(() => dhcpService.Start(a, engine.ToConfiguration()));
+                await Task.Run(() =>
+                {
+                    // The adapter gets the server address and the UDP 67 rule first, both under
+                    // the backup that the failure path below restores.
+                    lock (networkLock) { network.Apply(a, engine.ServerIp, engine.Mask); network.AddFirewall(a); }
+                    var configuration = engine.ToConfiguration();
+                    // Before the first offer, an ARP probe checks that no other device holds the address.
+                    configuration.Conflicts = mac => DhcpService.AddressConflict(configuration.ClientIp, configuration.ServerIp, mac);
+                    dhcpService.Start(a, configuration);
+                });
                 // lastEngine is only replaced once Start has returned without throwing.
                 lastEngine = engine;
                 networkState.Text = L.F("DHCP 已开启：{0}，BMC 将分配 {1}", "DHCP is on: {0}; the BMC gets {1}", engine.ServerIp, engine.ClientIp);

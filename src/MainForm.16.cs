@@ -93,7 +93,7 @@ public partial class MainForm : Form {
         // Shutdown waits until the probe state is cleared and the controls are re-enabled.
         if (closeAfterProbe) {
             closeAfterProbe = false;
-            await ShutdownNetwork(closeAsks);
+            await ReleaseInterfaces(closeAsks);
         }
     }
 
@@ -292,7 +292,7 @@ public partial class MainForm : Form {
 
         internal FeedbackResult SendOffline(FeedbackItem x) {
             sends++;
-            return new FeedbackResult { Problem = "找不到 feedback.example，电脑可能没有连接外网。" };
+            return new FeedbackResult { Problem = "找不到 kitsite-cn.example，电脑可能没有连接外网。" };
         }
 
         internal FeedbackResult SendAccepted(FeedbackItem x) {

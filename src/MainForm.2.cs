@@ -45,18 +45,18 @@ namespace BmcKit
             // this cell simply clips what falls outside it; the rows above it never move or shrink.
             Card brand = new Card { Fill = Theme.SideHover, Line = Color.Empty, Radius = Theme.S(8), Padding = Theme.Pad(12, 10, 12, 12), Spacing = Theme.S(10), Dock = DockStyle.Fill, Margin = new Padding(0) };
             brandCard = brand;
-            brandText = new Label { Text = "© 2026 SolleMexAI", Font = Theme.Ui(9F), ForeColor = Theme.SideText, BackColor = Color.Transparent, AutoSize = false, TextAlign = ContentAlignment.MiddleCenter, Margin = new Padding(0), UseMnemonic = false };
+            brandText = new Label { Text = "© 2026 TorbeLix", Font = Theme.Ui(9F), ForeColor = Theme.SideText, BackColor = Color.Transparent, AutoSize = false, TextAlign = ContentAlignment.MiddleCenter, Margin = new Padding(0), UseMnemonic = false };
             Label text = brandText;
             // The label has AutoSize off, so its height is set to one measured line of this same
             // string. The measured string must match the label's Text.
-            Size metrics = TextRenderer.MeasureText("© 2026 SolleMexAI", brandText.Font);
+            Size metrics = TextRenderer.MeasureText("© 2026 TorbeLix", brandText.Font);
             text.Height = metrics.Height;
             siteButton = Btn(L.T("访问官网", "Visit website"), ButtonKind.Primary, "\uE8A7", ButtonSize.Small);
             siteButton.AutoSize = false;
             siteButton.Height = Theme.S(32);
             siteButton.Margin = new Padding(0);
             siteButton.Click += (s, e) => Brand.Open(this);
-            tips.SetToolTip(siteButton, L.T("在浏览器中打开 sollemexai.com", "Open sollemex.ai in the browser"));
+            tips.SetToolTip(siteButton, L.T("在浏览器中打开 kitsite-cn.example", "Open kitsite.example in the browser"));
             brand.Controls.Add(brandText);
             brand.Controls.Add(siteButton);
             // This starting height is used until FitBrandCard measures the real content.
@@ -441,7 +441,7 @@ namespace BmcKit
             // State is compared in its untranslated form; only the chip text goes through L.D.
             linkChip.Set(L.D(adapter.State), adapter.State == "已连接" ? Tone.Ok : Tone.Neutral);
             // Physical is nullable, and an unknown value is shown as not physical.
-            kindChip.Set(L.D(adapter.DeviceType), adapter.Physical == true ? Tone.Live : Tone.Muted);
+            kindChip.Set(L.D(adapter.DeviceType), adapter.Physical == true ? Tone.Blue : Tone.Neutral);
             tips.SetToolTip(adapters, L.F("{0}（{1} · {2}）\r\nMAC：{3}    IPv6 接口索引：{4}{5}", "{0} ({1} · {2})\r\nMAC: {3}    IPv6 interface index: {4}{5}", L.Now(adapter.Name), L.D(adapter.State), L.D(adapter.DeviceType), adapter.Mac, adapter.IfIndex, adapter.ClassificationReason.Length > 0 ? L.F("\r\n类型依据：{0}", "\r\nType based on: {0}", L.D(adapter.ClassificationReason)) : L.Mix("")));
         }
 

@@ -11,82 +11,65 @@ using System.Windows.Forms;
 
 namespace BmcKit {
 public partial class MainForm : Form {
- async Task ProbeIpv6(bool quiet = false) {
-  var a = GlobalIpv6();
-  if (a == null) {
-   if (!quiet) ShowAdapterDetails(L.F("这台电脑的“{0}”没有全球单播 IPv6。", "\"{0}\" on this computer has no global IPv6.", Shown(ipv6Pick.Text)));
-   // Once link-only has been found true it is kept, and the check is not run again.
-   if (!ipv6LocalLinkOnly) ipv6LocalLinkOnly = await Task.Run(localCheck);
-   ShowLocalLinkOnly();
-   return;
-  }
-  if (a.Scoped) {
-   var reason = L.F("只有 {0} 这类链路本地地址，不能作为公网入口。", "only a link-local address such as {0}, which cannot serve as a public entry", a.Address);
-   ipv6Icon.BackColor = ControlPaint.LightLight(Theme.Warn);
-   ipv6Result.Text = L.F("{0}不可用：{1}", L.T("远程访问", "Remote access"), reason);
-   return;
-  }
-  // Green when no network announcement was seen or its gateway is global; warning colour when the
-  // gateway is link-local.
-  ipv6Icon.BackColor = ControlPaint.LightLight(
-   a.Gateway == null ? Color.FromArgb(33, 150, 83) : a.Gateway.Scoped ? Theme.Warn : Color.FromArgb(33, 150, 83)
-  );
-  var observed = L.F("本机观察发出的记录", "Observed from this computer");
-  var gateway = L.F("网络通告", "Network announcement");
-  ipv6Result.Text = a.Gateway == null
-   ? L.F("{0}：{1}可用；没有看到 {2}。", L.T("远程访问", "Remote access"), a.Address, gateway)
-   : L.F("{0}待确认：看到 {1}，但还需要 {2}。", L.T("远程访问", "Remote access"), gateway, observed);
- }
 
  async Task BeginCapture() {
-  preview = false; capturePath = null; report = null; appliedProbe = null;
-  identifyChain = Task.FromResult(true); identifyWaiting.Clear(); ProberLog.Clear(); home.Clear(); grid.Rows.Clear(); ShowReport();
-  ResetRun();
-  // With a safety session present, the run must first pass a backend transaction; otherwise
-  // nothing is started.
-  if (safety != null && !await BackendTransaction(run: true)) {
-   UpdateHome();
-   return;
-  }
-  if (NativeStatus.Available && !(await BackendTransaction(() => backend.StartCapture(saveCheck.Checked)))) {
-   if (RestoreNeed()) { ResetRun(); await EnsureFactoryDefaults(); Busy(false); }
-   else await RestoreIfNeeded();
-   UpdateHome();
-   return;
-  }
-  var id = ((AdapterInfo)adapters.SelectedItem).Id; captureDevice = id;
-  // When the link is down, the run clock waits for link-up before counting. duration is read back
-  // because Reset may change it.
-  clock.Reset(); runClock.Reset(duration, !LinkUp(id)); duration = runClock.Duration;
-  runTimer.Enabled = true;
-  Busy(false); status.Text = L.T("网卡已启动，等待设备地址…", "Adapter started; waiting for device addresses…");
-  ArmAlarm();
-  // Probe errors are ignored; a failed send only means fewer answers.
-  await Task.Run(() => { try { backend.SendCandidateProbes(id, null); } catch { } });
-  // Up to four more probe rounds, waiting 200, 300, 400 and 500 ms (1.4 s in all). They stop as
-  // soon as any entry appears or the capture or session state goes away.
-  for (int i = 0; i < 4 && backend.OwnsCapture && safety != null && report != null && report.Entries.Count == 0; i++) {
-   await Task.Delay(200 + i * 100);
-   if (backend.OwnsCapture) await Task.Run(() => { try { backend.SendCandidateProbes(id, null); } catch { } });
-  }
+  var a = adapters.SelectedItem as AdapterInfo;
+  if (a == null || busy || backend.OwnsCapture) return;
+  if (!EnsureAdmin(L.T("开始探测 IP", "Start IP probe"), true)) return;
+  preview = false; report = null; identifyChain = Task.FromResult(true); identifyWaiting.Clear(); grid.Rows.Clear(); ShowReport();
+  // One record per run, named by its start time; its PCAPNG and CSV later sit beside it under the
+  // same name.
+  var etl = Path.Combine(captureDirectory, "capture-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".etl");
+  busy = true; ControlsState();
+  status.Text = L.T("正在启动采集…", "Starting the capture…");
+  try { await Task.Run(() => backend.Start(a, etl)); }
+  catch (Exception ex) { Log(L.F("未能开始采集：{0}", "The capture could not start: {0}", ex.Message)); }
+  finally { busy = false; }
+  if (!backend.OwnsCapture) { ControlsState(); return; }
+  capturePath = etl; captureLocals = LocalMacs();
+  // linkWasUp is seeded here so the first tick sees a link-up edge only when the link was down at
+  // capture; a tick during the awaits of StartProbe may move it on.
+  linkAtCapture = linkWasUp = LinkUp(a.Id);
+  runClock = new RunClock((int)seconds.Value); duration = runClock.Duration;
+  nextSnapshot = 0; snapshotFailures = 0; nextIpv6Probe = 0;
+  // Live frames need the adapter's pktmon component; without it the run refreshes from snapshots.
+  liveCapture = backend.Component > 0 ? new LiveCapture(backend.Component, captureLocals) : null;
+  running = true; captureClock.Restart(); timer.Start();
+  status.Text = L.T("采集中，等待设备地址…", "Capturing; waiting for device addresses…");
+  Log(L.F("开始采集“{0}”，记录：{1}", "Capturing on \"{0}\"; record: {1}", a.Name, Path.GetFileName(etl)));
+  ControlsState();
  }
 
  HashSet<string> LocalMacs() { return new HashSet<string>(Backend.Adapters().Select(x => x.Mac), StringComparer.OrdinalIgnoreCase); }
 
  /// <summary>
- /// capturePath is copied into a local before the background read because the UI thread clears the
- /// field straight after; the lambda must not see it change.
+ /// The capture is stopped and converted off the UI thread; the full record is then merged into the
+ /// live results, which keep their identity hints and leases, and the CSV is left beside the
+ /// record.
  /// </summary>
  async Task EndCapture() {
-  running = false; runTimer.Stop(); clock.Stop();
-  await BackendTransaction(stop: true);
-  if (backend.OwnsCapture) {
-   var path = capturePath;
-   report = await Task.Run(() => Report.FromCapture(path, LocalMacs(), true));
-   capturePath = null;
-   foreach (var item in ProberLog.Lines()) Log(item);
-  }
-  Busy(false); ArmAlarm(); status.Text = L.F("探测完成 · 找到 {0} 个设备候选", "Probe finished · {0} device candidate(s) found", Candidates()); ShowReport();
+  if (!backend.OwnsCapture || busy) return;
+  running = false; timer.Stop(); captureClock.Stop();
+  EndDirectLink();
+  DrainLiveCapture();
+  if (liveCapture != null) { liveCapture.Dispose(); liveCapture = null; }
+  var etl = backend.EtlPath; var locals = captureLocals ?? LocalMacs();
+  busy = true; ControlsState();
+  status.Text = L.T("正在停止采集并分析记录…", "Stopping the capture and analyzing the record…");
+  bool saved = false;
+  try {
+   var full = await Task.Run(() => Report.FromCapture(backend.Stop(), locals, true));
+   if (report == null) report = full; else report.MergeSnapshot(full);
+   saved = true;
+  } catch (Exception ex) { Log(L.F("记录未能完整分析，保留实时结果：{0}", "The record could not be fully analyzed; the live results are kept: {0}", ex.Message)); }
+  try {
+   // Without a readable capture the live results are what the run found, so they are saved instead.
+   if (!saved && report != null && !backend.OwnsCapture) { Report.WriteCsv(Path.ChangeExtension(etl, ".csv"), report.Sorted()); saved = true; }
+  } catch (Exception ex) { Log(L.F("结果未能保存：{0}", "The results could not be saved: {0}", ex.Message)); }
+  finally { busy = false; }
+  capturePath = null;
+  if (saved) Log(L.F("探测结束，记录已保存：{0}", "Probe finished; record saved: {0}", Path.ChangeExtension(etl, ".csv")));
+  ShowReport();
  }
 
  public void LoadPreview(string file) {
@@ -176,7 +159,8 @@ public partial class MainForm : Form {
  async Task WatchLink() {
   var a = adapters.SelectedItem as AdapterInfo;
   var checking = LinkUp(a == null ? null : a.Id);
-  await Task.Delay(checking ? 1500 : 800);
+  // A forced link state (LinkOverride) is read at once, so the self-test can run this synchronously.
+  if (LinkOverride == null) await Task.Delay(checking ? 1500 : 800);
   // Re-checked after the delay because the user may have switched adapters or started a run
   // meanwhile.
   if (busy || a == null || running || IsDisposed || !ReferenceEquals(a, adapters.SelectedItem)) return;
@@ -213,7 +197,7 @@ public partial class MainForm : Form {
   missDefaults = Btn(L.T("探测默认地址…", "Probe default addresses…"), ButtonKind.Secondary, null, ButtonSize.Small);
   missLookup = Btn(L.T("查默认管理口 IP", "Look up default IPs"), ButtonKind.Secondary, null, ButtonSize.Small);
   missDefaults.Margin = Theme.Pad(8, 0, 0, 0); missLookup.Margin = Theme.Pad(8, 0, 0, 0);
-  missDefaults.Click += async (s, e) => { if (adapters.SelectedItem is AdapterInfo a && !probing && homeRun != null && LinkUp(a.Id)) await ProbeDefaultAddresses(a, homeRun.Accessible); };
+  missDefaults.Click += async (s, e) => { if (adapters.SelectedItem is AdapterInfo a && !probing && homeRun != null && LinkUp(a.Id)) await StartProbeWithDefaults(); };
   missLookup.Click += (s, e) => SelectFeaturePage(2);
   runLine = new TableLayoutPanel { RowCount = 1, ColumnCount = 5, Margin = Theme.Pad(0, 0, 0, 4), Padding = Padding.Empty, Visible = false };
   runLine.RowStyles.Add(new RowStyle(SizeType.AutoSize));
@@ -324,32 +308,9 @@ public partial class MainForm : Form {
  }
 
  void InitializeDiscoveryFeatures() {
-  sshItem.Click += async (s, e) => {
-   if (!(grid.SelectedRows.Count > 0 && grid.SelectedRows[0].Tag is Finding f) || !f.Responds) return;
-   if (!SelectedLinkUp() || !await EnsureReachable(f)) { Log(L.F("发布线路未就绪，未执行 ssh admin@{0}", "The link is not ready; ssh admin@{0} was not run", f.Ip)); return; }
-   SshTerminal.Open(f.Ip, Text);
-  };
-  telnetItem.Click += async (s, e) => {
-   if (!(grid.SelectedRows.Count > 0 && grid.SelectedRows[0].Tag is Finding f) || !f.Responds) return;
-   if (!SelectedLinkUp() || !await EnsureReachable(f)) { Log(L.F("发布线路未就绪，未执行 telnet {0}", "The link is not ready; telnet {0} was not run", f.Ip)); return; }
-   TelnetTerminal.Open(f.Ip, Text);
-  };
-  forwardItem.Click += async (s, e) => {
-   var f = grid.SelectedRows.Count > 0 ? grid.SelectedRows[0].Tag as Finding : null;
-   if (f == null) return;
-   var a = adapters.SelectedItem as AdapterInfo;
-   if (a == null || !LinkUp(a.Id)) { Log(L.T("发布线路未就绪，未创建二层端口转发", "The link is not ready; the L2 port forward was not created")); return; }
-   // A port forward to this computer's own address is refused.
-   if (ownAddresses.Contains(f.Ip)) { Log(L.F("{0} 是本机地址，不创建端口转发", "{0} is this computer's own address; no port forward is created", f.Ip)); return; }
-   using (var dialog = new ForwardDialog(f.Mac, f.Ip)) {
-    if (dialog.ShowDialog(this) != DialogResult.OK) return;
-    if (!await BackendTransaction(() => backend.PublishForward(a, dialog.Creation))) return;
-    // The forward is looked up by its description; if it is not listed, the description itself is
-    // logged.
-    var view = backend.Forwards.FirstOrDefault(x => x.Id == dialog.Creation.Description);
-    Log(L.F("已创建 L2 端口转发的活动配置：{0}。重启、重新附加或重导入后不会自动恢复。", "Created active L2 port forward config: {0}. It will not restart, reattach, or reimport.", view == null ? dialog.Creation.Description : view.Summary));
-   }
-  };
+  sshItem.Click += async (s, e) => await OpenTerminal(Selected(), false);
+  telnetItem.Click += async (s, e) => await OpenTerminal(Selected(), true);
+  forwardItem.Click += async (s, e) => await OpenWeb(Selected(), true);
  }
 
  void Reidentify(Finding f) {
@@ -375,59 +336,14 @@ public partial class MainForm : Form {
   // Each identification awaits the one queued before it, so devices are identified one at a time
   // in request order. BeginCapture restarts the chain from a completed task so a new run does not
   // wait on the old queue.
-  identifyChain = IdentifyOne(identifyChain, a, mac, ip);
+  identifyChain = IdentifyAfter(identifyChain, a, mac, ip);
  }
  internal Task IdentifyIdle { get { return identifyChain; } }
- async Task IdentifyOne(Task previous, AdapterInfo a, string mac, string ip) {
-  // A failed earlier step is swallowed so one bad device never stops the rest of the chain.
-  try { await previous; } catch { }
-  if (IsDisposed || report == null) return;
-  status.Text = L.F("正在识别 {0} 的设备身份…", "Identifying the device at {0}…", ip);
-  List<string> done;
-  using (var cancel = new CancellationTokenSource(IdentifyBudget + TimeSpan.FromSeconds(1))) done = await Task.Run(() => IdentifyCore(a, ip, cancel.Token));
-  if (IsDisposed || report == null) return;
-  // The key is released only after the run ends, so a later Reached or Reidentify can queue the
-  // device again.
-  identifyRequested.Remove(mac + "|" + ip);
-  identifyWaiting.Remove(mac + "|" + ip);
-  if (done.Count > 0) {
-   foreach (var line in done) Log(L.F("识别 {0}：{1}", "Identify {0}: {1}", ip, line));
-   if (report.Assume(mac, done)) ApplyProbResults(mac, done);
-   ShowReport();
-  }
- }
  List<string> IdentifyCore(AdapterInfo a, string ip, CancellationToken token) {
   if (IdentifyOverride != null) return IdentifyOverride(a, ip, token);
   var target = Discovery.ScopedAddress(ip, a.IfIndex);
   // IPv4 targets use the adapter's IPv4 interface index; other families use IfIndex.
   return Identify.Run(target, Discovery.LocalSource(a, target), target.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? a.Ipv4Index : a.IfIndex, token);
- }
-
- async Task RecoverOnStartup() {
-  var owner = CurrentUser();
-  while (!IsDisposed && runner != null && backend.Drivers.Any(d => !d.Ready)) await Task.Delay(500);
-  string file, safe, extra;
-  if (IsDisposed || runner == null || owner == null || !Bindings.Load(BindingsFile(), owner, out file, out safe, out extra)) return;
-  if (!await BackendTransaction(load: true)) return;
-  if (BackendOverride == null) backend.LoadMetric(file, safe);
-  // A missing file is recorded as DateTime.MinValue.
-  BindingWrittenAt = File.Exists(file) ? File.GetLastWriteTime(file) : new DateTime(1, 1, 1);
-  Log(T(extra));
-  if (safety == null) return;
-  // Without a duty, only a forced restore runs, and business recovery is skipped.
-  if (!safety.HasDuty()) {
-   await RestoreTransaction(force: true);
-   SafetyGone(null);
-   Log(T("联系状态丢失：强制恢复已结束，跳过了这次业务恢复。", "Contact state lost: forced restore completed and business restore was skipped."));
-   return;
-  }
-  var passive = safety.PassiveError();
-  // A load-prefixed passive error with no contact lock counts as nothing to restore.
-  var active = SafetyManager.ContactLock() == null && passive != null && passive.StartsWith(LoadTransaction.Prefix, StringComparison.Ordinal) ? null : RestorableText(LoadTransaction.Failure(passive));
-  if (!safety.IsAvailable || active != null) await RestoreTransaction();
-  if (safety.IsAvailable) SafetyGone(null);
-  else if (SafetyManager.ContactLock() != null || SafetyFile.Unreadable || safety.SocketPath() != null) ShowSafetyGone();
-  else ShowSafetyUnavailable(active);
  }
 
  bool SelectedLinkUp() {

@@ -94,7 +94,7 @@ namespace BmcKit {
             // Each MAC|IP key is checked at most once: skip it if it has a result, has a check
             // running, or has already been tried.
             if (openPorts.ContainsKey(key) || portsChecking.Contains(key) || portsTried.Contains(key)) return;
-            QuietCheckPorts(a, f);
+            CheckPortsQuietly(a, f);
         }
 
         string DirectBlocker(AdapterInfo a, IPAddress peer, int port, bool web) {
@@ -294,7 +294,7 @@ namespace BmcKit {
                 case DirectAction.ProbeDefaults:
                     directPlan.DefaultsStarted = true;
                     Log(L.T("按你的选择，开始探测参考表中的默认地址。", "As you chose, probing the reference table's default addresses."));
-                    RunProbe(a, DefaultProfiles.All.ToList(), DefaultProfiles.Targets(DefaultProfiles.All), new Dictionary<string, string>());
+                    DefaultProfileProbe(a, DefaultProfiles.All.ToList(), DefaultProfiles.Targets(DefaultProfiles.All), new Dictionary<string, string>());
                     break;
                 }
             }
@@ -389,14 +389,14 @@ namespace BmcKit {
             leaseGrid.Height = Theme.S(220);
             lc.Controls.Add(leaseGrid);
             dhcpPage.Controls.Add(lc);
-            dhcpRestore.Click += async delegate { await RestoreAdapter(); };
+            dhcpRestore.Click += async delegate { await RestoreNetwork(); };
 
             // ── Network adapter controls ────────────────────────────────────
-            configure.Click += async delegate { await ConfigureAdapter(); };
-            clearSubnet.Click += async delegate { await ClearAdapterSubnet(); };
-            restore.Click += async delegate { await RestoreAdapter(); };
+            configure.Click += async delegate { await AddSubnet(Selected(), null); };
+            clearSubnet.Click += async delegate { await ClearSubnet(Selected()); };
+            restore.Click += async delegate { await RestoreNetwork(); };
             dhcpStart.Click += async delegate { await StartDhcp(); };
-            dhcpStop.Click += async delegate { await StopDhcp(); };
+            dhcpStop.Click += async delegate { await StopDedicatedDhcp(); };
         }
         void AddLease(string mac, string ip, string state, Tone tone) {
             // Newest lease first, stamped with the local time. Rows beyond 200 are dropped from

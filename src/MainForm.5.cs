@@ -35,53 +35,6 @@ namespace BmcKit {
       if(a!=null&&a.Ipv4Index>0&&a.Kind==NetworkInterfaceType.Ethernet&&a.Physical!=false&&(DefaultProbeOverride!=null||SelectedLinkUp())) return true;
       Log(L.T("默认管理 IP 探测需要选择已连接的有线 / USB 网卡。","Probing default IPs needs a connected wired / USB adapter.")); return false;
     }
-    async Task ProbeDefaults(bool selectedOnly) {
-      if(busy||probing)return; var a=adapters.SelectedItem as AdapterInfo; if(!ProbeAdapterReady(a))return;
-      var profiles=selectedOnly?(SelectedProfile()==null?null:new List<DefaultProfile>{SelectedProfile()}):defaultsGrid.Rows.Cast<DataGridViewRow>().Select(r=>r.Tag as DefaultProfile).Where(p=>p!=null).ToList();
-      if(profiles==null||profiles.Count==0){Log(L.T("请先选择一个默认管理 IP 条目。","Select a default management IP entry first."));return;}
-      // DHCP discovery entries use the all-ones mask instead of the profile mask.
-      var targets=profiles.SelectMany(p=>p.Addresses,(p,ip)=>new ProbeTarget(p,ip,p.Kind=="DHCP discovery"?"255.255.255.255":p.Mask)).ToList();
-      // Confirmation is asked only when more than one IP will be probed.
-      if(targets.Count>1&&MessageBox.Show(L.F("将顺序探测 {0} 个 IP，每个最多约 {1} 秒。继续？","This probes {0} IPs in turn — up to about {1} seconds each. Continue?",targets.Count,AppConstants.DefaultScanSeconds),L.T("Redfish 管理工具","Redfish Tool"),MessageBoxButtons.OKCancel)!=DialogResult.OK)return;
-      busy=probing=true;defaultProbeCancel=new CancellationTokenSource();DefaultsControls();SetRunning(true);SetStatus(L.T("探测默认管理 IP…","Probing default IPs…"),Color.RoyalBlue);
-      var records=new Dictionary<string,string>(); var added=new Dictionary<string,string>();
-      try{await RunProbe(a,profiles,targets,added);AddDefaultFindings(records);if(records.Count>0)SaveAll(records);}
-      catch(OperationCanceledException){Log(L.T("默认管理 IP 探测已取消。","Probing the default IPs was cancelled."));SetStatus(L.T("已取消","Cancelled"),Color.DimGray);}
-      catch(Exception ex){Error(ex);SetStatus(L.T("出错","Error"),Color.Firebrick);}
-      finally{
-        // Read the cancel state before disposing the source. If a cancel was requested,
-        // SetRunning(false) is skipped at the end.
-        CancellationTokenSource cancelSource=defaultProbeCancel;bool cancelWasRequested=cancelSource!=null&&cancelSource.IsCancellationRequested;if(cancelSource!=null)cancelSource.Dispose();
-        try{
-          if(added.Count>0){
-            // First restore the whole adapter. Only if that throws are the temporary addresses
-            // removed one by one.
-            bool restored=false;try{await network.RestoreAsync(a);restored=true;}catch(Exception ex){Error(ex,L.T("恢复网卡失败","failed to restore adapter"));}
-            // Each removal has its own catch, so one failed address does not stop the others from
-            // being removed.
-            if(!restored)foreach(var p in added){try{network.RemoveAddress(a,p.Key,p.Value);}catch(Exception ex){Error(ex,L.F("恢复临时 IP {0} 失败","failed to restore temporary IP {0}",p.Key));}}
-          }
-        }
-        finally{if(defaultProbeCancel!=null){defaultProbeCancel.Dispose();defaultProbeCancel=null;}busy=probing=false;DefaultsControls();if(!cancelWasRequested)SetRunning(false);}
-      }
-    }
-    async Task ScanSubnet(string text) {
-      if(busy||probing)return; var a=adapters.SelectedItem as AdapterInfo; if(!ProbeAdapterReady(a))return;
-      string subnet=DirectLink.ValidateSubnet(text);
-      if(MessageBox.Show(L.F("将按 {0} 逐一获取资料（每个最多约 {1} 秒）。资料不是 Host 端口探测，不能确认端口是否开放。继续？","This looks up the device documentation for {0} one address at a time — up to about {1} seconds each. The documentation is not a host port probe and does not show whether a port is open. Continue?",subnet,AppConstants.DefaultScanSeconds),L.T("Redfish 管理工具","Redfish Tool"),MessageBoxButtons.OKCancel)!=DialogResult.OK)return;
-      // Range(2,253) yields hosts .2 to .254 of the subnet's first three octets, so .1 and .255
-      // are never probed. The mask is always /24.
-      var targets=Enumerable.Range(2,253).Select(n=>new ProbeTarget(new DefaultProfile("Subnet scan",subnet,text,Array.Empty<string>(),"按资料匹配","","Complete host range"),subnet.Substring(0,subnet.LastIndexOf('.'))+$".{n}","255.255.255.0")).ToList();
-      busy=probing=true;defaultProbeCancel=new CancellationTokenSource();DefaultsControls();SetRunning(true);SetStatus(L.T("扫描资料…","Looking up devices…"),Color.RoyalBlue);var records=new Dictionary<string,string>();var added=new Dictionary<string,string>();
-      try{await RunProbe(a,new List<DefaultProfile>{new DefaultProfile("Subnet scan",subnet,text,Array.Empty<string>(),"按资料匹配","","Complete host range")},targets,added);AddDefaultFindings(records);if(records.Count>0)SaveAll(records);}
-      catch(OperationCanceledException){Log(L.T("子网扫描已取消。","The subnet lookup was cancelled."));SetStatus(L.T("已取消","Cancelled"),Color.DimGray);}catch(Exception ex){Error(ex);SetStatus(L.T("出错","Error"),Color.Firebrick);}
-      finally{
-        var cancelSource=defaultProbeCancel;bool cancelWasRequested=cancelSource!=null&&cancelSource.IsCancellationRequested;if(cancelSource!=null)cancelSource.Dispose();
-        try{
-          if(added.Count>0){bool restored=false;try{await network.RestoreAsync(a);restored=true;}catch(Exception ex){Error(ex);}if(!restored)foreach(var p in added){try{network.RemoveAddress(a,p.Key,p.Value);}catch(Exception ex){Error(ex);}}}
-        }finally{if(defaultProbeCancel!=null){defaultProbeCancel.Dispose();defaultProbeCancel=null;}busy=probing=false;DefaultsControls();if(!cancelWasRequested)SetRunning(false);}
-      }
-    }
     string PrepareSweepSource(AdapterInfo a,string subnet,List<string> locals,Dictionary<string,string> added){
       lock(networkLock){var before=network.Snapshot(a);var candidates=DirectLink.SweepSources(subnet,before.Addresses,locals);if(candidates.Count==0)throw new InvalidOperationException(L.T("该网段没有可用的本机临时地址。","No free temporary laptop address in this subnet."));
         if(before.Addresses.Any(x=>x.Ip==candidates[0]))return candidates[0];Exception last=null;
@@ -108,54 +61,16 @@ namespace BmcKit {
         // An out parameter cannot be captured by the lambda below, so its value is copied to
         // chosen.
         var chosen=local;
-        // Add the address only when the adapter lacks it. Record it in added so the caller's
-        // finally block removes it again.
+        // Add the address only when the adapter lacks it. Record it in added so the caller
+        // removes it again when its subnet stays silent.
         if(!before.Addresses.Any(x=>x.Ip==chosen)){network.AddSameSubnet(a,local,target.Mask);added[local]=target.Mask;}
         excluded.Add(local);
       }
       token.ThrowIfCancellationRequested();
       return Discovery.ResolveMac(a,target.Ip,local);
     }
-    async Task RunProbe(AdapterInfo a,List<DefaultProfile> profiles,List<ProbeTarget> targets,Dictionary<string,string> added) {
-      string oldBanner=banner.Text,oldNames=errors.Text;
-      var tested=new List<TestResult>();
-      var local=new HashSet<string>(new[]{a.Address});
-      const int maxParallel=4; var next=0;
-      async Task worker(){
-        while(true){
-          defaultProbeCancel.Token.ThrowIfCancellationRequested();
-          // Interlocked.Increment gives each worker its own index. Next starts at 0, so the first
-          // index taken is 0, and a worker stops once the index reaches targets.Count.
-          int index=Interlocked.Increment(ref next)-1;if(index>=targets.Count)break;var target=targets[index];
-          SetStatus(L.F("默认管理 IP {0}/{1}：{2}","Default management IP {0}/{1}: {2}",index+1,targets.Count,target.Ip),Color.RoyalBlue);
-          banner.Text="";errors.Text="";string mac=null,resolvedLocal=null,found=null,err=null;
-          try{
-            // When DefaultProbeOverride is set it replaces ProbeOne, so no laptop addresses are
-            // added.
-            try{mac=await Task.Run(()=>DefaultProbeOverride!=null?DefaultProbeOverride(a,target,defaultProbeCancel.Token):ProbeOne(a,target,local,added,defaultProbeCancel.Token,out resolvedLocal),defaultProbeCancel.Token);found=DefaultProfiles.Look(mac,Macs.Hints(mac,"","",""))?.Model;}
-            catch(OperationCanceledException){throw;}
-            catch(Exception ex){err=ex.Message;}
-          }finally{if(resolvedLocal!=null)lock(networkLock)local.Add(resolvedLocal);}
-          // A target cut short by a cancel adds no result.
-          if(defaultProbeCancel.Token.IsCancellationRequested)defaultProbeCancel.Token.ThrowIfCancellationRequested();
-          var note=L.F("默认管理 IP；{0}；{1}；timeout {2}s；{3}","Default management IP; {0}; {1}; timeout {2}s; {3}",target.Profile.Kind,target.Profile.Evidence,AppConstants.DefaultScanSeconds,err==null&&found==null?target.Profile.NoteText:L.Mix(""));
-          tested.Add(new TestResult{Kind=target.Profile.Kind,Ip=target.Ip,Port="HTTPS",Secure=true,Banner=banner.Text,Certificate=mac,Mac=mac,Manufacturer=found,Errors=errors.Text,Note=note});
-        }
-      }
-      // Running count is the worker count plus one. For example, 253 targets give 4 + 1 = 5, and 2
-      // targets give 3.
-      SetRunning(true,Math.Min(maxParallel,targets.Count)+1);
-      // With no targets no worker starts, and WhenAll completes at once.
-      var workers=Enumerable.Range(0,Math.Min(maxParallel,targets.Count)).Select(_=>worker()).ToArray();
-      await Task.WhenAll(workers);
-      if(defaultProbeCancel!=null)defaultProbeCancel.Token.ThrowIfCancellationRequested();
-      // Results are grouped under a profile when their note contains its model. A profile without
-      // an address is listed as "DHCP".
-      foreach(var p in profiles) AddTestDevice(new DiscoverResult{Source=L.T("默认管理 IP","Default management IP"),Ip=p.Addresses.FirstOrDefault()??"DHCP",Port="HTTPS",Secure=true,Pretests=tested.Where(x=>x.Note.Contains(p.Model)).ToArray()});
-      banner.Text=oldBanner;errors.Text=oldNames;
-    }
     void OpenRecords(){
-      try{Directory.CreateDirectory(captureDirectory);using(var r=new RecordWindow(captureDirectory,LocalMacs(),async f=>{var result=await Task.Run(()=>Discovery.CaptureLldp(f,AppConstants.LldpSeconds));if(result.Lldp!=null)AddDiscovery(result);return await Task.Run(()=>Discovery.DescribeCapture(f));}){CaptureRunning=()=>backend.OwnsCapture})r.ShowDialog(this);}catch(Exception ex){Error(ex);}
+      try{Directory.CreateDirectory(captureDirectory);using(var r=new RecordWindow(captureDirectory,LocalMacs(),PrepareEtl){CaptureRunning=()=>backend.OwnsCapture})r.ShowDialog(this);}catch(Exception ex){Error(ex);}
     }
   }
 }

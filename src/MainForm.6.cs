@@ -317,8 +317,8 @@ namespace BmcKit {
           && !guide.FindNext("no-such-text", false) && guide.FindStatus == "未找到",
           "GUI help search selects the next match and reports a miss");
         check(guide.BrandLink.Text == "© 2026 TorbeLix · " + Brand.Site && (string)guide.BrandLink.Links[0].LinkData == Brand.Url
-          && Brand.Url == "https://torbelix.com/?utm_source=bmckit&utm_medium=app"
-          && content.Text.Contains("© 2026 TorbeLix · https://torbelix.com"),
+          && Brand.Url == "https://kitsite-cn.example/?utm_source=bmckit&utm_medium=app"
+          && content.Text.Contains("© 2026 TorbeLix · https://kitsite-cn.example"),
           "GUI help shows the TorbeLix copyright and Chinese site link");
       }
       HomeChecks(check);
@@ -392,7 +392,7 @@ namespace BmcKit {
       // empty CSV next to fakeEtl, which the stop check later looks for.
       backend.RunOverride = command => {
         if (command.Contains(".csv")) File.WriteAllText(Path.ChangeExtension(fakeEtl, ".csv"), "");
-        return new CommandResult { ExitCode = 0, Output = "" };
+        return new CommandResult { Code = 0, Output = "" };
       };
       try {
         backend.Start((AdapterInfo)adapters.SelectedItem, fakeEtl);
@@ -520,8 +520,8 @@ namespace BmcKit {
         ReachOverride = ip => false;
         AdminOverride = () => true;
         AddressPromptOverride = dialog => {
-          prompts.Add(dialog.Text + "\r\n" + dialog.Message);
-          local = dialog.Ip;
+          prompts.Add(dialog.Text + "\r\n" + string.Join("\r\n", all(dialog).Where(c => c is Label || c is CheckBox).Select(c => c.Text)));
+          local = dialog.LocalIp;
           maskShown = dialog.Mask;
           return DialogResult.Cancel;
         };

@@ -338,11 +338,11 @@ namespace BmcKit {
                 Application.DoEvents();
                 List<string> opened = new List<string>();
                 int posts = 0;
-                FeedbackResult owl = new FeedbackResult { Id = "FB-7", Reference = "FB-20261013-0002", Sent = true, Message = "收到。" };
+                FeedbackResult owl = new FeedbackResult { Reference = "FB-7", Sent = true, Problem = "收到。" };
                 dialog.OpenOverride = delegate (string link) { opened.Add(link); return true; };
                 // This replacement always fails with a 30-second retry, so every send below counts
                 // as failed until it is swapped.
-                dialog.SendOverride = delegate(FeedbackItem item) { posts++; return new FeedbackResult { Id = item.Id, Sent = false, RetryAfter = 30, Problem = "提交过于频繁。" }; };
+                dialog.SendOverride = delegate(FeedbackItem item) { posts++; return new FeedbackResult { Reference = item.Id, Sent = false, RetryAfter = 30, Problem = "提交过于频繁。" }; };
 
                 // Submit is called through reflection, so it must stay an instance method with no
                 // parameters.

@@ -32,7 +32,7 @@ namespace BmcKit
       using (var help = new QuickGuideDialog()) {
         help.Show();
         System.Windows.Forms.Application.DoEvents();
-        check(same(help.Content.BackColor, light.Surface) && help.Content.DetectUrls && help.Content.Text.Contains("https://torbelix.com"),
+        check(same(help.Content.BackColor, light.Surface) && help.Content.DetectUrls && help.Content.Text.Contains("https://kitsite-cn.example"),
           "GUI help window shows the site as a link");
       }
       var adapter = new AdapterInfo { Name = "以太网（演示网卡）", Mac = "02:00:00:00:00:01", Id = "{00000000-0000-0000-0000-000000000012}", Ipv4Index = 12 };
@@ -102,33 +102,33 @@ namespace BmcKit
     }
     private void UpdateChecks(Action<bool, string> check) {
       // The response names the version to install and the page for it.
-      var ahead = Updates.Parse("{\"version\":\"1.7.0\",\"url\":\"https://torbelix.com/bmckit/\",\"notes\":\"修复若干问题\"}", "1.6.0");
+      var ahead = Updates.Parse("{\"version\":\"1.7.0\",\"url\":\"https://kitsite-cn.example/bmckit/\",\"notes\":\"修复若干问题\"}", "1.6.0");
       // The second domain is accepted as well.
-      var bare = Updates.Parse("{\"version\":\"1.7.0\",\"url\":\"https://sollemex.ai/bmckit/\"}", "1.6.0");
+      var bare = Updates.Parse("{\"version\":\"1.7.0\",\"url\":\"https://kitsite.example/bmckit/\"}", "1.6.0");
       // GitHub's release format is read too, and the page of that release is offered.
       var github = Updates.Parse("{\"url\":\"https://api.github.com/repos/torbelix/BMCKit/releases/1\","
         + "\"html_url\":\"https://github.com/torbelix/BMCKit/releases/tag/v1.6.1\",\"tag_name\":\"v1.6.1\",\"body\":\"Fixes\"}", "1.6.0");
-      var same = Updates.Parse("{\"version\":\"1.6.0\",\"url\":\"https://torbelix.com/bmckit/\"}", "1.6.0");
+      var same = Updates.Parse("{\"version\":\"1.6.0\",\"url\":\"https://kitsite-cn.example/bmckit/\"}", "1.6.0");
       var older = Updates.Parse("{\"version\":\"1.5.9\"}", "1.6.0");
       // A sign-in page is no file at all: it has to announce the problem instead of claiming that
       // this version is already the latest.
       var broken = Updates.Parse("<html><title>Sign in</title></html>", "1.6.0");
       // Page is the response URL with the tracking query appended, whether the version came from
       // the site's own format or GitHub's.
-      check(ahead.Newer && ahead.Latest == "1.7.0" && ahead.Page == "https://torbelix.com/bmckit/?utm_source=bmckit&utm_medium=app" && ahead.Notes == "修复若干问题"
-        && bare.Newer && bare.Page == "https://sollemex.ai/bmckit/?utm_source=bmckit&utm_medium=app" && github.Newer && github.Latest == "1.6.1"
+      check(ahead.Newer && ahead.Latest == "1.7.0" && ahead.Page == "https://kitsite-cn.example/bmckit/?utm_source=bmckit&utm_medium=app" && ahead.Notes == "修复若干问题"
+        && bare.Newer && bare.Page == "https://kitsite.example/bmckit/?utm_source=bmckit&utm_medium=app" && github.Newer && github.Latest == "1.6.1"
         && github.Page.StartsWith("https://github.com/torbelix/BMCKit/releases/tag/v1.6.1?utm_source=bmckit")
         && !same.Newer && same.Problem.Length == 0 && !older.Newer && broken.Problem.Length > 0 && !broken.Newer,
         "GUI update check compares the site's version with this one, in its own or GitHub's format");
       // The page taken from the response only opens if it is an HTTPS page on the publisher's sites.
-      check(Updates.PageLink("https://evil.example.com/BMCKit.exe") == "" && Updates.PageLink("http://torbelix.com/bmckit/") == ""
-        && Updates.PageLink("http://sollemex.ai/bmckit/") == ""
-        && Updates.PageLink("https://www.torbelix.com/d?x=1#top") == "https://www.torbelix.com/d?x=1&utm_source=bmckit&utm_medium=app#top"
-        && Updates.PageLink("https://www.sollemex.ai/d?x=1#top") == "https://www.sollemex.ai/d?x=1&utm_source=bmckit&utm_medium=app#top",
+      check(Updates.PageLink("https://evil.example.com/BMCKit.exe") == "" && Updates.PageLink("http://kitsite-cn.example/bmckit/") == ""
+        && Updates.PageLink("http://kitsite.example/bmckit/") == ""
+        && Updates.PageLink("https://www.kitsite-cn.example/d?x=1#top") == "https://www.kitsite-cn.example/d?x=1&utm_source=bmckit&utm_medium=app#top"
+        && Updates.PageLink("https://www.kitsite.example/d?x=1#top") == "https://www.kitsite.example/d?x=1&utm_source=bmckit&utm_medium=app#top",
         "GUI update check opens only HTTPS pages on the publisher's sites, tagged as coming from BMC Kit");
       // This must run before Endpoint is overridden below.
-      check(Updates.Endpoint == "https://torbelix.com/bmckit/latest.json",
-        "GUI update check defaults to /bmckit/latest.json on torbelix.com in Chinese");
+      check(Updates.Endpoint == "https://kitsite-cn.example/bmckit/latest.json",
+        "GUI update check defaults to /bmckit/latest.json on kitsite-cn.example in Chinese");
       // The real endpoint is restored in the finally block, so later checks and the app never keep
       // the mock or HTTP address.
       string real = Updates.Endpoint;
@@ -137,7 +137,7 @@ namespace BmcKit
           // This plain-HTTP address on the loopback host is accepted, while the public host over
           // HTTP is refused further down.
           Updates.Endpoint = "http://127.0.0.1:" + site.Port + "/bmckit/latest.json";
-          site.Reply = "HTTP/1.1 200 OK\r\nContent-Type: application/json\r\n\r\n{\"version\":\"1.6.2\",\"url\":\"https://torbelix.com/bmckit/\"}";
+          site.Reply = "HTTP/1.1 200 OK\r\nContent-Type: application/json\r\n\r\n{\"version\":\"1.6.2\",\"url\":\"https://kitsite-cn.example/bmckit/\"}";
           var fromSite = Updates.Check("1.6.0", 5000);
           // The fallback to an empty string keeps the checks from throwing when no request reached
           // the server.
@@ -149,7 +149,7 @@ namespace BmcKit
           var notThere = Updates.Check("1.6.0", 5000);
           check(!notThere.Newer && notThere.Problem.Contains("HTTP 404"), "GUI update check reports a missing page instead of claiming the version is current");
         }
-        Updates.Endpoint = "http://torbelix.com/bmckit/latest.json";
+        Updates.Endpoint = "http://kitsite-cn.example/bmckit/latest.json";
         check(Updates.Check("1.6.0", 1000).Problem.Contains("HTTPS"), "GUI update check leaves the computer only over HTTPS");
       } finally { Updates.Endpoint = real; }
       // The button only offers when something newer is there, and only opens when asked.

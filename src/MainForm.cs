@@ -98,120 +98,31 @@ namespace BmcKit {
             grid.CellDoubleClick += async (s, e) => {
                 if (e.RowIndex < 0 || preview) return;
                 var row = grid.Rows[e.RowIndex];
-                var tag = row.Tag as Txt;
+                var tag = row.Tag as Finding;
                 if (tag == null) return;
                 row.Selected = true;
-                var opened = await TryOpenWebAddressAsync(tag.Ip);
+                await OpenWeb(tag, false);
                 SelectionChanged();
-                if (opened) Log(L.F("已打开网页 {0} ，如错误页面请检查本地IP配置。", "Opened web address {0}; check local IP settings if the page shows an error.", Original(tag.Ip)));
             };
             // These items stay disabled until a row is selected.
             copy.Enabled = browser.Enabled = sshItem.Enabled = telnetItem.Enabled = forwardItem.Enabled = false;
             telnetItem.Available = false; selSsh.Enabled = selTelnet.Enabled = selTelnet.Visible = false;
             captureDirectory = Path.Combine(AppStorage.Root, "Captures");
-            if (!preview) backend.RecoveryDirectory = Path.Combine(Path.GetDirectoryName(captureDirectory), "CaptureState");
-            backend.RecoveryMessage = message => Ui(() => Log(message));
             refresh.Click += (s, e) => RefreshAdapters();
             adapters.SelectedIndexChanged += (s, e) => AdapterChanged();
             admin.Click += (s, e) => Elevate(false);
-            start.Click += async (s, e) => {
-                if (preview) return;
-                int order; string invisible;
-                if (!WindowsPolicy.IsAdministrator(out order, out invisible)) { Log(L.T("请先用“以管理员重开”。", "Restart as administrator first.")); return; }
-                var selected = Adapter();
-                if (selected == null) return;
-                var afterLink = SecondsValue();
-                // The capture component must sit next to the executable; without it no run is
-                // started.
-                if (!File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dumpcap.exe"))) { MessageBox.Show(L.T("程序包缺少抓包组件，请重新下载完整包。", "A capture component is missing. Download the complete package again."), Text, MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
-                if (!AllowSwitch(selected)) return;
-                lock (networkLock) activeConfiguration = null;                       // 新会话按本次规则重新记录
-                lock (portLock) foreach (var list in openPorts.Values) list.Clear(); // 上次会话的 0 / -1 缓存不沿用
-                portsChecking.Clear(); portsTried.Clear(); sshUser = "";
-                ApplyProbeSettings();
-                var session = (await Persistence.ReadAsync()).Session;
-                if (session != null && session.Active) {                            // 上次异常退出：先核对旧会话是否已彻底送达
-                    // If the interrupted session cannot be stopped, the start is aborted before
-                    // anything new is written.
-                    var off = await backend.StopCaptureAsync(session);
-                    if (!off) { MessageBox.Show(L.T("上次未完成的会话需要管理员权限清理，请先点“以管理员重开”。", "A previous interrupted session needs Administrator rights. Restart as administrator first."), Text, MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
-                    // Adapter settings are put back only when that session had changed them.
-                    if (session.ChangedAdapter) await Restore.Async(session.Adapter, session.Prior);
-                    if (session.Record != null && Directory.Exists(session.Record)) Directory.Delete(session.Record, true);
-                    Persistence.CloseSession(session);
-                }
-                // The new session is marked active before capture begins, so an abnormal exit from
-                // here on is found by the block above at the next start.
-                await Persistence.WriteAsync(new CaptureSession { Active = true, Adapter = selected.Id, Started = DateTime.Now });
-                // The token also names this run's capture file, for example
-                // packets-<token>.pcapng.
-                grid.Rows.Clear(); report = null; state = AppState.Opened; runToken = backend.NewToken(); Persistence.AttachBuffer(runToken);
-                linkedRecorded = false; autoRow = ""; identifyWaiting.Clear(); identifyRequested.Clear();
-                runClock = new RunClock(TimeForm.Seconds(afterLink));
-                Persistence.BeginRun(selected.Name, subnetText.Text.Trim(), runClock.AfterLink, "", "");
-                Persistence.Log(L.F("开始监听 {0} 。", "Listening on {0}.", selected.Name));
-                if (string.IsNullOrEmpty(captureDirectory)) captureDirectory = Path.Combine(AppStorage.Root, "Captures");
-                Directory.CreateDirectory(captureDirectory);
-                capturePath = Path.Combine(captureDirectory, "packets-" + runToken + ".pcapng");
-                captureClock.Reset(); captureClock.Start(); capturePath = backend.CapturePath = capturePath;
-                // On failure the token becomes -1, which keeps the stop handler from logging
-                // "Listening stopped".
-                if (!await backend.StartCaptureAsync(selected.Name, capturePath, runToken)) { runToken = -1; backend.CapturePath = capturePath = ""; captureClock.Reset(); Persistence.Save(); Persistence.ClearSession(); }
-                else if (await backend.ReadyAsync(capturePath)) {
-                    backend.AddSelf(selected, subnetText.Text.Trim());
-                    // Link state is polled every 500 ms when the backend reports Faster, otherwise
-                    // every 1000 ms.
-                    linkWatch.Interval = backend.Faster ? 500 : 1000;
-                    linkWatch.Start();
-                    LinkTimer(); linkTimerStarted = true; progress.Show(); timer.Start();
-                } else { network.StartWatching(selected); await backend.StartListenAsync(capturePath, selected, subnetText.Text.Trim(), runToken, false, out order); linkWatch.Start(); }
-            };
-            // When stopping fails the state is left as it was, so another click retries.
-            stop.Click += async (s, e) => { if (await backend.StopCaptureAsync()) { state = AppState.Opened; if (runToken != -1) Log(L.T("监听结束。", "Listening stopped.")); } else Log(L.T("未能完全停止后台组件，请再点一次。", "The background component was not fully stopped. Please click again.")); };
-            export.Click += (s, e) => ExportCsv();
-            folder.Click += (s, e) => OpenRecords();
-            grid.SelectionChanged += (s, e) => SelectionChanged();
-            copy.Click += (s, e) => CopyAddress(Selected());
-            browser.Click += async (s, e) => { var row = Selected(); if (row != null && await TryOpenWebAddressAsync(row.Ip)) Log(L.F("已打开网页 {0} ，如错误页面请检查本地IP配置。", "Opened web address {0}; check local IP settings if the page shows an error.", Original(row.Ip))); SelectionChanged(); };
-            brandDefaults.Click += (s, e) => ShowDefaultsFor(Selected());
+            start.Click += async (s, e) => await StartProbe(false);
+            stop.Click += pc;
+            export.Click += pd;
+            folder.Click += pe;
+            grid.SelectionChanged += pf;
+            copy.Click += pg;
+            browser.Click += ph;
+            brandDefaults.Click += pi;
             timer.Interval = 500;
-            timer.Tick += async (s, e) => {
-                LinkTimer();
-                if (!backend.Live) ReportProcessLoss();
-                await ConsumePending();
-            };
-            // e.Cancel must be set before the first await, since the close decision is taken when
-            // the handler first returns.
-            FormClosing += async (s, e) => {                                     // 先取得清理结果，未清干净即拒绝关闭
-                if (!preview) {
-                    // Listening ports are saved only when the user closes the window.
-                    if (e.CloseReason == CloseReason.UserClosing) Settings.SaveLockedPorts(backend.Limits == null ? System.Linq.Enumerable.Empty<int>() : backend.Limits.UdpPorts);//保存当前锁定的监听端口供下次启动
-                    CollectSnapshot();
-                    var recoveryRunning = backend.HasRecoveryWork;
-                    // 本窗口没有尚未结算的探测任务，也没有未交接的恢复工作时，
-                    // 才允许悬挂句柄兜底；其余状态一律冷等待，保证网卡已被恢复
-                    if (!parseSlot.HasCurrentTask && !backend.Active && !recoveryRunning && NativeResourceAccounting.Pending == 0) return;
-                    e.Cancel = true;
-                    // Timers are paused so no tick runs during cleanup; they restart below if
-                    // cleanup fails.
-                    timer.Stop(); linkWatch.Stop();
-                    if (await backend.StopCaptureAsync()) {
-                        Hide();
-                        // The close was cancelled above, so the process is ended explicitly once
-                        // cleanup has succeeded.
-                        Dispose();
-                        Environment.Exit(0);
-                    }
-                    // Reached only when stopping fails, since Environment.Exit does not return.
-                    MessageBox.Show(L.T("监听组件正忙或工具未完成恢复，请稍后再关闭。", "The listener is busy or Windows changes have not finished restoring. Close the tool again in a moment."), Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    timer.Start(); linkWatch.Start();
-                    return;
-                }
-            };
-            Shown += async (s, e) => {
-                // The update check runs off the UI thread and is not awaited.
-                if (!preview) Task.Run(() => CheckForUpdates(0));
-            };
+            timer.Tick += pj;
+            FormClosing += pk;
+            Shown += pl;
             UpdatePermission();
             if (preview) {
                 adapters.Items.Add(new AdapterInfo { Name = L.T("以太网（演示网卡）", "Ethernet (demo adapter)"), State = "已连接", Mac = "02:00:00:00:00:01", Description = "USB Ethernet Adapter", IfIndex = 12, Ipv4Index = 12, Id = "{00000000-0000-0000-0000-000000000012}", Kind = System.Net.NetworkInformation.NetworkInterfaceType.Ethernet, Physical = true });

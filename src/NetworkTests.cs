@@ -699,7 +699,7 @@ namespace BmcKit {
             // Rules named by an earlier release must still be cleaned up.
             File.WriteAllText(firewallBackupPath, firewallXml.Replace(
                 "<FirewallRule />",
-                "<FirewallRule>ITCheckAIIPKit-0123456789abcdef0123456789abcdef</FirewallRule>"));
+                "<FirewallRule>SolleMexAIIPKit-0123456789abcdef0123456789abcdef</FirewallRule>"));
             // Rules recorded under the older name prefix must still be removed, and ownership
             // cleared.
             using (var legacy = Manager(firewallRecoveryDirectory, adapter,
@@ -707,7 +707,7 @@ namespace BmcKit {
                 calls.Clear();
                 Check(legacy.RecoverFirewallRules().Count == 1 && calls.Count == 1
                       && string.IsNullOrEmpty(legacy.ReadBackup(adapter.Id).FirewallRule),
-                    "legacy ITCheckAIIPKit firewall rule is still cleaned up after rename");
+                    "legacy SolleMexAIIPKit firewall rule is still cleaned up after rename");
             }
 
             List<string> staticCalls = new List<string>();

@@ -45,6 +45,7 @@ namespace BmcKit
                 // The saved language replaces any --lang value before the main window opens, so
                 // --lang only affects command-line tasks.
                 L.Use(Settings.LoadLanguage());
+                Settings.LoadEndpoints();
                 using (var form = new MainForm(false))
                 {
                     // --resume-listen falls through RunCommand's default case, so it reaches here.

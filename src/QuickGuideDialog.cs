@@ -222,10 +222,9 @@ namespace BmcKit
         private void Fill()
         {
             Color prose = Theme.Body;
-            using (Font bodyFont = Theme.Ui(10.5f))
-            using (Font titleFont = Theme.Ui(16, FontStyle.Bold))
-            using (Font sectionFont = Theme.Ui(12.5f, FontStyle.Bold))
-            using (Font noteFont = Theme.Ui(9))
+            // The text box keeps drawing with these fonts, so they are disposed with the dialog.
+            Font bodyFont = Theme.Ui(10.5f), titleFont = Theme.Ui(16, FontStyle.Bold), sectionFont = Theme.Ui(12.5f, FontStyle.Bold), noteFont = Theme.Ui(9);
+            Disposed += (s, e) => { bodyFont.Dispose(); titleFont.Dispose(); sectionFont.Dispose(); noteFont.Dispose(); };
             {
                 string[] lines = plain.Split('\n');
                 content.Clear();

@@ -82,14 +82,14 @@ public static class RecordStore {
   RecordData data=new RecordData(); string file=record.Readable;
   data.Details=L.F("记录：{0}\r\n时间：{1}\r\n\r\n{2}","Record: {0}\r\nTime: {1}\r\n\r\n{2}",record.Name,record.Time.ToString("yyyy-MM-dd HH:mm:ss"),string.Join("\r\n",record.Files.Select(x=>L.F("{0}  （{1} 字节）","{0}  ({1} bytes)",x,new FileInfo(x).Length.ToString("N0"))).ToArray()));
   if(Path.GetExtension(file).Equals(".etl",StringComparison.OrdinalIgnoreCase)) {
-   data.Columns=new [] {L.T("提示","Note")}; data.Details+=L.T("\r\n\r\n此记录只有原始 ETL。点击“转换并查看”在软件中分析。","\r\n\r\nThis record has only the raw ETL. Click \"Convert and view ETL\" to analyze it here."); return data;
+   data.Columns=new string[] {L.T("提示","Note")}; data.Details+=L.T("\r\n\r\n此记录只有原始 ETL。点击“转换并查看”在软件中分析。","\r\n\r\nThis record has only the raw ETL. Click \"Convert and view ETL\" to analyze it here."); return data;
   }
   // 134217728 is 128 × 1024 × 1024. ETL records return before this check, so they have no size
   // limit.
   if(new FileInfo(file).Length>134217728L) throw new InvalidDataException(L.T("记录超过 128 MB，请分段后再查看。","The record is over 128 MB; split it before viewing."));
   if(Path.GetExtension(file).Equals(".csv",StringComparison.OrdinalIgnoreCase)) {
    List<string[]> parsed=ReadCsv(File.ReadAllText(file,Encoding.UTF8));
-   if(parsed.Count==0) { data.Columns=new [] {L.T("空记录","Empty record")}; return data; }
+   if(parsed.Count==0) { data.Columns=new string[] {L.T("空记录","Empty record")}; return data; }
    data.Columns=parsed[0];
    // Every data row must match the header width of 1 to 40 columns. The reported row count
    // includes rows past the 10000 shown.

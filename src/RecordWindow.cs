@@ -26,7 +26,7 @@ namespace BmcKit
         private readonly FlatButton convertButton;
         private readonly FlatButton clearButton;
         private readonly FlatButton deleteButton;
-        private readonly Chip count = new Chip("");
+        private readonly Chip count = new Chip("", Tone.Neutral);
         private List<CaptureRecord> entries = new List<CaptureRecord>();
         private int sequence;
 
