@@ -29,6 +29,8 @@ namespace BmcKit
                 .Where(x => IPAddress.TryParse(x, out _)).ToArray();
             if (Addresses.Length == 0 || Mask.Length == 0) Addresses = new string[0];
             SearchText = string.Join(" ", new[] { Kind, Model, AddressText, User, Password, Note }.Concat(English));
+            // The model names reach findings ("候选系列：…"), which are translated through the terms.
+            LangData.AddTerm(Model, English[0]);
         }
 
         public Txt ModelText { get { return L.T(Model, English[0]); } }

@@ -346,7 +346,7 @@ namespace BmcKit {
 
                 // Submit is called through reflection, so it must stay an instance method with no
                 // parameters.
-                Action send = delegate() { typeof(FeedbackDialog).GetMethod("Submit", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).Invoke(dialog, null); };
+                Action send = delegate() { typeof(FeedbackDialog).GetMethod("Submit", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).Invoke(dialog, null); new FeedbackPump { dialog = dialog }.WaitForSending(); };
                 send();
                 // An empty message must neither post nor show the state panel.
                 check(posts == 0 && !dialog.StatePanel.Visible, "GUI feedback is not sent empty");
