@@ -34,6 +34,30 @@ namespace BmcKit.Tests
             }
         }
 
+        // KitTests stops only at the live ETW session (advapi32), whose event callback still works;
+        // the network suite (--network-selftest) only at its native address block (iphlpapi).
+        [Fact]
+        public void KitAndNetworkSuitesStopOnlyAtTheirWindowsOnlyCalls()
+        {
+            Exception kit = Assert.ThrowsAny<Exception>(() => KitTests.Run());
+            Assert.Equal("FAIL: native event callback copies payload and supplies live snapshot", kit.Message);
+            using (var live = new LiveCapture(17, new HashSet<string>()))
+            {
+                Assert.Contains("advapi32", live.Failure);
+                KitTests.Deliver(live, KitTests.FramePayload());
+                Assert.Equal("172.23.8.66", live.Snapshot().Entries.Values.Single().Ip);
+            }
+            string directory = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "bmckit-network-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                var network = Assert.Throws<DllNotFoundException>(() => NetworkTests.Run(directory));
+                Assert.Contains("iphlpapi", network.Message);
+                Assert.Contains("NativeAddresses.ReadPrefix", network.StackTrace);
+                Assert.Contains("NetworkTests.Run", network.StackTrace);
+            }
+            finally { System.IO.Directory.Delete(directory, true); }
+        }
+
         [Fact]
         public void AdaptersListEveryCableAdapterOnceClassifiedAndSorted()
         {
