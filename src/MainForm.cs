@@ -96,7 +96,7 @@ namespace BmcKit {
                 }
             };
             grid.CellDoubleClick += async (s, e) => {
-                if (e.RowIndex < 0 || preview) return;
+                if (e.RowIndex < 0) return;
                 var row = grid.Rows[e.RowIndex];
                 var tag = row.Tag as Finding;
                 if (tag == null) return;
