@@ -239,7 +239,8 @@ namespace BmcKit
                     }
                     catch (SocketException ex) { if (!stopping && ex.SocketErrorCode != SocketError.TimedOut && Log != null) Log(L.F("DHCP 网络错误：{0}", "DHCP network error: {0}", ex.Message)); }
                     catch (ObjectDisposedException) { break; }
-                    catch (Exception ex) { if (!stopping && Log != null) Log(L.F("DHCP 处理失败：{0}", "DHCP handling failed: {0}", ex.Message)); }
+                    // A failure that comes back at once waits as long as a receive timeout, so it cannot flood the log.
+                    catch (Exception ex) { if (!stopping && Log != null) Log(L.F("DHCP 处理失败：{0}", "DHCP handling failed: {0}", ex.Message)); if (!stopping) System.Threading.Thread.Sleep(1000); }
                 }
             });
         }
