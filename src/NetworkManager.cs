@@ -415,6 +415,8 @@ namespace BmcKit
                 foreach (SavedGateway x in backup.Gateways.Skip(1))
                     Netsh("interface ipv4 add route prefix=0.0.0.0/0 interface=" + index + " nexthop=" + x.Ip + " metric=" + x.Metric + " store=active");
             }
+            // An adapter that had no address at all only loses the ones the program set.
+            else foreach (SavedAddress x in backup.Expected) Address(adapter, x.Ip, x.Mask, false);
         }
 
         void Address(AdapterInfo adapter, string ip, string mask, bool add)
