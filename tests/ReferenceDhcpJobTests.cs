@@ -93,12 +93,10 @@ namespace BmcKit.Tests
             finally { SynchronizationContext.SetSynchronizationContext(old); }
         }
 
-        static bool Root { get { return Environment.UserName == "root"; } }
-
         [Fact]
         public void SubnetScanNeedsTheTickStopsOnStopAndRemovesItsSilentTemporaryAddress()
         {
-            if (!Root) return;
+            Assert.Equal("root", Environment.UserName);
             OnUiContext(() =>
             {
                 using (var rig = new Rig())
@@ -135,7 +133,7 @@ namespace BmcKit.Tests
         [Fact]
         public void DhcpServerSetsTheAdapterStopsRestoresAndClosingOffersTheRestore()
         {
-            if (!Root) return;
+            Assert.Equal("root", Environment.UserName);
             OnUiContext(() =>
             {
                 using (var rig = new Rig())
