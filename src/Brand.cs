@@ -10,7 +10,7 @@ namespace BmcKit
     public static class Brand
     {
         const string Owner = "TorbeLix";
-        const string Tracking = "?utm_source=bmckit&utm_medium=app";
+        internal const string Tracking = "utm_source=bmckit&utm_medium=app";
 
         // Icon colours: a light slate monitor, an amber power light and a mint screen, so the icon
         // reads on the dark sidebar.
@@ -33,7 +33,7 @@ namespace BmcKit
         /// <summary>
         /// The home page of the current language's site, tagged as coming from this program.
         /// </summary>
-        public static string Url { get { return "https://" + Site + "/" + Tracking; } }
+        public static string Url { get { return "https://" + Site + "/?" + Tracking; } }
 
         /// <summary>
         /// True for an http or https link to either site's host, with or without "www.".

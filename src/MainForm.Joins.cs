@@ -109,12 +109,13 @@ namespace BmcKit {
       Finding f = Selected();
       bool idle = !busy && !probing, running = dhcpService.Running;
       configure.Enabled = clearSubnet.Enabled = idle && a != null && f != null && !f.Local && DirectLink.IsIpv4(f.Ip);
-      bool changed = a != null && network.HasBackup(a);
+      NetworkBackup backup = a == null ? null : network.ReadBackup(a.Id);
+      bool changed = backup != null;
       modifiedChip.Visible = restore.Visible = changed;
       restore.Enabled = dhcpRestore.Enabled = idle && changed && !running;
       dhcpStart.Enabled = idle && a != null && !running;
       dhcpStop.Enabled = !busy && running;
-      string modified = changed ? DescribeChange(network.ReadBackup(a.Id)) : "";
+      string modified = changed ? DescribeChange(backup) : "";
       if (modified != modifiedShown) {
         modifiedShown = modified;
         modifiedChip.Set(L.T("网卡已修改", "Adapter changed"), Tone.Warn);

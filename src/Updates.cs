@@ -16,7 +16,6 @@ namespace BmcKit
     {
         // The publisher's release pages on GitHub, which GitHub's release format points at.
         private const string Releases = "/torbelix/BMCKit/releases/";
-        private const string Tracking = "utm_source=bmckit&utm_medium=app";
 
         private static string endpointOverride;
         public static string Endpoint                           // where the latest version is read
@@ -147,7 +146,7 @@ namespace BmcKit
             // The tag goes into the query, in front of any #fragment.
             int hash = url.IndexOf('#');
             string head = hash < 0 ? url : url.Substring(0, hash), fragment = hash < 0 ? "" : url.Substring(hash);
-            return head + (head.Contains("?") ? "&" : "?") + Tracking + fragment;
+            return head + (head.Contains("?") ? "&" : "?") + Brand.Tracking + fragment;
         }
     }
 }
