@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static BmcKit.Tests.TestSupport;
 
 namespace BmcKit.Tests
 {
@@ -23,29 +24,6 @@ namespace BmcKit.Tests
             try { Directory.Delete(temp, true); } catch (IOException) { }
         }
 
-        static void Pump(Func<bool> done)
-        {
-            DateTime until = DateTime.Now.AddSeconds(30);
-            while (!done() && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(5); }
-            Assert.True(done(), "timed out");
-        }
-
-        // The click handlers are async; their continuations must come back to this thread.
-        static void OnUiContext(Action run)
-        {
-            SynchronizationContext old = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            try { run(); }
-            finally { SynchronizationContext.SetSynchronizationContext(old); }
-        }
-
-        static string DemoCapture()
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "tests", "data", "demo.pcapng"))) dir = dir.Parent;
-            return Path.Combine(dir.FullName, "tests", "data", "demo.pcapng");
-        }
-
         [Fact]
         public void RowActionsCopyOpenAddAndClearThroughTheSelectionBar()
         {
@@ -55,7 +33,7 @@ namespace BmcKit.Tests
                 using (var form = new MainForm(true))
                 {
                     form.Show();
-                    form.LoadPreview(DemoCapture());
+                    form.LoadPreview(Data("demo.pcapng"));
                     DataGridViewRow row = form.grid.Rows.Cast<DataGridViewRow>().First(r => ((Finding)r.Tag).Ip == "172.23.8.66");
                     form.grid.ClearSelection(); row.Selected = true;
                     Application.DoEvents();

@@ -10,20 +10,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
+using static BmcKit.Tests.TestSupport;
 
 namespace BmcKit.Tests
 {
     public class CaptureTests
     {
-        // The repository root holds BMCKit.csproj; the tests find their data, the stand-ins and the
-        // simulated device from there.
-        static string Root()
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "BMCKit.csproj"))) dir = dir.Parent;
-            return dir.FullName;
-        }
-        static string Sample { get { return Path.Combine(Root(), "tests", "data", "bmc-veth.pcapng"); } }
+        static string Sample { get { return Data("bmc-veth.pcapng"); } }
 
         static string TempDir()
         {
@@ -135,27 +128,12 @@ namespace BmcKit.Tests
             }
         }
 
-        static string Sh(string command)
-        {
-            using (var p = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"" + command.Replace("\"", "\\\"") + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
-            {
-                var output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                if (p.ExitCode != 0) throw new Exception(command + ": " + output);
-                return output.Trim();
-            }
-        }
-
-        static void Pump(Func<bool> done)
-        {
-            for (int i = 0; i < 1000 && !done(); i++) { Application.DoEvents(); Thread.Sleep(10); }
-        }
-
         [Fact]
         public void PacketMonitorRunOnAVethLeavesARecordTheHistoryReadsAndConverts()
         {
             // Needs root for the network namespace and the capture; the veth is this test's own.
-            if (Environment.UserName != "root" || !File.Exists("/usr/bin/dumpcap")) return;
+            Assert.Equal("root", Environment.UserName);
+            Assert.True(File.Exists("/usr/bin/dumpcap"), "dumpcap (wireshark-common) is missing");
             string root = Root(), ns = "bkc" + Process.GetCurrentProcess().Id % 100000, host = ns + "h", peer = ns + "d";
             string dir = TempDir(), captures = Path.Combine(dir, "Captures"), old = Path.Combine(dir, "Old");
             string path = Environment.GetEnvironmentVariable("PATH");
@@ -185,19 +163,19 @@ namespace BmcKit.Tests
                 using (var history = new RecordWindow(captures, locals, file => Task.Run(() => backend.ConvertEtl(file))))
                 {
                     history.Show();
-                    Pump(() => history.ResultCount > 0);
+                    Pump(() => history.ResultCount > 0, 10);
                     Assert.Equal(1, history.RecordCount);
                     Assert.Equal(report.Entries.Count, history.ResultCount);
                 }
                 using (var history = new RecordWindow(old, locals, file => Task.Run(() => backend.ConvertEtl(file))))
                 {
                     history.Show();
-                    Pump(() => history.StateText.Length > 0 && history.StateText != L.T("正在读取记录…", "Reading the record…"));
+                    Pump(() => history.StateText.Length > 0 && history.StateText != L.T("正在读取记录…", "Reading the record…"), 10);
                     Assert.Equal(0, history.ResultCount);
                     var convert = (Button)typeof(RecordWindow).GetField("convertButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(history);
                     Assert.True(convert.Enabled);
                     convert.PerformClick();
-                    Pump(() => history.ResultCount > 0);
+                    Pump(() => history.ResultCount > 0, 10);
                     Assert.Equal(report.Entries.Count, history.ResultCount);
                     Assert.True(File.Exists(Path.Combine(old, "earlier.pcapng")));
                 }

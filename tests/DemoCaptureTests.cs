@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
+using static BmcKit.Tests.TestSupport;
 
 namespace BmcKit.Tests
 {
@@ -10,18 +11,11 @@ namespace BmcKit.Tests
     // are the facts about it that UiSelfTest's list checks rest on (see tests/data/make_demo.py).
     public class DemoCaptureTests
     {
-        static string Demo()
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "BMCKit.csproj"))) dir = dir.Parent;
-            return Path.Combine(dir.FullName, "tests", "data", "demo.pcapng");
-        }
-
         [Fact]
         public void DemoCaptureHoldsTheLaptopAndOneDeviceWithIpv4AndLinkLocalIpv6()
         {
             // The same local MAC LoadPreview passes.
-            var report = CaptureFile.Read(Demo(), new HashSet<string> { "02:00:00:00:00:01" });
+            var report = CaptureFile.Read(Data("demo.pcapng"), new HashSet<string> { "02:00:00:00:00:01" });
             var peers = report.Entries.Values.Where(f => !f.Local).ToList();
             var v4 = peers.Single(f => f.Ip == "172.23.8.66");
             var v6 = peers.Single(f => f.Ip == "fe80::1234");

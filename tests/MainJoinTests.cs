@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static BmcKit.Tests.TestSupport;
 
 namespace BmcKit.Tests
 {
@@ -12,23 +13,6 @@ namespace BmcKit.Tests
     // ProbeDefaultTarget, and the close handler through a running probe to ReleaseInterfaces.
     public class MainJoinTests
     {
-        static void Pump(Func<bool> done)
-        {
-            DateTime until = DateTime.Now.AddSeconds(30);
-            while (!done() && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(5); }
-            Assert.True(done(), "timed out");
-        }
-
-        // Awaits inside the form must come back to this thread, as they do on the program's UI
-        // thread.
-        static void OnUiContext(Action run)
-        {
-            SynchronizationContext old = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            try { run(); }
-            finally { SynchronizationContext.SetSynchronizationContext(old); }
-        }
-
         static MainForm ReferencePage()
         {
             var form = new MainForm(true);

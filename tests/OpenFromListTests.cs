@@ -6,19 +6,13 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static BmcKit.Tests.TestSupport;
 
 namespace BmcKit.Tests
 {
     // Opening a found address from the address list: the double-click joins OpenWeb(f, false).
     public class OpenFromListTests
     {
-        static string Demo()
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "BMCKit.csproj"))) dir = dir.Parent;
-            return Path.Combine(dir.FullName, "tests", "data", "demo.pcapng");
-        }
-
         [Fact]
         public void DoubleClickingAFoundRowOpensItsOwnHttpsAddressInThePreviewWindow()
         {
@@ -30,7 +24,7 @@ namespace BmcKit.Tests
                 {
                     form.Show();
                     Application.DoEvents();
-                    form.LoadPreview(Demo());
+                    form.LoadPreview(Data("demo.pcapng"));
                     Application.DoEvents();
                     var launched = new List<string>();
                     form.PortProbeOverride = (a, ip) => new HashSet<int> { 443, 80 };

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static BmcKit.Tests.TestSupport;
 
 namespace BmcKit.Tests
 {
@@ -13,30 +14,6 @@ namespace BmcKit.Tests
     // (stubs/pktmon) captures a veth whose other end, in a network namespace, is a simulated BMC.
     public class ProbeJobTests
     {
-        static string Root()
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "BMCKit.csproj"))) dir = dir.Parent;
-            return dir.FullName;
-        }
-
-        static void Sh(string command)
-        {
-            using (var p = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"" + command.Replace("\"", "\\\"") + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
-            {
-                var output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                Assert.True(p.ExitCode == 0, command + ": " + output);
-            }
-        }
-
-        static void Pump(Func<bool> done, int seconds)
-        {
-            DateTime until = DateTime.Now.AddSeconds(seconds);
-            while (!done() && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(10); }
-            Assert.True(done(), "timed out");
-        }
-
         [Fact]
         public void StartIpProbeOnAVethShowsTheDeviceAsksToOfferDhcpEndsByItselfAndKeepsItsRecord()
         {

@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static BmcKit.Tests.TestSupport;
 
 namespace BmcKit.Tests
 {
@@ -66,32 +67,8 @@ namespace BmcKit.Tests
             }
         }
 
-        static void Sh(string command)
-        {
-            using (var p = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"" + command + "\"") { UseShellExecute = false, RedirectStandardError = true }))
-            {
-                string error = p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                if (p.ExitCode != 0) throw new Exception(command + ": " + error);
-            }
-        }
-
         static MainForm shown;
-
-        static void Pump(Func<bool> done)
-        {
-            DateTime until = DateTime.Now.AddSeconds(60);
-            while (!done() && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(5); }
-            Assert.True(done(), "timed out; log: " + (shown == null || shown.IsDisposed ? "" : shown.log.Text));
-        }
-
-        static void OnUiContext(Action run)
-        {
-            SynchronizationContext old = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            try { run(); }
-            finally { SynchronizationContext.SetSynchronizationContext(old); }
-        }
+        static string ShownLog() { return "log: " + (shown == null || shown.IsDisposed ? "" : shown.log.Text); }
 
         [Fact]
         public void SubnetScanNeedsTheTickStopsOnStopAndRemovesItsSilentTemporaryAddress()
@@ -115,8 +92,8 @@ namespace BmcKit.Tests
                     form.scanState.TextChanged += (s, e) => { if (form.probeDone >= 20 && form.scanStop.Enabled) form.scanStop.PerformClick(); };
                     rig.Current.Clear();
                     form.scanSubnet.PerformClick();
-                    Pump(() => rig.Addresses.Count > 0);
-                    Pump(() => !form.probing && !form.busy && form.defaultProbeCancel == null);
+                    Pump(() => rig.Addresses.Count > 0, 60, ShownLog);
+                    Pump(() => !form.probing && !form.busy && form.defaultProbeCancel == null, 60, ShownLog);
 
                     Assert.Equal(new[] { "+192.168.231.254/255.255.255.0", "-192.168.231.254/255.255.255.0" }, rig.Addresses);
                     Assert.InRange(form.probeDone, 20, 252);
@@ -156,13 +133,13 @@ namespace BmcKit.Tests
                     try
                     {
                         form.dhcpStart.PerformClick();
-                        Pump(() => form.dhcpService.Running && !form.busy);
+                        Pump(() => form.dhcpService.Running && !form.busy, 60, ShownLog);
                         Assert.Contains("netsh interface ipv4 set address name=" + index + " source=static address=192.168.231.1 mask=255.255.255.0 gateway=none store=active", rig.Commands);
                         Assert.Contains(rig.Commands, c => c.StartsWith("powershell "));
                         Assert.True(form.modifiedChip.Visible && form.dhcpStop.Enabled && !form.dhcpRestore.Enabled);
 
                         form.dhcpStop.PerformClick();
-                        Pump(() => !form.dhcpService.Running && !form.busy);
+                        Pump(() => !form.dhcpService.Running && !form.busy, 60, ShownLog);
                         Assert.Equal(2, rig.Commands.Count(c => c.StartsWith("powershell ")));
                         Assert.Equal("192.168.231.1", rig.Current.Single().Ip);
                         Assert.True(form.modifiedChip.Visible && form.dhcpRestore.Enabled);
@@ -171,17 +148,17 @@ namespace BmcKit.Tests
                         Assert.InRange(Regex.Matches(form.log.Text, L.T("DHCP 处理失败", "DHCP handling failed")).Count, 0, 10);
 
                         form.dhcpRestore.PerformClick();
-                        Pump(() => !form.busy && !form.modifiedChip.Visible);
+                        Pump(() => !form.busy && !form.modifiedChip.Visible, 60, ShownLog);
                         Assert.Equal(restored, rig.Commands.Last());
                         Assert.Equal("192.168.231.50", rig.Current.Single().Ip);
 
                         // Started again and closed: the prompt names the change, and Yes restores.
                         form.dhcpStart.PerformClick();
-                        Pump(() => form.dhcpService.Running && !form.busy);
+                        Pump(() => form.dhcpService.Running && !form.busy, 60, ShownLog);
                         List<KeyValuePair<string, string>> asked = null;
                         form.RestorePromptOverride = modified => { asked = modified; return DialogResult.Yes; };
                         form.Close();
-                        Pump(() => form.IsDisposed);
+                        Pump(() => form.IsDisposed, 60, ShownLog);
                         Assert.Equal(rig.Host, asked.Single().Key);
                         Assert.Contains("192.168.231.1", asked.Single().Value);
                         Assert.Contains("192.168.231.50", asked.Single().Value);
