@@ -197,7 +197,8 @@ namespace BmcKit.Tests
                     form.RestorePromptOverride = modified => DialogResult.No;
                     form.backend.RunOverride = command => { lock (commands) commands.Add(command); return new CommandResult { Code = 0, Output = "" }; };
                     form.Show();
-                    Pump(() => form.backend.OwnsCapture);
+                    // Stop is enabled once the capture start has come back; a click before that is ignored.
+                    Pump(() => form.backend.OwnsCapture && form.stop.Enabled);
                     Assert.Equal(target.Id, ((AdapterInfo)form.adapters.SelectedItem).Id);
                     Assert.Equal(10, form.seconds.Value);
                     Assert.Equal("", form.ResumeAdapter);

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -53,4 +54,30 @@ namespace BmcKit.Tests
             finally { SynchronizationContext.SetSynchronizationContext(old); }
         }
     }
+
+    // Mono opens the X display once per process, and a failure there stays for every window the
+    // process makes. Now and then (about one run in twelve here) libxcb's connection setup to
+    // Xvfb fails, so the display is opened before any test runs, and a failed setup is tried
+    // again.
+    static class DisplayConnection
+    {
+        [ModuleInitializer]
+        internal static void Open()
+        {
+            Type x11 = typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUIX11");
+            if (x11 == null || string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) return;
+            for (int attempt = 0; attempt < 10; attempt++)
+            {
+                try { x11.GetMethod("GetInstance").Invoke(null, null); return; }
+                catch (System.Reflection.TargetInvocationException) { Thread.Sleep(300); }
+            }
+        }
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    // net48 lacks the attribute; the compiler needs only its name.
+    [AttributeUsage(AttributeTargets.Method)]
+    sealed class ModuleInitializerAttribute : Attribute { }
 }
