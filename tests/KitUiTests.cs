@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BmcKit.Tests
 {
-    // Real windows on the X display (DISPLAY=:99); every form is shown, pumped and disposed here.
+    // Real windows on the X display in DISPLAY; every form is shown, pumped and disposed here.
     public class KitUiTests
     {
         static Rectangle OnForm(Form form, Control c) { return form.RectangleToClient(c.RectangleToScreen(c.ClientRectangle)); }
