@@ -99,6 +99,7 @@ namespace BmcKit
             bool linkUp=SelectedLinkUp();
             // While waiting for the link, a peer MAC already seen also counts as link up.
             runClock.Tick(now,linkUp||runClock.WaitingForLink&&DirectLink.Assess(report).PeerMacs>0);
+            progress.Maximum=runClock.Duration;
             progress.Value=(int)runClock.Counted(now);
             UpdateHome();
             Txt left;

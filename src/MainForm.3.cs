@@ -16,14 +16,14 @@ public partial class MainForm : Form {
   var a = adapters.SelectedItem as AdapterInfo;
   if (a == null || busy || backend.OwnsCapture) return;
   if (!EnsureAdmin(L.T("开始探测 IP", "Start IP probe"), true)) return;
-  preview = false; report = null; identifyChain = Task.FromResult(true); identifyWaiting.Clear(); grid.Rows.Clear(); ShowReport();
+  preview = false; report = null; homeRun = null; identifyChain = Task.FromResult(true); identifyWaiting.Clear(); grid.Rows.Clear(); ShowReport();
   // One record per run, named by its start time; its PCAPNG and CSV later sit beside it under the
   // same name.
   var etl = Path.Combine(captureDirectory, "capture-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".etl");
   busy = true; ControlsState();
   status.Text = L.T("正在启动采集…", "Starting the capture…");
   try { await Task.Run(() => backend.Start(a, etl)); }
-  catch (Exception ex) { Log(L.F("未能开始采集：{0}", "The capture could not start: {0}", ex.Message)); }
+  catch (Exception ex) { Error(ex); }
   finally { busy = false; }
   if (!backend.OwnsCapture) { ControlsState(); return; }
   capturePath = etl; captureLocals = LocalMacs();

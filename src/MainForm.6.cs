@@ -328,6 +328,9 @@ namespace BmcKit {
       alias.Added.Add(new SavedAddress { Ip = "192.168.0.254", Mask = "255.255.255.0" });
       check(DescribeChange(changed) == "IPv4 改为 192.168.70.1 / 255.255.255.0，原为自动获取（DHCP）" && DescribeChange(alias) == "新增临时 IP 192.168.0.254",
         "GUI exit prompt describes what was changed on each adapter");
+      var cleared = new NetworkBackup { AliasMode = true };
+      cleared.Removed.Add(new SavedAddress { Ip = "10.9.8.7", Mask = "255.255.255.0" });
+      check(DescribeChange(cleared) == "已清除原有 IP 10.9.8.7 / 255.255.255.0", "GUI exit prompt names the addresses a clear removed");
       using (var restoreDialog = new RestoreDialog(new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("以太网 2", DescribeChange(alias)) })) {
         // Yes restores, No keeps and Cancel aborts. Enter chooses restore and Esc cancels.
         check(restoreDialog.RestoreButton.DialogResult == DialogResult.Yes && restoreDialog.KeepButton.DialogResult == DialogResult.No

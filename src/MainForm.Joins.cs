@@ -50,12 +50,17 @@ namespace BmcKit {
     }
 
     /// <summary>
-    /// Alias mode only added addresses beside the original ones; otherwise the IPv4 was replaced,
-    /// and the original DHCP or static addresses are named.
+    /// Alias mode added addresses beside the original ones, or cleared original ones, and names
+    /// both; otherwise the IPv4 was replaced, and the original DHCP or static addresses are named.
     /// </summary>
     string DescribeChange(NetworkBackup change) {
       string comma = L.T("、", ", ");
-      if (change.AliasMode) return L.F("新增临时 IP {0}", "temporary IP {0} added", string.Join(comma, change.Added.Select(x => x.Ip)));
+      if (change.AliasMode) {
+        string added = L.F("新增临时 IP {0}", "temporary IP {0} added", string.Join(comma, change.Added.Select(x => x.Ip)));
+        if (change.Removed.Count == 0) return added;
+        string cleared = L.F("已清除原有 IP {0}", "original IP {0} cleared", string.Join(comma, change.Removed.Select(x => x.Ip + " / " + x.Mask)));
+        return change.Added.Count == 0 ? cleared : added + L.T("；", "; ") + cleared;
+      }
       Txt before = change.Dhcp ? L.T("自动获取（DHCP）", "obtained automatically (DHCP)")
         : change.Addresses.Count == 0 ? L.T("无 IPv4", "no IPv4")
         : L.Mix(string.Join(comma, change.Addresses.Select(x => x.Ip + " / " + x.Mask)));

@@ -33,7 +33,8 @@ namespace BmcKit
     /// type holds a live snapshot. AliasMode: the original configuration stays and only the
     /// addresses in Added were put on (or original ones cleared); otherwise the adapter was set to
     /// AppliedIp / AppliedMask for the DHCP server. Expected lists the addresses the program left
-    /// on the adapter; a normal exit restores only while they are unchanged.
+    /// on the adapter; a normal exit restores only while they are unchanged. Removed lists the
+    /// original addresses a clear took off.
     /// </summary>
     public class NetworkBackup
     {
@@ -49,6 +50,7 @@ namespace BmcKit
         public List<SavedAddress> Addresses = new List<SavedAddress>();
         public List<SavedAddress> Added = new List<SavedAddress>();
         public List<SavedAddress> Expected = new List<SavedAddress>();
+        public List<SavedAddress> Removed = new List<SavedAddress>();
         public List<SavedGateway> Gateways = new List<SavedGateway>();
     }
 
@@ -326,7 +328,8 @@ namespace BmcKit
             if (unlisted != null) throw new InvalidOperationException(L.F("此网段出现了未经核对的本机地址 {0}，未清除任何地址；请重新打开清除窗口核对。", "The subnet now holds the laptop address {0}, which was not reviewed; nothing was cleared. Open the clear window again to review it.", unlisted.Ip));
             if (targets.Count == 0) return 0;
             NetworkBackup backup = ReadBackup(adapter.Id);
-            if (backup == null)
+            bool created = backup == null;
+            if (created)
             {
                 backup = Record(adapter, current); backup.AliasMode = true;
                 Save(backup);
@@ -339,9 +342,15 @@ namespace BmcKit
             }
             catch
             {
-                foreach (SavedAddress x in removed) try { Address(adapter, x.Ip, x.Mask, true); } catch { }
+                bool back = true;
+                foreach (SavedAddress x in removed) try { Address(adapter, x.Ip, x.Mask, true); } catch { back = false; }
+                // Nothing changed once every address is back, so a backup made for this clear goes;
+                // an address that did not come back keeps it for Restore.
+                if (created && back) try { Delete(adapter.Id); } catch { }
                 throw;
             }
+            // Original addresses the clear removed are named in the change; Restore puts them back.
+            backup.Removed.AddRange(removed.Where(x => backup.Addresses.Any(o => o.Ip == x.Ip)));
             // Addresses the program had added are gone now, so they are no longer its to remove.
             backup.Added.RemoveAll(x => removed.Any(r => r.Ip == x.Ip));
             backup.Expected.RemoveAll(x => removed.Any(r => r.Ip == x.Ip));

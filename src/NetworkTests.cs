@@ -485,14 +485,16 @@ namespace BmcKit {
                     && state.Addresses[0].Ip == "10.9.7.7"
                     && state.Gateways.Count == 1,
                     "clear targets only selected subnet addresses and preserves other subnet and gateway");
+                Check(m.ReadBackup(adapter.Id).Removed.Select(x => x.Ip).SequenceEqual(new[] { "10.9.8.7", "10.9.8.9" }),
+                    "clear records the original addresses it removed");
                 m.Restore(adapter, true);
                 Check(state.Addresses.Count == 3
                     && state.Addresses.Any(x => x.Ip == "10.9.8.9"),
                     "cleared original static addresses can be restored");
             }
 
-            // A partial failure rolls back the addresses deleted so far, so the
-            // backup can still be restored. This exercises the partial-update
+            // A partial failure rolls back the addresses deleted so far, and the
+            // backup it made goes with it. This exercises the partial-update
             // recovery behavior; it does not operate on a real adapter.
             List<string> rollbackCalls = new List<string>();
             using (var m = Manager(Path.Combine(directory, "clear-partial-rollback"),
@@ -510,9 +512,8 @@ namespace BmcKit {
                     new[] { "10.9.8.7", "10.9.8.9" }), "partially failed subnet clear triggers rollback");
                 Check(state.Addresses.Count == 3
                     && state.Addresses.Any(x => x.Ip == "10.9.8.7")
-                    && state.Gateways.Count == 1,
-                    "partial clear rollback restores deleted static IP and preserves other network");
-                m.Restore(adapter, true);
+                    && state.Gateways.Count == 1 && !m.HasBackup(adapter),
+                    "partial clear rollback restores deleted static IP, preserves other network and keeps no backup");
             }
 
             // A DHCP server after a temporary alias adopts the original backup;

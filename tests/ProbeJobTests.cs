@@ -49,6 +49,8 @@ namespace BmcKit.Tests
 
                 Sh("ip netns exec " + ns + " python3 " + Path.Combine(root, "tests", "sim", "device.py") + " " + peer + " " + mac + " 192.168.77.42 --rounds 2");
                 Pump(() => form.grid.Rows.Count >= 2, 10);
+                // The bottom bar counts up to the chosen seconds.
+                Assert.Equal(10, form.progress.Maximum);
                 var rows = form.grid.Rows.Cast<DataGridViewRow>().ToList();
                 var device = rows.Single(r => (string)r.Cells[0].Value == "192.168.77.42");
                 Assert.Equal(mac, device.Cells[1].Value);
@@ -67,6 +69,18 @@ namespace BmcKit.Tests
                 var record = RecordStore.List(form.captureDirectory).Single();
                 Assert.Equal(new[] { ".csv", ".etl", ".pcapng" }, record.Files.Select(Path.GetExtension).OrderBy(x => x));
                 Assert.Contains(RecordStore.Read(record, new HashSet<string>()).Rows, r => r[0] == "192.168.77.42" && r[1] == mac);
+
+                // A start that fails (the veth is down) ends in the program's error message and
+                // clears the previous run with its verdict.
+                Sh("ip link set " + host + " down");
+                var close = new System.Windows.Forms.Timer { Interval = 50 };
+                close.Tick += (s, e) => { foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) f.Close(); };
+                close.Start();
+                form.start.PerformClick();
+                Pump(() => !form.busy && form.status.Text == "操作失败 · 详见日志", 10, () => form.status.Text);
+                close.Dispose();
+                Assert.Contains("not up", form.log.Text);
+                Assert.True(form.homeRun == null && !form.runLine.Visible && form.grid.Rows.Count == 0);
                 Assert.Equal(0, RecordStore.Delete(record, out int deleted));
                 Assert.Equal(3, deleted);
                 Assert.Empty(RecordStore.List(form.captureDirectory));
