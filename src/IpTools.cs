@@ -69,7 +69,7 @@ namespace BmcKit
         /// </summary>
         public DhcpEngine ToConfiguration()
         {
-            return new DhcpEngine { ServerIp = ServerIp, ClientIp = ClientIp, Mask = Mask, AllowedMac = AllowedMac, LeaseSeconds = LeaseSeconds, LocalMacs = new HashSet<string>(LocalMacs), Conflicts = Conflicts };
+            return new DhcpEngine { ServerIp = ServerIp, ClientIp = ClientIp, Mask = Mask, AllowedMac = AllowedMac, LeaseSeconds = LeaseSeconds, LocalMacs = new HashSet<string>(LocalMacs) };
         }
         public string ServerIp, ClientIp, Mask, AllowedMac = "", LockedMac = "", LockedKey = "";
         public int LeaseSeconds = 3600;

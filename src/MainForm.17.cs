@@ -12,7 +12,7 @@ using Timer = System.Windows.Forms.Timer;
 namespace BmcKit {
     // The window's fields, and the reference page of factory-default management addresses.
     public partial class MainForm : Form {
-        // ── Controls the builders lay out; created here because no builder creates them ──
+        // ── Controls, menus and grids that the page builders lay out ──
         internal readonly ToolTip tips = new ToolTip();
         internal readonly ContextMenuStrip addressMenu = new ContextMenuStrip();
         internal readonly ContextMenuStrip languageMenu = new ContextMenuStrip();

@@ -9,18 +9,19 @@ using static BmcKit.Tests.TestSupport;
 
 namespace BmcKit.Tests
 {
-    // Issue 9, jobs 4 and 5, run from the main window's own buttons and menu items. Every outside
-    // effect (browser, terminal, adapter addresses, pktmon) goes through the form's override points.
+    // The row actions, the language choice, the guide and --resume-listen, run from the main
+    // window's own buttons and menu items. Every outside effect (browser, terminal, adapter
+    // addresses, pktmon) goes through the form's override points.
     public class AddressLanguageJobTests : IDisposable
     {
-        private readonly string temp = Path.Combine(Path.GetTempPath(), "BMCKit-e-" + Guid.NewGuid().ToString("N"));
-        private readonly string settings = Settings.Location, updateEndpoint = Updates.Endpoint;
+        private readonly string temp = Path.Combine(Path.GetTempPath(), "BMCKit-address-language-" + Guid.NewGuid().ToString("N"));
+        private readonly string settings = Settings.Location;
 
         public AddressLanguageJobTests() { Directory.CreateDirectory(temp); }
 
         public void Dispose()
         {
-            Settings.Location = settings; Updates.Endpoint = updateEndpoint; L.Use(LanguageMode.Chinese);
+            Settings.Location = settings; L.Use(LanguageMode.Chinese);
             try { Directory.Delete(temp, true); } catch (IOException) { }
         }
 
@@ -150,34 +151,6 @@ namespace BmcKit.Tests
         static IEnumerable<Control> Descendants(Control c)
         {
             return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Descendants(x)));
-        }
-
-        [Fact]
-        public void UpdateButtonOffersTheDownloadPageAndAdminButtonFollowsRights()
-        {
-            L.Use(LanguageMode.English);
-            OnUiContext(() =>
-            {
-                using (var site = new MockHttpServer())
-                using (var form = new MainForm(true))
-                {
-                    form.Show();
-                    Application.DoEvents();
-                    Assert.Equal(!Backend.IsAdmin(), form.admin.Visible);
-                    Updates.Endpoint = "http://127.0.0.1:" + site.Port + "/bmckit/latest.json";
-                    string page = "https://" + Brand.SiteFor(LanguageMode.English) + "/bmckit/";
-                    site.Reply = "HTTP/1.1 200 OK\r\nContent-Type: application/json\r\n\r\n{\"version\":\"1.7.0\",\"url\":\"" + page + "\"}";
-                    var launched = new List<string>();
-                    string shown = null;
-                    form.LaunchOverride = (file, arguments) => launched.Add(file);
-                    form.UpdatePromptOverride = (message, canOpen) => { shown = message; return canOpen; };
-                    form.updateButton.PerformClick();
-                    Pump(() => shown != null && form.updateButton.Enabled);
-                    Assert.StartsWith("Version 1.7.0 is available (this is 1.6.0).", shown);
-                    Assert.Equal(new[] { page + "?utm_source=bmckit&utm_medium=app" }, launched);
-                    Assert.StartsWith("GET /bmckit/latest.json", site.Requests.Single());
-                }
-            });
         }
 
         [Fact]

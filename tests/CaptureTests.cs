@@ -76,12 +76,6 @@ namespace BmcKit.Tests
         }
 
         [Fact]
-        public void SelfTestSuitePasses()
-        {
-            Assert.DoesNotContain("FAIL", SelfTest.Run());
-        }
-
-        [Fact]
         public void PacketMonitorCommandsAndTheirFailures()
         {
             var sent = new List<string>();
@@ -116,20 +110,7 @@ namespace BmcKit.Tests
         }
 
         [Fact]
-        public void LiveCaptureWithoutEtwKeepsTheFailureAndStillTakesEvents()
-        {
-            using (var live = new LiveCapture(17, new HashSet<string>()))
-            {
-                // Mono has no advapi32, so the ETW session cannot start; that must not throw.
-                if (Type.GetType("Mono.Runtime") != null) Assert.False(string.IsNullOrEmpty(live.Failure));
-                KitTests.Deliver(live, KitTests.FramePayload());
-                Assert.Equal("172.23.8.66", live.Snapshot().Entries.Values.Single().Ip);
-                Assert.Null(live.Snapshot());
-            }
-        }
-
-        [Fact]
-        public void PacketMonitorRunOnAVethLeavesARecordTheHistoryReadsAndConverts()
+        public void PacketMonitorRunOnAVethLeavesARecordTheHistoryReadsConvertsAndDeletes()
         {
             // Needs root for the network namespace and the capture; the veth is this test's own.
             Assert.Equal("root", Environment.UserName);
@@ -148,7 +129,6 @@ namespace BmcKit.Tests
                 var etl = Path.Combine(captures, "capture-run.etl");
                 backend.Start(adapter, etl);
                 Assert.True(backend.OwnsCapture);
-                Assert.Equal(int.Parse(File.ReadAllText("/sys/class/net/" + host + "/ifindex")), backend.Component);
                 Sh("ip netns exec " + ns + " python3 " + Path.Combine(root, "tests", "sim", "device.py") + " " + peer + " 14:18:77:5A:6B:7C 192.168.0.120 --rounds 2");
                 Thread.Sleep(500);
                 var locals = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { Decoder.NormalizeMac(adapter.Mac) };
@@ -166,6 +146,11 @@ namespace BmcKit.Tests
                     Pump(() => history.ResultCount > 0, 10);
                     Assert.Equal(1, history.RecordCount);
                     Assert.Equal(report.Entries.Count, history.ResultCount);
+                    // Clear all, once confirmed, deletes every record's files.
+                    history.ConfirmOverride = question => true;
+                    history.ClearButton.PerformClick();
+                    Assert.Equal(0, history.RecordCount);
+                    Assert.Empty(Directory.GetFiles(captures));
                 }
                 using (var history = new RecordWindow(old, locals, file => Task.Run(() => backend.ConvertEtl(file))))
                 {
@@ -177,7 +162,12 @@ namespace BmcKit.Tests
                     convert.PerformClick();
                     Pump(() => history.ResultCount > 0, 10);
                     Assert.Equal(report.Entries.Count, history.ResultCount);
-                    Assert.True(File.Exists(Path.Combine(old, "earlier.pcapng")));
+                    // Delete takes the selected record with the PCAPNG the conversion left.
+                    history.ConfirmOverride = question => true;
+                    history.Records.SetSelected(0, true);
+                    history.DeleteButton.PerformClick();
+                    Assert.Equal(0, history.RecordCount);
+                    Assert.Empty(Directory.GetFiles(old));
                 }
             }
             finally

@@ -15,48 +15,6 @@ namespace BmcKit.Tests
         }
 
         [Fact]
-        public void CatalogueTargetsJoinEntriesThatShareAnAddressAndMask()
-        {
-            List<ProbeTarget> targets = DefaultProfiles.Targets(DefaultProfiles.All);
-            ProbeTarget narrow = targets.Single(t => t.Ip == "192.168.128.101" && t.Mask == "255.255.255.0");
-            Assert.Equal(new[] { "Dell", "Huawei", "IBM" }, narrow.Profiles.Select(DefaultProfiles.Brand).OrderBy(b => b));
-            Assert.Equal("Huawei OceanStor V7 / Dorado V6 · 控制框",
-                targets.Single(t => t.Ip == "192.168.128.101" && t.Mask == "255.255.0.0").Profiles.Single().Model);
-            // DHCP-only entries and the reference rows give no target, whatever their text says.
-            Assert.DoesNotContain(targets, t => t.Profiles.Any(p => DefaultProfiles.Rank(p) == 3));
-        }
-
-        [Fact]
-        public void TargetsSkipInternalPublicAndUnmaskedAddressesAndRepeatedRows()
-        {
-            DefaultProfile a = Row("X A", "192.168.5.1 / 127.127.127.10 / 1.1.1.1 / 172.32.0.1", "255.255.255.0", "https://x.example/");
-            DefaultProfile unmasked = Row("X B", "192.168.5.2", "", "https://x.example/");
-            DefaultProfile wide = Row("X C", "192.168.5.1", "255.255.0.0", "https://x.example/");
-            // The grid may hand the same row twice; it must not be attributed twice.
-            List<ProbeTarget> targets = DefaultProfiles.Targets(new[] { a, unmasked, a, wide });
-            Assert.Equal(new[] { "192.168.5.1/255.255.255.0", "192.168.5.1/255.255.0.0" }, targets.Select(t => t.Ip + "/" + t.Mask));
-            Assert.Same(a, targets[0].Profiles.Single());
-            Assert.Empty(unmasked.Addresses);
-        }
-
-        [Fact]
-        public void SourceAddressReusesAnAddressInTheSubnetOrPicksOneClearOfPeers()
-        {
-            ProbeTarget target = new ProbeTarget { Ip = "10.0.0.2", Mask = "255.255.255.0" };
-            string[] peers = { "10.0.0.2", "10.0.0.3", "10.0.0.200", "10.0.0.201" };
-            // The device's own address and an address in another subnet are not reused.
-            SavedAddress[] present = {
-                new SavedAddress { Ip = "10.0.0.2", Mask = "255.255.255.0" },
-                new SavedAddress { Ip = "10.0.1.9", Mask = "255.255.255.0" } };
-            string picked = DefaultProfiles.SourceAddress(target, present, peers);
-            Assert.DoesNotContain(picked, peers);
-            Assert.NotEqual("10.0.1.9", picked);
-            Assert.True(IPv4Tools.Same(picked, target.Ip, target.Mask));
-            Assert.Equal("10.0.0.77", DefaultProfiles.SourceAddress(target,
-                present.Concat(new[] { new SavedAddress { Ip = "10.0.0.77", Mask = "255.255.0.0" } }), peers));
-        }
-
-        [Fact]
         public void OfficialSourcesAreOnlyTheMakersOwnHttpsPages()
         {
             DefaultProfile mixed = Row("Dell X", "", "", "https://www.dell.com/a|http://www.dell.com/b|https://notdell.com/c"

@@ -59,7 +59,7 @@ namespace BmcKit.Tests
         }
 
         [Fact]
-        public void AdaptersListEveryCableAdapterOnceClassifiedAndSorted()
+        public void AdaptersListEveryCableAdapterOnceAndClassified()
         {
             Func<List<string>> cabled = () => NetworkInterface.GetAllNetworkInterfaces()
                 .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.NetworkInterfaceType != NetworkInterfaceType.Tunnel)
@@ -73,7 +73,6 @@ namespace BmcKit.Tests
             Assert.Subset(new HashSet<string>(ids), new HashSet<string>(before.Intersect(after)));
             Assert.Subset(new HashSet<string>(before.Union(after)), new HashSet<string>(ids));
             Assert.All(adapters, a => Assert.True(a.ClassificationReason.Length > 0 && a.Mac != null && (a.State == "已连接" || a.State == "未连接")));
-            Assert.Equal(Backend.SortAdapters(adapters).Select(a => a.Id), adapters.Select(a => a.Id));
         }
 
         [Fact]

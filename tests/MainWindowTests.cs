@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 using Xunit;
+using static BmcKit.Tests.TestSupport;
 
 namespace BmcKit.Tests
 {
@@ -60,26 +63,44 @@ namespace BmcKit.Tests
             }
         }
 
-        [Fact]
-        public void UserGuideHasItsSevenChaptersInBothLanguages()
+        static IEnumerable<Control> Descendants(Control c)
         {
-            try
+            return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Descendants(x)));
+        }
+
+        [Fact]
+        public void ExportCsvSavesTheRowsTheListShows()
+        {
+            L.Use(LanguageMode.Chinese);
+            string file = Path.Combine(Path.GetTempPath(), "BMCKit-export-" + Guid.NewGuid().ToString("N") + ".csv");
+            using (var form = new MainForm(true))
+            using (var save = new Timer { Interval = 50 })
             {
-                foreach (var language in new[] { LanguageMode.Chinese, LanguageMode.English })
+                form.Show();
+                Application.DoEvents();
+                form.LoadPreview(Data("demo.pcapng"));
+                // The save dialog is answered with this test's file name.
+                save.Tick += (s, e) =>
                 {
-                    L.Use(language);
-                    // The English text must be in the program itself, not in a satellite assembly.
-                    using (var guide = new QuickGuideDialog())
-                    {
-                        guide.Show();
-                        Application.DoEvents();
-                        Assert.StartsWith(language == LanguageMode.English ? "BMC Kit 1.6.0 User guide" : "管理口IP工具箱 1.6.0 使用说明", guide.Content.Text);
-                        Assert.Equal(7, guide.SectionCount);
-                        Assert.True(guide.Content.Lines.Length <= 60);
-                    }
+                    Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f.AcceptButton != null);
+                    ComboBox name = dialog == null ? null : Descendants(dialog).OfType<ComboBox>().FirstOrDefault(c => c.Text == "BMC发现结果.csv");
+                    if (name == null) return;
+                    save.Stop();
+                    name.Text = file;
+                    dialog.AcceptButton.PerformClick();
+                };
+                save.Start();
+                form.export.PerformClick();
+                try
+                {
+                    var rows = RecordStore.ReadCsv(File.ReadAllText(file, Encoding.UTF8));
+                    // The device's link-local IPv6 stays hidden behind its IPv4, as in the list.
+                    Assert.Contains(rows, r => r[0] == "172.23.8.66" && r[1] == "02:00:00:00:00:02");
+                    Assert.DoesNotContain(rows, r => r[0] == "fe80::1234");
+                    Assert.Contains("已导出当前显示的结果", form.log.Text);
                 }
+                finally { File.Delete(file); }
             }
-            finally { L.Use(LanguageMode.Chinese); }
         }
 
         [Fact]

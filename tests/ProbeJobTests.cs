@@ -19,7 +19,7 @@ namespace BmcKit.Tests
         {
             // Root is needed for the namespace, the veth and the capture; there is no skip.
             Assert.Equal("root", Environment.UserName);
-            string root = Root(), ns = "c9pj", host = "c9pjh", peer = "c9pjd", mac = "02:C9:AA:00:00:42";
+            string root = Root(), ns = "bkprobe", host = "bkprobeh", peer = "bkprobed", mac = "02:C9:AA:00:00:42";
             string dir = Path.Combine(Path.GetTempPath(), "BMCKit-probe-" + Guid.NewGuid().ToString("N"));
             string path = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PKTMON_STUB_STATE", Path.Combine(dir, "pktmon.json"));
@@ -81,9 +81,6 @@ namespace BmcKit.Tests
                 close.Dispose();
                 Assert.Contains("not up", form.log.Text);
                 Assert.True(form.homeRun == null && !form.runLine.Visible && form.grid.Rows.Count == 0);
-                Assert.Equal(0, RecordStore.Delete(record, out int deleted));
-                Assert.Equal(3, deleted);
-                Assert.Empty(RecordStore.List(form.captureDirectory));
             }
             finally
             {

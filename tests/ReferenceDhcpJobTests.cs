@@ -19,7 +19,7 @@ namespace BmcKit.Tests
     {
         sealed class Rig : IDisposable
         {
-            public readonly string Ns = "d9t" + Process.GetCurrentProcess().Id % 10000, Dir = Path.Combine(Path.GetTempPath(), "BMCKit-d9-" + Guid.NewGuid().ToString("N"));
+            public readonly string Ns = "bkref" + Process.GetCurrentProcess().Id % 10000, Dir = Path.Combine(Path.GetTempPath(), "BMCKit-reference-dhcp-" + Guid.NewGuid().ToString("N"));
             public readonly List<string> Commands = new List<string>(), Addresses = new List<string>();
             public List<SavedAddress> Current = new List<SavedAddress> { new SavedAddress { Ip = "192.168.231.50", Mask = "255.255.255.0" } };
             public MainForm Form;

@@ -6,6 +6,9 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
+// The tests share one X display, the WinForms message loop and the machine's interfaces.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BmcKit.Tests
 {
     // What several test classes share: the repository's files, shell commands for a test's own

@@ -9,9 +9,9 @@ using static BmcKit.Tests.TestSupport;
 
 namespace BmcKit.Tests
 {
-    // The main window's joins: the reference page's probe button through DefaultProfileProbe and
-    // ProbeDefaultTarget, and the close handler through a running probe to ReleaseInterfaces.
-    public class MainJoinTests
+    // The Default IPs page's probe button through DefaultProfileProbe and ProbeDefaultTarget, and
+    // the close handler through a running probe to ReleaseInterfaces.
+    public class DefaultAddressProbeTests
     {
         static MainForm ReferencePage()
         {
