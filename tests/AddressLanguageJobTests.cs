@@ -148,11 +148,6 @@ namespace BmcKit.Tests
             }
         }
 
-        static IEnumerable<Control> Descendants(Control c)
-        {
-            return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Descendants(x)));
-        }
-
         [Fact]
         public void ResumeListenSelectsTheAdapterAndStartsTheProbe()
         {

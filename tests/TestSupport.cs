@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -45,6 +47,12 @@ namespace BmcKit.Tests
             DateTime until = DateTime.Now.AddSeconds(seconds);
             while (!done() && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(5); }
             Assert.True(done(), "timed out" + (detail == null ? "" : "; " + detail()));
+        }
+
+        // A control and everything inside it, for finding a dialog's own controls.
+        public static IEnumerable<Control> Descendants(Control c)
+        {
+            return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Descendants(x)));
         }
 
         // Awaits inside the form must come back to this thread, as they do on the program's UI
