@@ -389,9 +389,9 @@ namespace BmcKit {
     int CellHeight(KeyValuePair<string, string> item, int width) {
       int labelH = TextRenderer.MeasureText(item.Key, labelFont, new Size(width, int.MaxValue),
         TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Height;
-      // An empty value is measured as a single space, so its cell still keeps one line of height
-      // under the label.
-      int valueH = TextRenderer.MeasureText(item.Value.Length == 0 ? " " : item.Value, FontFor(item.Key),
+      // An empty or null value is measured as a single space, so its cell still keeps one line of
+      // height under the label.
+      int valueH = TextRenderer.MeasureText(string.IsNullOrEmpty(item.Value) ? " " : item.Value, FontFor(item.Key),
         new Size(width, int.MaxValue),
         TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding).Height;
       return labelH + Theme.S(3) + valueH;
@@ -474,9 +474,9 @@ namespace BmcKit {
     /// <summary>
     /// Kept at one or more so the fill ratio never divides by zero.
     /// </summary>
-    public int Maximum { get { return maximum; } set { maximum = Math.Max(1, value); Invalidate(); } }
+    public int Maximum { get { return maximum; } set { maximum = Math.Max(1, value); this.value = Math.Min(this.value, maximum); Invalidate(); } }
     /// <summary>
-    /// Clamped into 0..Maximum at the time it is set.
+    /// Clamped into 0..Maximum when it is set, and lowered with Maximum.
     /// </summary>
     public int Value { get { return value; } set { this.value = Math.Max(0, Math.Min(maximum, value)); Invalidate(); } }
 

@@ -28,7 +28,7 @@ namespace BmcKit
         public static LanguageMode Current { get { return current; } }
         public static event EventHandler Changed;
 
-        static readonly object gate = new object();
+        internal static readonly object gate = new object();
         /// <summary>
         /// One dictionary per language slot, keyed by the shown string. Fixed texts are kept
         /// forever. Dynamic texts go into two generations, recent and older, so their memory stays
@@ -297,7 +297,7 @@ namespace BmcKit
             return Punctuation(s);
         }
 
-        static readonly Dictionary<string, Txt> dataCache = new Dictionary<string, Txt>();
+        internal static readonly Dictionary<string, Txt> dataCache = new Dictionary<string, Txt>();
         static readonly HashSet<string> misses = new HashSet<string>();
 
         // 中文标点换成英文标点，并收掉多余的空格。
@@ -437,6 +437,9 @@ namespace BmcKit
             Terms.Add(new[] { zh, en });
             // Longest first, matching the replacement order in Data.
             Terms.Sort((a, b) => b[0].Length.CompareTo(a[0].Length));
+            // Values translated before this term are dropped from the cache, so the next display
+            // uses it.
+            lock (L.gate) L.dataCache.Clear();
         }
 
         private static Dictionary<string, string> Build(string[] rows)

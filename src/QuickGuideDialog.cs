@@ -374,6 +374,7 @@ namespace BmcKit
             FlatStyle = FlatStyle.Flat;
             FlatAppearance.BorderSize = 0;
             Cursor = Cursors.Hand;
+            Disposed += (s, e) => { titleFont.Dispose(); selectedFont.Dispose(); };
         }
 
         protected override void OnMouseEnter(EventArgs e) { hover = true; Invalidate(); base.OnMouseEnter(e); }

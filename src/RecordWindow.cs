@@ -265,8 +265,9 @@ namespace BmcKit
             // out value counts files removed.
             int blocked = RecordStore.Clear(directory, out removed);
             // Refresh runs before the summary is written because it can set its own status text,
-            // which would otherwise hide the result.
-            RefreshRecords();
+            // which would otherwise hide the result. Records left in use are not auto-selected, as
+            // after a delete, so no load overwrites the summary.
+            RefreshRecords("", false);
             state.Text = blocked == 0 ? L.F("已清空历史记录，删除 {0} 个文件。", "History cleared: {0} files deleted.", removed) : L.F("已删除 {0} 个文件，另有 {1} 个文件正在使用，未能删除。", "{0} files deleted; {1} files are in use and could not be deleted.", removed, blocked);
         }
 

@@ -135,6 +135,20 @@ namespace BmcKit.Tests
         }
 
         [Fact]
+        public void FactGridMeasuresAndPaintsANullValueAsAnEmptyOne()
+        {
+            using (var grid = new FactGrid { Size = new Size(700, 100) })
+            using (var bitmap = new Bitmap(700, 100))
+            {
+                grid.Set(new[] { new KeyValuePair<string, string>("掩码", "") });
+                int empty = grid.HeightFor(700);
+                grid.Set(new[] { new KeyValuePair<string, string>("掩码", null) });
+                Assert.Equal(empty, grid.HeightFor(700));
+                grid.DrawToBitmap(bitmap, new Rectangle(0, 0, 700, 100));
+            }
+        }
+
+        [Fact]
         public void StackPanelMeasuresShownChildrenAndFillsTheRest()
         {
             using (var form = new Form { ClientSize = new Size(400, 500) })
