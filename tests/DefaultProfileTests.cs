@@ -32,7 +32,7 @@ namespace BmcKit.Tests
         [Fact]
         public void FindingsNamingCatalogueModelsShowTheEnglishModelNames()
         {
-            // The sentence a default-address probe writes for an answer (MainForm.15.cs).
+            // The sentence a default-address probe writes for an answer (MainForm.DefaultScan.cs).
             List<DefaultProfile> models = DefaultProfiles.All.Where(p => p.Model.Contains("控制框")).Take(2).ToList();
             Txt shown = L.D("默认候选地址 ARP 响应；候选系列：" + string.Join(" / ", models.Select(p => p.Model)) + "；品牌/设备身份待核实");
             Assert.Equal("ARP reply from a default candidate address; candidate series: " + string.Join(" / ", models.Select(p => p.English[0]))

@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Writes demo.pcapng (beside this script): the demo capture for `BMCKit.exe --ui-selftest
 demo.pcapng out.txt`. MainForm.LoadPreview reads it with 02:00:00:00:00:01 as the laptop's own
-MAC; UiSelfTest (MainForm.6.cs:134-176, 253-261) then expects:
+MAC; UiSelfTest (MainForm.UiSelfTest.cs:134-176, 253-261) then expects:
   - at least one entry of the laptop that the list leaves out            (frame 1)
   - device 02:00:00:00:00:02 at IPv4 172.23.8.66, the only IPv4 peer, so it is the
     best candidate at the top of the list, with IPv4 actions             (frames 2, 3)
