@@ -121,8 +121,8 @@ namespace BmcKit
             if(linkCameUp)ClosePlugPrompt();
             DirectLinkTick(captureClock.Elapsed.TotalSeconds,linkUp);
             // On link-up the IPv6 probe is awaited; the periodic probe runs without being awaited.
-            if(linkCameUp)await CaptureTick(false);
-            else if(linkUp&&captureClock.Elapsed.TotalSeconds>=nextIpv6Probe)CaptureTick(true);
+            if(linkCameUp)await ProbeIpv6(false);
+            else if(linkUp&&captureClock.Elapsed.TotalSeconds>=nextIpv6Probe)ProbeIpv6(true);
             // refreshingLive stops a tick that fires during the await below from starting a second
             // snapshot.
             if(liveCapture!=null||!backend.OwnsCapture||busy||refreshingLive||captureClock.Elapsed.TotalSeconds<nextSnapshot)return;

@@ -8,22 +8,22 @@ using System.Windows.Forms;
 
 namespace BmcKit {
     public partial class MainForm : Form {
-        async void pc(object s, EventArgs e) {
+        async void StopClick(object s, EventArgs e) {
             await EndCapture();
         }
 
-        void pd(object s, EventArgs e) { ExportCsv(); }
-        void pe(object s, EventArgs e) { OpenRecords(); }
+        void ExportClick(object s, EventArgs e) { ExportCsv(); }
+        void FolderClick(object s, EventArgs e) { OpenRecords(); }
 
-        void pf(object s, EventArgs e) { SelectionChanged(); }
+        void GridSelectionChanged(object s, EventArgs e) { SelectionChanged(); }
 
 
-        void pg(object s, EventArgs e) { CopyAddress(Selected()); }
-        async void ph(object s, EventArgs e) { await OpenWeb(Selected(), false); }
+        void CopyClick(object s, EventArgs e) { CopyAddress(Selected()); }
+        async void BrowserClick(object s, EventArgs e) { await OpenWeb(Selected(), false); }
 
-        void pi(object s, EventArgs e) { ShowDefaultsFor(Selected()); }
+        void BrandDefaultsClick(object s, EventArgs e) { ShowDefaultsFor(Selected()); }
 
-        async void pj(object s, EventArgs e) { await CaptureTick(); }
+        async void TimerTick(object s, EventArgs e) { await CaptureTick(); }
 
         static readonly Txt IdentifyWaits = L.T("配同网段 IP 后自动识别", "Identified after a same-subnet IP is added");
         static readonly Txt DefaultsDeclined = L.T("未探测默认地址，网卡未修改。", "Default addresses were not probed; the adapter is unchanged.");
@@ -38,7 +38,7 @@ namespace BmcKit {
         }
 
 
-        async void pk(object s, FormClosingEventArgs e) {
+        async void WindowClosing(object s, FormClosingEventArgs e) {
             if (allowClose) return;
             // Closing is always cancelled here; the form closes only once allowClose is set. While
             // a default probe runs, the close waits for its cancellation, and closeAsks is true
@@ -53,14 +53,14 @@ namespace BmcKit {
 
 
 
-        async void pl(object s, EventArgs e) {
+        async void WindowShown(object s, EventArgs e) {
             if (preview) return;
             RefreshAdapters();
             linkWatch.Start();
             await RecoverAtStart();
-            AdapterInfo resume = adapters.Items.Cast<AdapterInfo>().FirstOrDefault(pm);
+            AdapterInfo changed = adapters.Items.Cast<AdapterInfo>().FirstOrDefault(HasBackup);
             // The restore hint appears only when no resume is pending.
-            if (resume != null && ResumeAdapter.Length == 0) { adapters.SelectedItem = resume; Log(L.F("“{0}”仍是本软件修改后的设置，可点击底部“恢复网卡原设置”一键恢复。", "\"{0}\" still has the settings this program changed; click \"Restore adapter\" at the bottom to undo them.", resume.Name)); }
+            if (changed != null && ResumeAdapter.Length == 0) { adapters.SelectedItem = changed; Log(L.F("“{0}”仍是本软件修改后的设置，可点击底部“恢复网卡原设置”一键恢复。", "\"{0}\" still has the settings this program changed; click \"Restore adapter\" at the bottom to undo them.", changed.Name)); }
             if (ResumeAdapter.Length > 0) {
                 var chosen = adapters.Items.Cast<AdapterInfo>().FirstOrDefault(x => x.Id == ResumeAdapter);
                 if (chosen == null) Log(L.T("原网卡不可用，请选择网卡后再点“开始探测 IP”。", "The original adapter is not available. Choose an adapter, then click Start IP probe."));
@@ -77,30 +77,30 @@ namespace BmcKit {
             }
         }
 
-        bool pm(AdapterInfo x) { return network.HasBackup(x); }
+        bool HasBackup(AdapterInfo x) { return network.HasBackup(x); }
 
-        bool pn(AdapterInfo x) { return x.Id == ResumeAdapter; }
-        void re(string text) { Ui(() => Log(text)); }
-        static string ry(Txt x) { return x; }
+        bool IsResumeAdapter(AdapterInfo x) { return x.Id == ResumeAdapter; }
+        void LogFromAnyThread(string text) { Ui(() => Log(text)); }
+        static string AsText(Txt x) { return x; }
 
-        async Task CaptureTick(bool quiet = false) {
+        async Task ProbeIpv6(bool quiet = false) {
             if (!backend.OwnsCapture) return;
-            var slot = adapters.SelectedItem as AdapterInfo;
-            if (slot == null || probeInFlight || closingNetwork) return;
+            var adapter = adapters.SelectedItem as AdapterInfo;
+            if (adapter == null || probeInFlight || closingNetwork) return;
 
             // The interface index scopes the link-local multicast address; without one, ping has
             // no interface to send on.
-            if (slot.IfIndex <= 0) { if (!quiet) Log(L.T("此网卡没有可用的 IPv6 接口索引，无法辅助探测。", "This adapter has no IPv6 interface index, so the IPv6 assist cannot run.")); return; }
+            if (adapter.IfIndex <= 0) { if (!quiet) Log(L.T("此网卡没有可用的 IPv6 接口索引，无法辅助探测。", "This adapter has no IPv6 interface index, so the IPv6 assist cannot run.")); return; }
 
             probeInFlight = true;
             nextIpv6Probe = captureClock.Elapsed.TotalSeconds + 15;
             if (!quiet) Log(L.T("后台也在用 IPv6 寻找设备，不改网卡；只在没有找到 IPv4 时用它发现设备和打开网页。", "IPv6 is also used in the background to find the device, without changing the adapter; it is used only when no IPv4 is found, to find the device and open its web page."));
 
-            string v6;
+            string output;
             // Only the timeout text is logged, found by matching the same localized string. The
             // finally block clears the in-flight flag, pushes the next run 15 s past completion,
             // and skips UI updates once the form is disposed.
-            try { var index = slot.IfIndex; v6 = await Task.Run(() => {
+            try { var index = adapter.IfIndex; output = await Task.Run(() => {
                 // A 32-bit process on 64-bit Windows is redirected from System32 to SysWOW64;
                 // Sysnative reaches the native PING.EXE instead.
                 string exe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess ? "Sysnative" : "System32", "PING.EXE");
@@ -108,7 +108,7 @@ namespace BmcKit {
                 // child. It sends two echoes to the all-nodes multicast group, scoped by interface
                 // index, with 1000 ms per reply, and is killed after 8000 ms.
                 using (Process p = new Process()) { p.StartInfo = new ProcessStartInfo(exe, "-6 -n 2 -w 1000 ff02::1%" + index){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true,StandardOutputEncoding=Encoding.Default,StandardErrorEncoding=Encoding.Default}; p.Start(); var so = p.StandardOutput.ReadToEndAsync(); var se = p.StandardError.ReadToEndAsync(); if (!p.WaitForExit(8000)) { p.Kill(); return L.T("辅助探测超时。", "The IPv6 assist timed out."); } Task.WaitAll(so, se); return so.Result + se.Result; }
-            }); if (!quiet && v6.Contains(L.T("辅助探测超时。", "The IPv6 assist timed out."))) Log(v6); } catch (Exception ex) { if (!quiet) Log(L.F("辅助探测失败：{0}", "The IPv6 assist failed: {0}", ex.Message)); } finally { probeInFlight = false; nextIpv6Probe = captureClock.Elapsed.TotalSeconds + 15; if (!IsDisposed) ControlsState(); }
+            }); if (!quiet && output.Contains(L.T("辅助探测超时。", "The IPv6 assist timed out."))) Log(output); } catch (Exception ex) { if (!quiet) Log(L.F("辅助探测失败：{0}", "The IPv6 assist failed: {0}", ex.Message)); } finally { probeInFlight = false; nextIpv6Probe = captureClock.Elapsed.TotalSeconds + 15; if (!IsDisposed) ControlsState(); }
         }
     }
 }

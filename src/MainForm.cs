@@ -112,17 +112,17 @@ namespace BmcKit {
             adapters.SelectedIndexChanged += (s, e) => AdapterChanged();
             admin.Click += (s, e) => Elevate(false);
             start.Click += async (s, e) => await StartProbe(false);
-            stop.Click += pc;
-            export.Click += pd;
-            folder.Click += pe;
-            grid.SelectionChanged += pf;
-            copy.Click += pg;
-            browser.Click += ph;
-            brandDefaults.Click += pi;
+            stop.Click += StopClick;
+            export.Click += ExportClick;
+            folder.Click += FolderClick;
+            grid.SelectionChanged += GridSelectionChanged;
+            copy.Click += CopyClick;
+            browser.Click += BrowserClick;
+            brandDefaults.Click += BrandDefaultsClick;
             timer.Interval = 500;
-            timer.Tick += pj;
-            FormClosing += pk;
-            Shown += pl;
+            timer.Tick += TimerTick;
+            FormClosing += WindowClosing;
+            Shown += WindowShown;
             UpdatePermission();
             if (preview) {
                 adapters.Items.Add(new AdapterInfo { Name = L.T("以太网（演示网卡）", "Ethernet (demo adapter)"), State = "已连接", Mac = "02:00:00:00:00:01", Description = "USB Ethernet Adapter", IfIndex = 12, Ipv4Index = 12, Id = "{00000000-0000-0000-0000-000000000012}", Kind = System.Net.NetworkInformation.NetworkInterfaceType.Ethernet, Physical = true });
