@@ -81,7 +81,7 @@ public partial class MainForm : Form {
  void ShowReport() {
   // The previous selection counts as a manual choice only when it differs from the row last picked
   // automatically. Only then is it restored after the grid is rebuilt.
-  var selected = Selected(); var autoSelect = selected != null && RowKey(selected) != autoRow;
+  var selected = Selected(); var manualChoice = selected != null && RowKey(selected) != autoRow;
   grid.Rows.Clear();
   if (report == null) {
    resultCount.Text = ""; ControlsState();
@@ -105,7 +105,7 @@ public partial class MainForm : Form {
    // Rows are matched by RowKey rather than by object, so the same MAC, IP and VLAN is found again
    // even when the report holds a new Finding.
    Func<Finding, DataGridViewRow> find = f => f == null ? null : grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(x => RowKey((Finding)x.Tag) == RowKey(f));
-   var row = autoSelect ? find(selected) : null;
+   var row = manualChoice ? find(selected) : null;
    // With no manual choice, the order is the best candidate, then the old selection, then the
    // first row. autoRow records the pick so the next rebuild can tell it from a user click.
    if (row == null) { row = find(best) ?? find(selected) ?? grid.Rows[0]; autoRow = RowKey((Finding)row.Tag); }
@@ -158,13 +158,13 @@ public partial class MainForm : Form {
 
  async Task WatchLink() {
   var a = adapters.SelectedItem as AdapterInfo;
-  var checking = LinkUp(a == null ? null : a.Id);
+  var wasUp = LinkUp(a == null ? null : a.Id);
   // A forced link state (LinkOverride) is read at once, so the self-test can run this synchronously.
-  if (LinkOverride == null) await Task.Delay(checking ? 1500 : 800);
+  if (LinkOverride == null) await Task.Delay(wasUp ? 1500 : 800);
   // Re-checked after the delay because the user may have switched adapters or started a run
   // meanwhile.
   if (busy || a == null || running || IsDisposed || !ReferenceEquals(a, adapters.SelectedItem)) return;
-  var up = await WaitCableCheck(a, checking);
+  var up = await WaitCableCheck(a, wasUp);
   // A null answer leaves the shown link state unchanged.
   if (up != null) ShowLink(a, (bool)up);
  }

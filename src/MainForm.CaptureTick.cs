@@ -32,13 +32,13 @@ namespace BmcKit
             if(IdentifyOverride==null&&DirectLink.IsIpv4(ip)&&!Discovery.CanReach(a,ip)){
                 identifyRequested.Remove(key);
                 if(identifyWaiting.Add(key)){
-                    Log((string)L.F("{0} 不在所选网卡的网段内，暂不识别；打开网页、SSH 或 Telnet 时会先询问为本机添加同网段 IP，添加后自动识别。",
+                    Log(L.F("{0} 不在所选网卡的网段内，暂不识别；打开网页、SSH 或 Telnet 时会先询问为本机添加同网段 IP，添加后自动识别。",
                         "{0} is outside the selected adapter's subnets, so it is not identified yet; opening its web page, SSH or Telnet first offers to add a same-subnet IP, and it is identified once that is added.",ip));
                     ShowReport();
                 }
                 return;
             }
-            Log((string)L.F("正在识别 {0}：只读取设备公开的信息，不发送用户名或密码。",
+            Log(L.F("正在识别 {0}：只读取设备公开的信息，不发送用户名或密码。",
                 "Identifying {0}: only what the device shows publicly is read; no user name or password is sent.",ip));
             // Once reading actually starts, the peer no longer counts as waiting.
             identifyWaiting.Remove(key);
@@ -48,7 +48,7 @@ namespace BmcKit
                 catch(Exception ex){
                     // A cancelled read ends silently; only other failures are logged.
                     if(!token.IsCancellationRequested)
-                        Log((string)L.F("识别 {0} 未完成：{1}","Identifying {0} did not finish: {1}",ip,ex.Message));
+                        Log(L.F("识别 {0} 未完成：{1}","Identifying {0} did not finish: {1}",ip,ex.Message));
                     return;
                 }
             }finally{
@@ -60,15 +60,15 @@ namespace BmcKit
             }
             if(IsDisposed)return;
             if(hints.Count==0){
-                Log((string)L.F("{0}：没有读到可识别的设备信息。","{0}: nothing could be read to identify the device.",ip));
+                Log(L.F("{0}：没有读到可识别的设备信息。","{0}: nothing could be read to identify the device.",ip));
                 return;
             }
             // Hints go to every entry with this IP, whatever its MAC.
             if(report!=null)
                 foreach(Finding entry in report.Entries.Values.Where(e=>e.Ip==ip))
                     entry.Identity.UnionWith(hints);
-            Log((string)L.F("{0} 识别线索：{1}。这些是设备自报信息，仍需结合标签核实。",
-                "{0} identity hints: {1}. The device reports these itself; check them against its label.",ip,(object)L.D(string.Join("；",hints))));
+            Log(L.F("{0} 识别线索：{1}。这些是设备自报信息，仍需结合标签核实。",
+                "{0} identity hints: {1}. The device reports these itself; check them against its label.",ip,L.D(string.Join("；",hints))));
             ShowReport();
         }
 
@@ -84,7 +84,7 @@ namespace BmcKit
                     List<string> notes=await Task.Run(()=>StartupRecovery());
                     foreach(string note in notes)Log(note);
                 }catch(Exception ex){
-                    Log((string)L.F("启动恢复未完成：{0}","Recovery at start did not finish: {0}",ex.Message));
+                    Log(L.F("启动恢复未完成：{0}","Recovery at start did not finish: {0}",ex.Message));
                 }
             }finally{
                 busy=false;
@@ -108,7 +108,7 @@ namespace BmcKit
             else if(runClock.Left(now)>0d)
                 left=L.F("剩余 {0} 秒","{0} s left",(int)Math.Ceiling(runClock.Left(now)));
             else left=asking.HasValue?L.T("回答询问后结束","ends once the question is answered"):L.T("默认地址探测完成后结束","ends once the default probe finishes");
-            status.Text=(string)L.F("探测中 · {0} · {1} 条线索 · {2}","Probing · {0} · {1} clues · {2}",left,grid.Rows.Count,DirectLink.Assess(report).Text);
+            status.Text=L.F("探测中 · {0} · {1} 条线索 · {2}","Probing · {0} · {1} clues · {2}",left,grid.Rows.Count,DirectLink.Assess(report).Text);
             DrainLiveCapture();
             // An ended capture returns before link handling or snapshot work.
             if(runClock.Ended(now,RunHeld)){
@@ -143,7 +143,7 @@ namespace BmcKit
                     // This logs only at the third consecutive failure, since a success resets the
                     // count.
                     if(snapshotFailures==3)
-                        Log((string)L.F("此系统暂不能读取采集中的 ETL 预览；将每 10 秒重试，停止后完整分析。原因：{0}",
+                        Log(L.F("此系统暂不能读取采集中的 ETL 预览；将每 10 秒重试，停止后完整分析。原因：{0}",
                             "This system cannot read the ETL preview during capture; retrying every 10 s, full analysis after stopping. Reason: {0}",ex.Message));
                 }
             }finally{
@@ -186,9 +186,9 @@ namespace BmcKit
                 try{
                     HashSet<int> open=await CheckPorts(a,f);
                     // HTTPS is preferred when both ports answer.
-                    int port=open.Contains(443)?443:open.Contains(80)?80:0;
+                    int port=open.Contains(RemoteAccess.Https)?RemoteAccess.Https:open.Contains(RemoteAccess.Http)?RemoteAccess.Http:0;
                     if(port==0)
-                        throw new InvalidOperationException((string)L.F("{0} 的 443（HTTPS）和 80（HTTP）端口都没有响应。设备网页可能未启用或仍在启动，请稍后再试。",
+                        throw new InvalidOperationException(L.F("{0} 的 443（HTTPS）和 80（HTTP）端口都没有响应。设备网页可能未启用或仍在启动，请稍后再试。",
                             "Ports 443 (HTTPS) and 80 (HTTP) on {0} do not answer. The device web page may be off or still starting; try again later.",f.Ip));
                     IPAddress peer=Discovery.ScopedAddress(f.Ip,a.IfIndex);
                     // Choosing forwarding skips the direct check; an empty blocker means the
@@ -197,13 +197,13 @@ namespace BmcKit
                     if(blocker.Length==0){
                         string url=RemoteAccess.WebUrl(RemoteAccess.UrlHost(peer),port);
                         Launch(url,"");
-                        Log((string)L.F("已用浏览器直接打开 {0}（{1} 端口开放）。","Opened {0} directly in the browser (port {1} is open).",url,port));
+                        Log(L.F("已用浏览器直接打开 {0}（{1} 端口开放）。","Opened {0} directly in the browser (port {1} is open).",url,port));
                         return;
                     }
                     LocalWebForwarder forwarder=Forward(a,peer,port);
                     string local=RemoteAccess.WebUrl("127.0.0.1:"+forwarder.LocalPort,port);
                     Launch(local,"");
-                    Log((string)L.F("已通过本机转发打开 {0} → {1}:{2}（{3}）。出口限定“{4}”，退出软件后关闭；设备网页的绝对地址跳转可能不兼容。",
+                    Log(L.F("已通过本机转发打开 {0} → {1}:{2}（{3}）。出口限定“{4}”，退出软件后关闭；设备网页的绝对地址跳转可能不兼容。",
                         "Opened {0} → {1}:{2} through local forwarding ({3}). Traffic leaves only through \"{4}\" and stops when the program exits; pages that redirect to absolute addresses may not work.",
                         local,f.Ip,port,blocker,a.Name));
                 }catch(Exception ex){

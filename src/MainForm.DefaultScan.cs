@@ -8,7 +8,7 @@ using System.Net.NetworkInformation;
 
 namespace BmcKit {
   public partial class MainForm : Form {
-    private async void ApplyDefaults() {
+    private async void ProbeSelectedDefaults() {
       await ProbeDefaults(true);
     }
 
@@ -23,9 +23,9 @@ namespace BmcKit {
     private async Task ScanSubnet(string text) {
       if (busy || probing || !directLink.Checked) return;
       AdapterInfo a = adapters.SelectedItem as AdapterInfo;
-      string network;
-      try { network = DirectLink.Subnet24(text); } catch (ArgumentException ex) {
-        scanState.Text = (string)L.F("网段无效 · {0}", "Invalid subnet · {0}", new object[] { ex.Message });
+      string subnet;
+      try { subnet = DirectLink.Subnet24(text); } catch (ArgumentException ex) {
+        scanState.Text = L.F("网段无效 · {0}", "Invalid subnet · {0}", new object[] { ex.Message });
         Log(scanState.Text);
         return;
       }
@@ -39,29 +39,29 @@ namespace BmcKit {
       if (DefaultProbeOverride == null) {
         // Checked before any address is added, so a clash with another adapter's /24 leaves the
         // system unchanged.
-        string overlap = NetworkManager.Overlapping(NetworkManager.OtherNetworks(a), network, "255.255.255.0");
+        string overlap = NetworkManager.Overlapping(NetworkManager.OtherNetworks(a), subnet, "255.255.255.0");
         if (overlap != null) {
-          scanState.Text = (string)L.F("未扫描 · 网段 {0}（掩码 255.255.255.0）与网卡“{1}”的网段重叠，扫描会影响该网卡的访问。",
+          scanState.Text = L.F("未扫描 · 网段 {0}（掩码 255.255.255.0）与网卡“{1}”的网段重叠，扫描会影响该网卡的访问。",
             "Not scanned · subnet {0} (mask 255.255.255.0) overlaps adapter \"{1}\"; scanning would disturb its traffic.",
-            new object[] { network, overlap });
+            new object[] { subnet, overlap });
           Log(scanState.Text);
           return;
         }
         busy = true; ControlsState();
-        scanState.Text = (string)L.F("正在为所选网卡准备网段 {0}（掩码 255.255.255.0）的临时地址…",
-          "Preparing a temporary address in subnet {0} (mask 255.255.255.0) on the selected adapter…", new object[] { network });
-        try { ip = await Task.Run(delegate { return PrepareSweepSource(a, network, locals, added); }); }
+        scanState.Text = L.F("正在为所选网卡准备网段 {0}（掩码 255.255.255.0）的临时地址…",
+          "Preparing a temporary address in subnet {0} (mask 255.255.255.0) on the selected adapter…", new object[] { subnet });
+        try { ip = await Task.Run(delegate { return PrepareSweepSource(a, subnet, locals, added); }); }
         catch (Exception ex) {
-          scanState.Text = (string)L.T("未扫描 · 详见日志", "Not scanned · see the log"); Error(ex); return;
+          scanState.Text = L.T("未扫描 · 详见日志", "Not scanned · see the log"); Error(ex); return;
         }
         finally { busy = false; ControlsState(); }
       }
       // Local addresses and the temporary source address are excluded from the targets. When ip is
       // empty, that extra entry matches nothing.
-      List<ProbeTarget> targets = DirectLink.SubnetTargets(network, locals.Concat(new string[] { ip }));
-      Log((string)L.F("开始扫描网段 {0}（掩码 255.255.255.0），共 {1} 个地址{2}。只检查地址上有没有设备，不登录。",
+      List<ProbeTarget> targets = DirectLink.SubnetTargets(subnet, locals.Concat(new string[] { ip }));
+      Log(L.F("开始扫描网段 {0}（掩码 255.255.255.0），共 {1} 个地址{2}。只检查地址上有没有设备，不登录。",
         "Scanning subnet {0} (mask 255.255.255.0): {1} addresses{2}. It only checks whether a device is at each address; nothing logs in.",
-        new object[] { network, targets.Count, ip.Length > 0
+        new object[] { subnet, targets.Count, ip.Length > 0
           ? L.F("，本机临时地址 {0}", ", temporary laptop address {0}", new object[] { ip })
           : L.Mix("", new object[0]) }));
       await DefaultProfileProbe(a, new List<DefaultProfile>(), targets, added);

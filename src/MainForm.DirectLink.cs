@@ -65,14 +65,14 @@ namespace BmcKit {
             // Until a port check has a result for this device, SSH is still offered, since it is
             // the default terminal route; once a result exists, SSH is offered only if port 22
             // answered.
-            return ports == null || ports.Contains(22);
+            return ports == null || ports.Contains(RemoteAccess.Ssh);
         }
 
         bool OffersTelnet(Finding f) {
             var ports = KnownPorts(f);
             // Telnet is offered only when a finished check saw port 23 open; an unchecked device
             // never offers it.
-            return ports != null && ports.Contains(23);
+            return ports != null && ports.Contains(RemoteAccess.Telnet);
         }
 
         static HashSet<int> ProbePorts(AdapterInfo a, string ip) {
@@ -401,7 +401,7 @@ namespace BmcKit {
         void AddLease(string mac, string ip, string state, Tone tone) {
             // Newest lease first, stamped with the local time. Rows beyond 200 are dropped from
             // the bottom, so the oldest go first.
-            leaseGrid.Rows.Insert(0, (object)DateTime.Now.ToString("HH:mm:ss"), mac, ip, state);
+            leaseGrid.Rows.Insert(0, DateTime.Now.ToString("HH:mm:ss"), mac, ip, state);
             leaseGrid.Rows[0].Tag = tone;
             while (leaseGrid.Rows.Count > 200) leaseGrid.Rows.RemoveAt(leaseGrid.Rows.Count - 1);
         }

@@ -220,7 +220,7 @@ namespace BmcKit {
             directLink.CheckedChanged += (s, e) => DefaultsControls();
             subnetText.TextChanged += (s, e) => DefaultsControls();
             officialButton.Click += (s, e) => OpenOfficialSources();
-            scanSelected.Click += (s, e) => ApplyDefaults();
+            scanSelected.Click += (s, e) => ProbeSelectedDefaults();
             scanAll.Click += (s, e) => ProbeDefaults();
             scanSubnet.Click += (s, e) => ScanSubnet();
             scanStop.Click += (s, e) => { if (defaultProbeCancel != null) defaultProbeCancel.Cancel(); DefaultsControls(); };
@@ -289,7 +289,7 @@ namespace BmcKit {
             foreach (DefaultProfile p in DefaultProfiles.ListOrder(FilteredDefaults())) {
                 List<Txt> results;
                 string state = probeResults.TryGetValue(p, out results) ? string.Join("\r\n", results.Select(x => (string)x))
-                    : p.Addresses.Length == 0 ? (string)ReferenceOnly : "";
+                    : p.Addresses.Length == 0 ? ReferenceOnly : "";
                 var row = defaultsGrid.Rows[defaultsGrid.Rows.Add(ProfileText(p, 0, p.Model), ProfileText(p, 1, p.AddressText), ProfileText(p, 2, p.User), ProfileText(p, 3, p.Password), state)];
                 row.Tag = p;
             }

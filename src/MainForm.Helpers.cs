@@ -98,7 +98,7 @@ namespace BmcKit {
     /// The link as seen after WatchLink's wait, read off the UI thread. An adapter no longer listed
     /// gives no answer, so the shown state stays.
     /// </summary>
-    async Task<bool?> WaitCableCheck(AdapterInfo a, bool checking) {
+    async Task<bool?> WaitCableCheck(AdapterInfo a, bool wasUp) {
       if (LinkOverride != null) return LinkOverride();
       NetworkInterface nic = await Task.Run(() => NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(x => x.Id.Equals(a.Id, StringComparison.OrdinalIgnoreCase)));
       return nic == null ? (bool?)null : nic.OperationalStatus == OperationalStatus.Up;

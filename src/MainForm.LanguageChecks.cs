@@ -53,7 +53,7 @@ namespace BmcKit {
                 using (dialog) return all(dialog).Select(delegate (Control c) { return c.Text; }).ToList();
             };
             // The texts shown in each state that name a technique, read while the UI language is current.
-            Func<List<string>> states = delegate () {
+            Func<List<string>> technicalTexts = delegate () {
                 List<string> seen = new List<string>();
                 foreach (string state in new[] { "idle", "running", "found", "notfound", "switch", "router", "dhcp" }) {
                     LoadProbePreview(state);
@@ -78,9 +78,9 @@ namespace BmcKit {
                 return seen.Where(delegate (string t) { return !string.IsNullOrEmpty(t) && technical.IsMatch(t); }).Distinct().ToList();
             };
             try {
-                List<string> chinese = states();
+                List<string> chinese = technicalTexts();
                 ChooseLanguage(LanguageMode.English);
-                List<string> english = states();
+                List<string> english = technicalTexts();
                 // At most six offending texts are listed in the message.
                 check(chinese.Count == 0 && english.Count == 0,
                     "GUI probe texts describe outcomes without naming ARP, packets or other techniques, in Chinese and English"
@@ -172,10 +172,10 @@ namespace BmcKit {
                     + (wrong.Count > 0 ? ": " + string.Join(" | ", wrong.Take(6)) : ""));
                 check(L.DataMisses.Count == 0, "GUI shows every analysis finding in English" + (L.DataMisses.Count > 0 ? ": " + string.Join(" | ", L.DataMisses.Take(6)) : ""));
                 // Every sidebar name must fit its button in English, or it is cut off with "...".
-                List<string> ovf = navigation.Concat(new Button[] { folder, help })
+                List<string> overflowing = navigation.Concat(new Button[] { folder, help })
                     .Where(delegate (Button n) { return TextRenderer.MeasureText(n.Text, n.Font).Width > n.Width - Theme.S(48); })
                     .Select(delegate (Button n) { return n.Text; }).ToList();
-                check(ovf.Count == 0, "GUI sidebar names fit in English" + (ovf.Count > 0 ? ": " + string.Join(" | ", ovf) : ""));
+                check(overflowing.Count == 0, "GUI sidebar names fit in English" + (overflowing.Count > 0 ? ": " + string.Join(" | ", overflowing) : ""));
                 // The user guide follows the language too.
                 using (QuickGuideDialog guide = new QuickGuideDialog()) {
                     guide.Show();
@@ -338,7 +338,7 @@ namespace BmcKit {
                 Application.DoEvents();
                 List<string> opened = new List<string>();
                 int posts = 0;
-                FeedbackResult owl = new FeedbackResult { Reference = "FB-7", Sent = true, Problem = "收到。" };
+                FeedbackResult accepted = new FeedbackResult { Reference = "FB-7", Sent = true, Problem = "收到。" };
                 dialog.OpenOverride = delegate (string link) { opened.Add(link); return true; };
                 // This replacement always fails with a 30-second retry, so every send below counts
                 // as failed until it is swapped.
@@ -375,7 +375,7 @@ namespace BmcKit {
                 send();
                 check(posts == 2 && dialog.Last.Id == firstId, "GUI feedback sent again after a failure keeps its ID, so the site can drop a duplicate");
 
-                dialog.SendOverride = delegate { posts++; return owl; };
+                dialog.SendOverride = delegate { posts++; return accepted; };
                 send();
                 // A successful send locks the message, hides the send and mail buttons, and shows
                 // the ID FB-7.

@@ -18,11 +18,11 @@ namespace BmcKit
             brandHeader = new BrandHeader();
             AddRow(layout, brandHeader, SizeType.Absolute, 54);
 
-            Txt[] pages = new[] { L.T("探测 IP 地址", "Find IP address"), L.T("DHCP 服务器", "DHCP server"), L.T("默认管理口 IP", "Default IPs") };
+            Txt[] pageNames = new[] { L.T("探测 IP 地址", "Find IP address"), L.T("DHCP 服务器", "DHCP server"), L.T("默认管理口 IP", "Default IPs") };
             string[] glyphs = { "\uE9D9", "\uE968", "\uE8FD" };
-            for (int index = 0; index < pages.Length; index++)
+            for (int index = 0; index < pageNames.Length; index++)
             {
-                NavButton nav = new NavButton(pages[index], glyphs[index]);
+                NavButton nav = new NavButton(pageNames[index], glyphs[index]);
                 // The lambda captures a variable. A for-loop variable is shared by every
                 // iteration, so without this copy every button would call
                 // SelectFeaturePage(pages.Length).
@@ -46,11 +46,10 @@ namespace BmcKit
             Card brand = new Card { Fill = Theme.SideHover, Line = Color.Empty, Radius = Theme.S(8), Padding = Theme.Pad(12, 10, 12, 12), Spacing = Theme.S(10), Dock = DockStyle.Fill, Margin = new Padding(0) };
             brandCard = brand;
             brandText = new Label { Text = "© 2026 TorbeLix", Font = Theme.Ui(9F), ForeColor = Theme.SideText, BackColor = Color.Transparent, AutoSize = false, TextAlign = ContentAlignment.MiddleCenter, Margin = new Padding(0), UseMnemonic = false };
-            Label text = brandText;
             // The label has AutoSize off, so its height is set to one measured line of this same
             // string. The measured string must match the label's Text.
             Size metrics = TextRenderer.MeasureText("© 2026 TorbeLix", brandText.Font);
-            text.Height = metrics.Height;
+            brandText.Height = metrics.Height;
             siteButton = Btn(L.T("访问官网", "Visit website"), ButtonKind.Primary, "\uE8A7", ButtonSize.Small);
             siteButton.AutoSize = false;
             siteButton.Height = Theme.S(32);

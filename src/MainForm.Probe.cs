@@ -23,7 +23,7 @@ namespace BmcKit
             }
 
             string how = telnet ? "Telnet" : "SSH";
-            int port = telnet ? 23 : 22;
+            int port = telnet ? RemoteAccess.Telnet : RemoteAccess.Ssh;
             if (!await EnsureLocalAddress(adapter, f, L.F("要用 {1} 连接 {0}，本机网卡需要一个同网段 IP。", "Connecting to {0} over {1} needs a laptop IP in its subnet.", f.Ip, how)))
             {
                 return;
@@ -62,13 +62,13 @@ namespace BmcKit
                 }
 
                 IPAddress peer = Discovery.ScopedAddress(f.Ip, adapter.IfIndex);
-                string tunneled = await Task.Run(() => DirectBlocker(adapter, peer, port, false));
+                string blocker = await Task.Run(() => DirectBlocker(adapter, peer, port, false));
                 string host = peer.ToString();
                 int target = port;
                 // A non-empty result says why the device cannot be reached directly. The terminal
                 // then connects to the local forwarder on loopback instead of the device, and the
                 // text is shown in the log.
-                if (tunneled.Length > 0)
+                if (blocker.Length > 0)
                 {
                     LocalWebForwarder forwarder = Forward(adapter, peer, port);
                     host = "127.0.0.1";
@@ -84,7 +84,7 @@ namespace BmcKit
 
                 Launch(plan[0], plan[1]);
                 string program = tools[0].Length > 0 ? "PuTTY" : telnet ? "Windows telnet" : "Windows ssh";
-                Log(L.F("已用 {0} 打开 {1}：{2}{3}", "Opened {1} in {0}: {2}{3}", program, how, tunneled.Length == 0 ? L.Mix("{0}:{1}", f.Ip, port) : L.F("{0}:{1} → {2}:{3}（{4}，经本机转发）", "{0}:{1} → {2}:{3} ({4}, through local forwarding)", host, target, f.Ip, port, tunneled), telnet ? L.T("。Telnet 明文传输密码，只在直连时使用。", ". Telnet sends passwords in clear text; use it only on a direct link.") : L.T("。", ".")));
+                Log(L.F("已用 {0} 打开 {1}：{2}{3}", "Opened {1} in {0}: {2}{3}", program, how, blocker.Length == 0 ? L.Mix("{0}:{1}", f.Ip, port) : L.F("{0}:{1} → {2}:{3}（{4}，经本机转发）", "{0}:{1} → {2}:{3} ({4}, through local forwarding)", host, target, f.Ip, port, blocker), telnet ? L.T("。Telnet 明文传输密码，只在直连时使用。", ". Telnet sends passwords in clear text; use it only on a direct link.") : L.T("。", ".")));
             }
             catch (Exception ex)
             {
@@ -243,12 +243,12 @@ namespace BmcKit
 
             // The plan is captured before the question, so the declined and started flags land on
             // the plan that was current when it was asked.
-            DirectLinkPlan plan2 = directPlan;
+            DirectLinkPlan linkPlan = directPlan;
             if (!Ask(AskKind.Dhcp, DhcpQuestion(adapter.Name, client, plan)))
             {
-                if (plan2 != null)
+                if (linkPlan != null)
                 {
-                    plan2.DhcpDeclined = true;
+                    linkPlan.DhcpDeclined = true;
                 }
 
                 Log(L.T("未开启本机 DHCP，网卡未修改。需要时可到“DHCP 服务器”页手动开启。", "The built-in DHCP server was not started and the adapter is unchanged. Start it on the DHCP server page if needed."));
@@ -263,12 +263,12 @@ namespace BmcKit
                 return;
             }
 
-            if (plan2 != null)
+            if (linkPlan != null)
             {
-                plan2.DhcpStarted = true;
+                linkPlan.DhcpStarted = true;
             }
 
-            var config = new DhcpEngine
+            DhcpEngine settings = new DhcpEngine
             {
                 ServerIp = plan[0],
                 ClientIp = plan[1],
@@ -276,7 +276,6 @@ namespace BmcKit
                 AllowedMac = client,
                 LocalMacs = LocalMacs(),
             };
-            DhcpEngine settings = config;
             if (DhcpStartOverride != null)
             {
                 DhcpStartOverride(settings);

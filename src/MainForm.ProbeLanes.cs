@@ -24,7 +24,7 @@ public partial class MainForm : Form {
         int next = 0;
         // At least one lane always starts, so an empty target list still completes normally. There
         // are never more lanes than targets or ProbeConcurrency.
-        int threads = Math.Max(1, Math.Min(ProbeConcurrency, targets.Count));
+        int laneCount = Math.Max(1, Math.Min(ProbeConcurrency, targets.Count));
         HashSet<string> respondingAddresses = new HashSet<string>(), answered = new HashSet<string>();
         // Profiles with no addresses are marked reference-only, because no target can ever answer
         // for them.
@@ -53,7 +53,7 @@ public partial class MainForm : Form {
                         Interlocked.Increment(ref finished);
                     }
                 };
-                await Task.WhenAll(Enumerable.Range(0, threads).Select(_ => lane()).ToList());
+                await Task.WhenAll(Enumerable.Range(0, laneCount).Select(_ => lane()).ToList());
                 // These are copied only after every lane has stopped, so the totals are final.
                 probeDone = finished;
                 probeResponded = responded;

@@ -45,7 +45,7 @@ namespace BmcKit {
       check(listenPage.Controls.Count == 2 && listenPage.Controls.OfType<Card>().Count() == 2 && grid.Parent == listenPage.Controls[1]
         && !all(listenPage).OfType<SlimProgress>().Any(x => x != runBar),
         "GUI probe page holds only the tool card, with its one progress line, and the address list: no step or result cards");
-      check(stop.Text == "停止" && ((FlatButton)stop).Glyph.Length == 0 && ((FlatButton)start).Glyph.Length > 0,
+      check(stop.Text == "停止" && stop.Glyph.Length == 0 && start.Glyph.Length > 0,
         "GUI stop button beside the start button is plain text, without the square icon");
       var blue = Theme.Back(Tone.Blue);
       check(kindChip.Text == "物理网卡" && kindChip.Tone == Tone.Blue && linkChip.Tone == Tone.Ok && blue.B > blue.R && blue.GetBrightness() > 0.9f,

@@ -52,15 +52,15 @@ namespace BmcKit
       // Every constructed window is disposed even when a check throws, and the first feature page
       // is selected again.
       try {
-        var natives2 = windows.SelectMany(d => natives(d).Select(x => d.GetType().Name + ": " + x)).ToList();
+        var nativeBoxes = windows.SelectMany(d => natives(d).Select(x => d.GetType().Name + ": " + x)).ToList();
         // Every window must use the palette's text color, and the history window, which is last in
         // the list, must contain no TabControl.
-        bool gripRestored = windows.All(d => same(d.ForeColor, light.Text))
+        bool paletteUsed = windows.All(d => same(d.ForeColor, light.Text))
                             && !all(windows.Last()).OfType<System.Windows.Forms.TabControl>().Any();
         // The cast relies on list order: index 1 is the second AddressDialog, built with a
         // finding.
-        check(natives2.Count == 0 && gripRestored && same(((AddressDialog)windows[1]).DirectBox.ForeColor, light.Danger),
-          "GUI dialogs and the history window use the palette, native boxes included; the same-subnet confirmation is red" + (natives2.Count > 0 ? ": " + string.Join(", ", natives2.Take(6)) : ""));
+        check(nativeBoxes.Count == 0 && paletteUsed && same(((AddressDialog)windows[1]).DirectBox.ForeColor, light.Danger),
+          "GUI dialogs and the history window use the palette, native boxes included; the same-subnet confirmation is red" + (nativeBoxes.Count > 0 ? ": " + string.Join(", ", nativeBoxes.Take(6)) : ""));
       } finally { foreach (var w in windows) w.Dispose(); SelectFeaturePage(0); }
     }
 
@@ -84,9 +84,9 @@ namespace BmcKit
       // from the array gets -1 and so must come first.
       bool kindsRight = fromFile.GroupBy(DefaultProfiles.Brand).All(g => g.Select(p => Array.IndexOf(kinds, p.Kind)).SequenceEqual(g.Select(p => Array.IndexOf(kinds, p.Kind)).OrderBy(k => k)));
       // The entries nobody has addresses for are marked as reference only.
-      bool noIdea = defaultsGrid.Rows.Cast<System.Windows.Forms.DataGridViewRow>().Where(r => ((DefaultProfile)r.Tag).Addresses.Length == 0)
+      bool referenceOnlyMarked = defaultsGrid.Rows.Cast<System.Windows.Forms.DataGridViewRow>().Where(r => ((DefaultProfile)r.Tag).Addresses.Length == 0)
         .All(r => (string)r.Cells[4].Value == "仅参考");
-      check(shown.SequenceEqual(fromFile) && fromFile.Count == DefaultProfiles.All.Count && together && lastCommon < firstPublished && kindsRight && noIdea && DefaultProfiles.Rank(fromFile[0]) == 0,
+      check(shown.SequenceEqual(fromFile) && fromFile.Count == DefaultProfiles.All.Count && together && lastCommon < firstPublished && kindsRight && referenceOnlyMarked && DefaultProfiles.Rank(fromFile[0]) == 0,
         "GUI reference list groups brands, mainstream ones first, with servers before storage");
       // Single throws unless exactly one model contains the text, so each fragment below has to
       // match one entry only.

@@ -13,7 +13,7 @@ namespace BmcKit {
             Text = L.T("BMC Kit 1.6.0  ·  管理口IP工具箱 by TorbeLix", "BMC Kit 1.6.0  ·  by TorbeLix");
             // Clone keeps an icon that outlives both using blocks, which dispose the resource
             // stream and the icon loaded from it.
-            using (var icon = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("BMCKit.Icon")) using (var original = new Icon(icon)) Icon = (Icon)original.Clone();
+            using (var stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("BMCKit.Icon")) using (var original = new Icon(stream)) Icon = (Icon)original.Clone();
             AutoScaleMode = AutoScaleMode.None;
             Font = Theme.Ui(9.5f);
             BackColor = Theme.Ground;
