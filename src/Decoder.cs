@@ -62,16 +62,16 @@ public static class Decoder
    if(ihl<20 || tl<ihl || p+ihl>b.Length){r.Invalid++;return;}
    // Caps the IP payload at the captured bytes, so Ethernet padding after the IP total length is
    // ignored.
-   int pp=Math.Min(b.Length,p+tl);
-   string ip=Ip(b,p+12,4);bool broadcast=broadcastDest;
-   int ip2=p+ihl;
+   int ipEnd=Math.Min(b.Length,p+tl);
+   string ip=Ip(b,p+12,4);
+   int udp=p+ihl;
    // DHCP is parsed only from unfragmented UDP, meaning no more-fragments flag and offset 0, with
    // ports 67 or 68 on both ends.
-   bool dhcp=b[p+9]==17 && ((U16(b,p+6)&0x3fff)==0) && ip2+8<=pp && ((U16(b,ip2)==67 || U16(b,ip2)==68) && (U16(b,ip2+2)==67 || U16(b,ip2+2)==68));
-   if(ValidIp(ip)){ if(broadcast || dhcp) r.Add(src,ip,vlan,"IPv4 源地址","源地址已观测"); else r.AddUnicastSource(src,ip,vlan,"IPv4 源地址"); seen=true; }
+   bool dhcp=b[p+9]==17 && ((U16(b,p+6)&0x3fff)==0) && udp+8<=ipEnd && ((U16(b,udp)==67 || U16(b,udp)==68) && (U16(b,udp+2)==67 || U16(b,udp+2)==68));
+   if(ValidIp(ip)){ if(broadcastDest || dhcp) r.Add(src,ip,vlan,"IPv4 源地址","源地址已观测"); else r.AddUnicastSource(src,ip,vlan,"IPv4 源地址"); seen=true; }
    if(dhcp)
    {
-    int l=U16(b,ip2+4);if(l>=8)seen |= Dhcp(b,ip2+8,Math.Min(pp,ip2+l),vlan,r,src,ip);
+    int l=U16(b,udp+4);if(l>=8)seen |= Dhcp(b,udp+8,Math.Min(ipEnd,udp+l),vlan,r,src,ip);
    }
   }
   else if(et==0x86dd)
@@ -181,20 +181,20 @@ public static class Decoder
     // Skips the 4-byte address count. Each entry is protocol type, protocol length, protocol, a
     // 16-bit address length, then the address. IPv4 is protocol type 1 with the one-byte protocol
     // 0xCC.
-    int q=v+4,q2=v+l;
-    while(q+2<=q2)
+    int q=v+4,listEnd=v+l;
+    while(q+2<=listEnd)
     {
      int plen=b[q+1];
-     if(q+2+plen+2>q2)break;
+     if(q+2+plen+2>listEnd)break;
      bool ipv4=b[q]==1 && plen==1 && b[q+2]==0xcc;
-     int af=q+2+plen,an=U16(b,af);
-     if(af+2+an>q2)break;
-     if(ipv4 && an==4)
+     int lengthAt=q+2+plen,alen=U16(b,lengthAt);
+     if(lengthAt+2+alen>listEnd)break;
+     if(ipv4 && alen==4)
      {
-      string ip=Ip(b,af+2,4);
+      string ip=Ip(b,lengthAt+2,4);
       if(ValidIp(ip))ips.Add(ip);
      }
-     q=af+2+an;
+     q=lengthAt+2+alen;
     }
    }
    p+=len;
@@ -212,7 +212,7 @@ public static class Decoder
  {
   if(p+240>end||b[p+1]!=1||b[p+2]!=6||(b[p]!=1&&b[p]!=2)||b[p+236]!=99||b[p+237]!=130||b[p+238]!=83||b[p+239]!=99)return false;
   string mac=Mac(b,p+28),your=Ip(b,p+16,4),clientAddress=Ip(b,p+12,4),requested="";
-  string serverIdentifier="",resource="",hostname="",vendorClass="";
+  string serverIdentifier="",subnetMask="",hostname="",vendorClass="";
   int type=0,op=b[p];p+=240;
   while(p<end)
   {
@@ -223,7 +223,7 @@ public static class Decoder
    if(code==53&&len==1)type=b[p];
    if(code==50&&len==4)requested=Ip(b,p,4);
    if(code==54&&len==4)serverIdentifier=Ip(b,p,4);
-   if(code==1&&len==4)resource=Ip(b,p,4);
+   if(code==1&&len==4)subnetMask=Ip(b,p,4);
    if(code==12)hostname=Text(b,p,len);
    if(code==60)vendorClass=Text(b,p,len);
    p+=len;
@@ -232,7 +232,7 @@ public static class Decoder
   if(op==2 && (type==2 || type==5 || type==6) && ValidIp(sourceIp))r.Add(sourceMac,sourceIp,vlan,"DHCP 响应端"+(serverIdentifier.Length>0?"；服务标识 "+serverIdentifier:""),"源地址已观测","",serverIdentifier.Length==0||serverIdentifier==sourceIp?"DHCP服务器":"DHCP响应端/中继");
   if(op==2 && (type==2||type==5) && ValidIp(your))
   {
-   r.Add(mac,your,vlan,type==5?"DHCP ACK 给客户端分配的地址":"DHCP OFFER 提供的地址；尚未确认接受",type==5?"DHCP ACK":"提议地址/待验证",resource,"DHCP客户端");return true;
+   r.Add(mac,your,vlan,type==5?"DHCP ACK 给客户端分配的地址":"DHCP OFFER 提供的地址；尚未确认接受",type==5?"DHCP ACK":"提议地址/待验证",subnetMask,"DHCP客户端");return true;
   }
   if(op==1 && type!=0)
   {

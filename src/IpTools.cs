@@ -96,12 +96,12 @@ namespace BmcKit
                 // A decline counts only from the locked client for this server and address. It
                 // sets Declined, which stops all further offers and acks until the engine is
                 // rebuilt.
-                if (r.Type == 4)
+                if (r.Type == (int)DhcpMessageType.DECLINE)
                 {
                     if (r.Server == ServerIp && r.Requested == ClientIp && LockedMac == r.Mac)
                     {
                         Declined = true; AckSent = false;
-                        return new DhcpReply { Type = 4, Mac = r.Mac, Ip = ClientIp, Message = "客户端报告 DHCP 地址冲突。请停止服务并更换 BMC 分配地址。" };
+                        return new DhcpReply { Type = (int)DhcpMessageType.DECLINE, Mac = r.Mac, Ip = ClientIp, Message = "客户端报告 DHCP 地址冲突。请停止服务并更换 BMC 分配地址。" };
                     }
                     return null;
                 }
@@ -116,34 +116,33 @@ namespace BmcKit
                 {
                     // The ARP check runs only before the first lock. On a conflict the reply has
                     // no payload, so it is reported but not sent.
-                    if (Conflicts != null && Conflicts(r.Mac)) { Declined = true; return new DhcpReply { Type = 4, Mac = r.Mac, Ip = ClientIp, Message = "ARP 检查发现分配地址被另一 MAC 使用。请更换 DHCP 地址。" }; }
+                    if (Conflicts != null && Conflicts(r.Mac)) { Declined = true; return new DhcpReply { Type = (int)DhcpMessageType.DECLINE, Mac = r.Mac, Ip = ClientIp, Message = "ARP 检查发现分配地址被另一 MAC 使用。请更换 DHCP 地址。" }; }
                     LockedMac = r.Mac; LockedKey = r.ClientKey;
                 }
-                // 2 is an offer, 5 an ack, 6 a nak; a request for any address other than ClientIp
-                // is refused.
-                int type = r.Type == 1 ? 2 : (req == ClientIp ? 5 : 6);
+                // A request for any address other than ClientIp is refused.
+                int type = r.Type == 1 ? (int)DhcpMessageType.OFFER : (req == ClientIp ? (int)DhcpMessageType.ACK : (int)DhcpMessageType.NAK);
                 var response = Build(r, type);
                 // Naks and clients without ciaddr get a broadcast, because they have no usable
                 // address yet.
-                return new DhcpReply { Payload = response, Type = type, Mac = r.Mac, Ip = type == 6 ? "" : ClientIp, Destination = type == 6 || r.Current == "0.0.0.0" ? "255.255.255.255" : r.Current, Message = type == 2 ? "已发送 DHCP OFFER" : type == 5 ? "已发送 DHCP ACK" : "已发送 DHCP NAK；等待客户端重新请求" };
+                return new DhcpReply { Payload = response, Type = type, Mac = r.Mac, Ip = type == (int)DhcpMessageType.NAK ? "" : ClientIp, Destination = type == (int)DhcpMessageType.NAK || r.Current == "0.0.0.0" ? "255.255.255.255" : r.Current, Message = type == (int)DhcpMessageType.OFFER ? "已发送 DHCP OFFER" : type == (int)DhcpMessageType.ACK ? "已发送 DHCP ACK" : "已发送 DHCP NAK；等待客户端重新请求" };
             }
         }
         /// <summary>
         /// Called only after a successful send, so AckSent means an ack actually left the socket.
         /// </summary>
-        public void Sent(DhcpReply reply) { lock (Sync) if (reply.Type == 5) AckSent = true; }
+        public void Sent(DhcpReply reply) { lock (Sync) if (reply.Type == (int)DhcpMessageType.ACK) AckSent = true; }
         byte[] Build(DhcpRequest r, int type)
         {
             var response = new List<byte>(new byte[240]); response[0] = 2; response[1] = 1; response[2] = 6;
             for (int i = 4; i < 12; i++) response[i] = r.Raw[i];
             // Naks carry no yiaddr and set the broadcast flag instead.
-            if (type != 6) { Copy(response, 12, IPAddress.Parse(r.Current).GetAddressBytes()); Copy(response, 16, IPAddress.Parse(ClientIp).GetAddressBytes()); }
+            if (type != (int)DhcpMessageType.NAK) { Copy(response, 12, IPAddress.Parse(r.Current).GetAddressBytes()); Copy(response, 16, IPAddress.Parse(ClientIp).GetAddressBytes()); }
             else { response[10] = 0x80; response[11] = 0; }
             for (int i = 28; i < 44; i++) response[i] = r.Raw[i];
             response[236] = 99; response[237] = 130; response[238] = 83; response[239] = 99;
             Option(response, 53, new[] { (byte)type }); Option(response, 54, IPAddress.Parse(ServerIp).GetAddressBytes());
             if (r.ClientId != null) Option(response, 61, r.ClientId);
-            if (type != 6)
+            if (type != (int)DhcpMessageType.NAK)
             {
                 // T1 is half the lease and T2 seven eighths. For example, 3600 gives 1800 and
                 // 3150.
@@ -180,7 +179,7 @@ namespace BmcKit
                 // 64-bit the offset is 16 and the total 24; on 32-bit they are 12 and 20.
                 int offset = IntPtr.Size + 8, total = offset + 8; var cdata = new byte[total];
                 if (IntPtr.Size == 8) Buffer.BlockCopy(BitConverter.GetBytes((ulong)total), 0, cdata, 0, 8); else Buffer.BlockCopy(BitConverter.GetBytes(total), 0, cdata, 0, 4);
-                Buffer.BlockCopy(BitConverter.GetBytes((int)19), 0, cdata, IntPtr.Size + 4, 4);
+                Buffer.BlockCopy(BitConverter.GetBytes(19), 0, cdata, IntPtr.Size + 4, 4);
                 Buffer.BlockCopy(source.GetAddressBytes(), 0, cdata, offset, 4);
                 Buffer.BlockCopy(BitConverter.GetBytes(index), 0, cdata, offset + 4, 4);
                 control = Marshal.AllocHGlobal(total); Marshal.Copy(cdata, 0, control, total);

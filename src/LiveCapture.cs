@@ -22,7 +22,7 @@ namespace BmcKit
         const uint RealTimeMode = 0x100, TracedGuid = 0x20000, EventRecordMode = 0x10000000, Stop = 1;
         const int LoggerNameSpace = 1024;
 
-        readonly int adapterIndex;
+        readonly int componentId;
         readonly HashSet<string> locals;
         readonly object gate = new object();
         readonly Report report;
@@ -36,9 +36,9 @@ namespace BmcKit
 
         public string Failure { get { return failure; } }
 
-        public LiveCapture(int adapterIndex, HashSet<string> localMacs)
+        public LiveCapture(int componentId, HashSet<string> localMacs)
         {
-            this.adapterIndex = adapterIndex;
+            this.componentId = componentId;
             locals = localMacs;
             report = new Report(localMacs);
             callback = AcceptEvent;
@@ -55,11 +55,11 @@ namespace BmcKit
         /// Returns the Ethernet frame of a packet event logged for this adapter's component, or
         /// null for other components, other media and cut-off payloads.
         /// </summary>
-        public static byte[] ExtractFrame(byte[] payload, int adapterIndex)
+        public static byte[] ExtractFrame(byte[] payload, int componentId)
         {
             if (payload == null || payload.Length < PayloadHeader) return null;
             int type = payload[14] | payload[15] << 8, component = payload[16] | payload[17] << 8, length = payload[32] | payload[33] << 8;
-            if (type != 1 || component != adapterIndex || PayloadHeader + length > payload.Length) return null;
+            if (type != 1 || component != componentId || PayloadHeader + length > payload.Length) return null;
             var frame = new byte[length];
             Buffer.BlockCopy(payload, PayloadHeader, frame, 0, length);
             return frame;
@@ -82,7 +82,7 @@ namespace BmcKit
                 if (data == IntPtr.Zero || length == 0) return;
                 var payload = new byte[length];
                 Marshal.Copy(data, payload, 0, length);
-                var frame = ExtractFrame(payload, adapterIndex);
+                var frame = ExtractFrame(payload, componentId);
                 if (frame == null) return;
                 lock (gate) { Decoder.Frame(frame, report); changed = true; }
             }

@@ -82,27 +82,27 @@ namespace BmcKit
                 clients.Add(outgoing);
             }
 
-            Task leg1 = null;
-            Task leg2 = null;
+            Task connect = null;
+            Task relay = null;
             try
             {
                 try
                 {
                     // Bind before Connect.
                     Discovery.Bind(outgoing.Client, source, index);
-                    leg1 = outgoing.ConnectAsync(peer, port);
+                    connect = outgoing.ConnectAsync(peer, port);
                     // Task.Delay does not cancel the connect. It only decides who wins after 5000
                     // ms.
-                    var winner = await Task.WhenAny(leg1, Task.Delay(5000)).ConfigureAwait(false);
-                    if (!ReferenceEquals(winner, leg1)) throw new TimeoutException(L.T("连接 BMC 网页超时。", "Connecting to the BMC web page timed out."));
-                    await leg1.ConfigureAwait(false);
+                    var winner = await Task.WhenAny(connect, Task.Delay(5000)).ConfigureAwait(false);
+                    if (!ReferenceEquals(winner, connect)) throw new TimeoutException(L.T("连接 BMC 网页超时。", "Connecting to the BMC web page timed out."));
+                    await connect.ConfigureAwait(false);
 
                     NetworkStream up   = incoming.GetStream();
                     NetworkStream down = outgoing.GetStream();
                     // Each direction half-closes its destination at EOF, so the relay ends only
                     // when both sides have finished sending.
-                    leg2 = Task.WhenAll(Pipe(up, down, outgoing.Client), Pipe(down, up, incoming.Client));
-                    await leg2.ConfigureAwait(false);
+                    relay = Task.WhenAll(Pipe(up, down, outgoing.Client), Pipe(down, up, incoming.Client));
+                    await relay.ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {
@@ -121,8 +121,8 @@ namespace BmcKit
             // Awaited only after both sockets are closed, so a connect left pending by the timeout
             // is cut short by the close instead of holding this handler open. Errors are swallowed
             // here because they have already been reported, or come from the close itself.
-            if (leg1 != null) { try { await leg1.ConfigureAwait(false); } catch { } }
-            if (leg2 != null) { try { await leg2.ConfigureAwait(false); } catch { } }
+            if (connect != null) { try { await connect.ConfigureAwait(false); } catch { } }
+            if (relay != null) { try { await relay.ConfigureAwait(false); } catch { } }
         }
 
         // Half-closes the destination once the source reaches EOF so the peer sees the end of the stream.

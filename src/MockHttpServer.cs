@@ -76,8 +76,8 @@ namespace BmcKit
                         byte[] body = Encoding.UTF8.GetBytes(reply.Substring(sep + 4));
                         // Content-Length comes from the UTF-8 body size, so Reply should not carry
                         // its own.
-                        byte[] head2 = Encoding.UTF8.GetBytes(reply.Substring(0, sep) + "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
-                        stream.Write(head2, 0, head2.Length);
+                        byte[] replyHead = Encoding.UTF8.GetBytes(reply.Substring(0, sep) + "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                        stream.Write(replyHead, 0, replyHead.Length);
                         stream.Write(body, 0, body.Length);
                     }
                 }
