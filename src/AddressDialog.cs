@@ -79,8 +79,7 @@ public class AddressDialog : Form
             subnet.SelectedIndexChanged += delegate { ApplySubnet(subnet.Text); };
             use.Click += delegate { try { ApplySubnet(subnet.Text); } catch (Exception ex) { MessageBox.Show(this, ex.Message, L.T("核对网段", "Check the subnet"), MessageBoxButtons.OK, MessageBoxIcon.Information); } };
         }
-        int o = extra;
-        AddField(L.T("笔记本 IPv4", "Laptop IPv4"), local, 110 + o); AddField(L.T("子网掩码", "Subnet mask"), mask, 165 + o); AddField(dhcp ? L.T("分配给 BMC 的 IPv4", "IPv4 for the BMC") : L.T("选中的 BMC 地址", "Selected BMC address"), peer, 220 + o);
+        AddField(L.T("笔记本 IPv4", "Laptop IPv4"), local, 110 + extra); AddField(L.T("子网掩码", "Subnet mask"), mask, 165 + extra); AddField(dhcp ? L.T("分配给 BMC 的 IPv4", "IPv4 for the BMC") : L.T("选中的 BMC 地址", "Selected BMC address"), peer, 220 + extra);
         // In DHCP mode this selection fires the SelectedIndexChanged handler attached above. That
         // fills the mask and both addresses and records appliedSubnet.
         if (dhcp) subnet.SelectedItem = SubnetShown(CommonSubnets[0]); else
@@ -91,19 +90,19 @@ public class AddressDialog : Form
             maskGuessed = string.IsNullOrEmpty(finding.Mask);
             mask.Text = maskGuessed ? FallbackMask : finding.Mask;
         }
-        guess.Text = L.T("掩码未知，已预填 255.255.255.0 试连（不代表 BMC 真实掩码）", "Mask unknown: 255.255.255.0 is filled in for a trial (not the BMC's real mask)"); guess.Location = new Point(22, 281 + o); guess.Size = new Size(675, 30); guess.Visible = maskGuessed; guess.ForeColor = Theme.Fore(Tone.Warn);
+        guess.Text = L.T("掩码未知，已预填 255.255.255.0 试连（不代表 BMC 真实掩码）", "Mask unknown: 255.255.255.0 is filled in for a trial (not the BMC's real mask)"); guess.Location = new Point(22, 281 + extra); guess.Size = new Size(675, 30); guess.Visible = maskGuessed; guess.ForeColor = Theme.Fore(Tone.Warn);
         var type = dhcp ? L.T("租约 1 小时，仅服务指定 MAC 或第一个请求地址的客户端。\r\n会把笔记本网卡设为上面的地址，不提供 Internet 网关 / DNS。", "1-hour lease, served only to the given MAC or the first client that asks.\r\nThe laptop adapter is set to the address above; no Internet gateway or DNS is offered.")
             : L.T("已按 BMC 地址预填同网段的本机地址和掩码，可直接修改。\r\n掩码是推测值；知道 BMC 真实掩码时请改成真实掩码。\r\n网线若接在局域网而不是 BMC 管理口上，新加的 IP 可能与局域网设备冲突。", "A laptop address in the BMC's subnet and a mask are filled in; you can change them.\r\nThe mask is a guess; if you know the BMC's real mask, enter that instead.\r\nIf the cable goes to a LAN instead of the BMC port, the new IP may conflict there.");
         var info = new Label { Text = type, Location = new Point(22, 321), Size = new Size(675, 90), ForeColor = Theme.Fore(Tone.Warn) };
         // The info label is placed at its base position first and then shifted with the rest.
-        Controls.Add(guess); Controls.Add(info); info.Top += o;
+        Controls.Add(guess); Controls.Add(info); info.Top += extra;
         // A VLAN-tagged device is reached through a VLAN this software never builds: the laptop
         // port would have to live in that VLAN too, which it cannot use. Say so before the user acts.
         if (!dhcp && finding.Vlan != null && finding.Vlan != "未见标签" && finding.Vlan != "本机 DHCP") info.Text += L.F("\r\n设备使用 VLAN {0}；本功能不自动配置 VLAN。", "\r\nThe device uses VLAN {0}; this does not set up a VLAN.", finding.Vlan);
         direct.Text = directText;
-        direct.ForeColor = Theme.Danger; direct.Location = new Point(22, 416 + o); direct.Size = new Size(675, 36); Controls.Add(direct);
-        apply.Text = dhcp ? L.T("启动服务器", "Start server") : L.T("应用本机 IP", "Apply IP"); apply.Location = new Point(440, 470 + o); apply.Size = new Size(124, 34); Controls.Add(apply);
-        Button cancel = new Button { Text = L.T("取消", "Cancel"), DialogResult = DialogResult.Cancel, Location = new Point(575, 470 + o), Size = new Size(124, 34) }; Controls.Add(cancel);
+        direct.ForeColor = Theme.Danger; direct.Location = new Point(22, 416 + extra); direct.Size = new Size(675, 36); Controls.Add(direct);
+        apply.Text = dhcp ? L.T("启动服务器", "Start server") : L.T("应用本机 IP", "Apply IP"); apply.Location = new Point(440, 470 + extra); apply.Size = new Size(124, 34); Controls.Add(apply);
+        Button cancel = new Button { Text = L.T("取消", "Cancel"), DialogResult = DialogResult.Cancel, Location = new Point(575, 470 + extra), Size = new Size(124, 34) }; Controls.Add(cancel);
         CancelButton = cancel; AcceptButton = apply;
         // Changes made by Suggest itself run with suggesting set. Only the user's own typing marks
         // the laptop address as edited, and after that it is never overwritten.

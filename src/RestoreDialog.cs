@@ -55,8 +55,7 @@ namespace BmcKit
             top.Controls.Add(note);
             // The two Spacing steps are the gaps between the heading and the card and between the
             // card and the note.
-            int twice = adapterHeight + note.GetPreferredSize(new Size(content, 0)).Height + top.Spacing * 2;
-            height += twice + top.Padding.Vertical;
+            height += adapterHeight + note.GetPreferredSize(new Size(content, 0)).Height + top.Spacing * 2 + top.Padding.Vertical;
 
             // Each button maps to a distinct DialogResult, so the caller can tell restore, keep
             // and cancel apart without reading the buttons.

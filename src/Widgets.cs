@@ -225,17 +225,17 @@ namespace BmcKit
             // A null report yields no Best, not pending, and no Others.
             if (report == null) return h;
             List<Finding> all = report.Sorted().Where(f => !f.Local).ToList();
-            List<Finding> con = all.Where(DirectLink.IsConfirmed).ToList();
+            List<Finding> confirmed = all.Where(DirectLink.IsConfirmed).ToList();
             // Ranked by observed source address, then DHCP ACK, then the rest; ties prefer a known
             // identity, then a higher Count.
-            h.Best = con.Where(f => DirectLink.IsIpv4(f.Ip))
+            h.Best = confirmed.Where(f => DirectLink.IsIpv4(f.Ip))
                 .OrderBy(f => f.Confidence == "源地址已观测" ? 0 : f.Confidence == "DHCP ACK" ? 1 : 2)
                 .ThenBy(f => report.IdentityFor(f.Mac).Length > 0 ? 0 : 1)
                 .ThenByDescending(f => f.Count).FirstOrDefault();
             // IPv4 优先（上面）；没有 IPv4 时才退回 IPv6 链路本地地址，扫描中不退。
             if (h.Best == null && !running)
             {
-                h.Best = con.FirstOrDefault(f => DirectLink.IsLinkLocalIpv6(f.Ip));
+                h.Best = confirmed.FirstOrDefault(f => DirectLink.IsLinkLocalIpv6(f.Ip));
                 h.Ipv6Only = h.Best != null;
             }
             h.Pending = h.Best != null && h.Best.Confidence == "ACK已发送/待验证";
