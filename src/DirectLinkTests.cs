@@ -97,7 +97,7 @@ namespace BmcKit
 			return Ethernet("FF:FF:FF:FF:FF:FF", from, 0x0806, p);
 		}
 
-		const string Ah = "68:A0:3E:5B:9B:0E", Device = "02:00:00:00:00:02";
+		const string RouterMac = "68:A0:3E:5B:9B:0E", Device = "02:00:00:00:00:02";
 
 		// Routed scenario: a gateway forwards internet-looking addresses and
 		// the decoder must treat the sending MAC as a router, not as a device.
@@ -112,12 +112,12 @@ namespace BmcKit
 				"global addresses are those outside the private, link-local and carrier NAT ranges", log);
 
 			var r = new Report(laptop);
-			Decoder.Frame(Arp(Ah, "192.168.3.1", "192.168.3.100"), r);
-			Decoder.Frame(Ipv4("02:00:00:00:00:01", Ah, "23.106.129.29", "192.168.3.100"), r);
+			Decoder.Frame(Arp(RouterMac, "192.168.3.1", "192.168.3.100"), r);
+			Decoder.Frame(Ipv4("02:00:00:00:00:01", RouterMac, "23.106.129.29", "192.168.3.100"), r);
 			var link = DirectLink.Assess(r);
 			// The internet source must not become an entry of its own; every row for the router
 			// MAC carries the router role, so nothing is picked as the device address.
-			Check(!r.Entries.Values.Any(f => f.Ip == "23.106.129.29") && r.Routers.Contains(Ah) &&
+			Check(!r.Entries.Values.Any(f => f.Ip == "23.106.129.29") && r.Routers.Contains(RouterMac) &&
 				link.RouterSeen && !link.AllowsProbing && link.Text.Contains("路由器") &&
 				r.Entries.Values.All(f => f.Role == "疑似路由器") && HomeResult.Pick(r, false).Best == null &&
 				!DirectLink.HasIpv4Clue(r),
@@ -125,11 +125,11 @@ namespace BmcKit
 
 			// Twenty more foreign sources from the same MAC, used for the row count checked below.
 			for (var i = 1; i <= 20; i++)
-				Decoder.Frame(Ipv4("02:00:00:00:00:01", Ah, "203.0." + i + ".9", "192.168.3.100"), r);
+				Decoder.Frame(Ipv4("02:00:00:00:00:01", RouterMac, "203.0." + i + ".9", "192.168.3.100"), r);
 			// IPv6 forwarded traffic must land on the same MAC row.
-			Decoder.Frame(Ipv6("02:00:00:00:00:01", Ah, "2404:6800:4005::200e", "2408:8207::1", 57, 129), r);
+			Decoder.Frame(Ipv6("02:00:00:00:00:01", RouterMac, "2404:6800:4005::200e", "2408:8207::1", 57, 129), r);
 			// The gateway's own subnet address, already announced by ARP, keeps its separate row.
-			Decoder.Frame(Ipv4("02:00:00:00:00:01", Ah, "192.168.3.1", "192.168.3.100"), r);
+			Decoder.Frame(Ipv4("02:00:00:00:00:01", RouterMac, "192.168.3.1", "192.168.3.100"), r);
 			var bare = r.Entries.Values.Single(f => f.Ip == "仅 MAC");
 			Check(r.Entries.Count == 2 &&
 				bare.EvidenceText == "转发其他网段的 IP 报文；对端是路由器或网关" &&
@@ -143,7 +143,7 @@ namespace BmcKit
 			live.MergeSnapshot(r);
 			// Merging the same snapshot twice must leave the count at 22, not 44.
 			live.MergeSnapshot(r);
-			Check(live.Entries.Count == 2 && live.Routers.Contains(Ah) &&
+			Check(live.Entries.Count == 2 && live.Routers.Contains(RouterMac) &&
 				DirectLink.Assess(live).RouterSeen && live.Entries.Values.Single(f => f.Ip == "仅 MAC").Count == 22,
 				"a live snapshot keeps the router and its folded row", log);
 
@@ -485,8 +485,8 @@ namespace BmcKit
 				"/24 sweep covers hosts 1-254 except local addresses", log);
 			// Source: the adapter's saved address inside the subnet, else the
 			// highest hosts free of local addresses.
-			var needed = new[] { new SavedAddress { Ip = "192.168.50.20", Mask = "255.255.255.0" } };
-			var reuse = DirectLink.SweepSources("192.168.50.0", needed, new string[0]);
+			var present = new[] { new SavedAddress { Ip = "192.168.50.20", Mask = "255.255.255.0" } };
+			var reuse = DirectLink.SweepSources("192.168.50.0", present, new string[0]);
 			Check(reuse.SequenceEqual(new[] { "192.168.50.20" }),
 				"/24 sweep reuses an address the adapter already has there", log);
 			var taken = DirectLink.SweepSources("192.168.50.0", new SavedAddress[0], new[] { "192.168.50.254" });

@@ -46,7 +46,7 @@ namespace BmcKit
                 // ProviderId lies at offset 24 of EVENT_HEADER, after Size, HeaderType, Flags,
                 // EventProperty, thread, process and timestamp.
                 Marshal.StructureToPtr(new Guid("4d4f80d9-c8bd-4d73-bb5b-19c90402c5ac"), IntPtr.Add(record, 24), false);
-                Marshal.WriteInt16(record, 40, unchecked((short)160)); // event id
+                Marshal.WriteInt16(record, 40, 160); // event id
                 Marshal.WriteInt16(record, 86, unchecked((short)payload.Length)); // UserDataLength
                 Marshal.WriteIntPtr(record, 88 + IntPtr.Size, data); // UserData, after ExtendedData
                 // Both blocks are freed as soon as this returns. The consumer must copy whatever
@@ -211,21 +211,21 @@ namespace BmcKit
             {
                 // With no folders present this must return BMCKit without creating it. Otherwise
                 // the next call would not return BMCFinder.
-                string legacyKit = AppStorage.Resolve(storageRoot);
+                string freshKit = AppStorage.Resolve(storageRoot);
                 Directory.CreateDirectory(Path.Combine(storageRoot, "BMCFinder"));
                 // Each step adds one more folder, so the order tests precedence: SolleMexAIIPKit
                 // over SolleMexIP over BMCFinder, and an existing BMCKit over all.
                 string legacyFinder = AppStorage.Resolve(storageRoot);
                 Directory.CreateDirectory(Path.Combine(storageRoot, "SolleMexIP"));
-                string migratedKit = AppStorage.Resolve(storageRoot);
+                string legacyIp = AppStorage.Resolve(storageRoot);
                 Directory.CreateDirectory(Path.Combine(storageRoot, "SolleMexAIIPKit"));
                 string legacyAiipKit = AppStorage.Resolve(storageRoot);
                 Directory.CreateDirectory(Path.Combine(storageRoot, "BMCKit"));
                 string currentKit = AppStorage.Resolve(storageRoot);
                 assert(
-                    legacyKit == Path.Combine(storageRoot, "BMCKit") &&
+                    freshKit == Path.Combine(storageRoot, "BMCKit") &&
                     legacyFinder == Path.Combine(storageRoot, "BMCFinder") &&
-                    migratedKit == Path.Combine(storageRoot, "SolleMexIP") &&
+                    legacyIp == Path.Combine(storageRoot, "SolleMexIP") &&
                     legacyAiipKit == Path.Combine(storageRoot, "SolleMexAIIPKit") &&
                     currentKit == Path.Combine(storageRoot, "BMCKit"),
                     "storage root uses BMCKit on fresh installs and preserves existing SolleMexAIIPKit, SolleMexIP or BMCFinder folders");

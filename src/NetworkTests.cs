@@ -591,13 +591,13 @@ namespace BmcKit {
                     "DHCP server restore still passes its external-change check after probe cleanup");
             }
             {
-                KeyValuePair<string, SavedAddress>[] setting =
+                KeyValuePair<string, SavedAddress>[] networks =
                     new[] { new KeyValuePair<string, SavedAddress>(
                         "Wi-Fi", new SavedAddress {
                             Ip = "192.168.1.20", Mask = "255.255.255.0" }) };
-                Check(NetworkManager.Overlapping(setting, "192.168.1.1",
+                Check(NetworkManager.Overlapping(networks, "192.168.1.1",
                     "255.255.255.0") == "Wi-Fi"
-                    && NetworkManager.Overlapping(setting = new[] {
+                    && NetworkManager.Overlapping(networks = new[] {
                         new KeyValuePair<string, SavedAddress>("Wi-Fi",
                             new SavedAddress { Ip = "192.168.1.20",
                                 Mask = "255.255.255.0" }) },
